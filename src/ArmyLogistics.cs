@@ -208,7 +208,7 @@ namespace RiverOfHistory
                 // A supply origin overrides this: interrupted maritime supply drops the province
                 // to local supply even if it is a port; otherwise it gets at least 70, or 100 as a
                 // port.
-                if (_state.Development.SupplyOrigin(home) != ResourcePool.None)
+                if (_state.Development.SupplyOrigin(home) != 0)
                     value = _state.Maritime.SupplyInterrupted(player, home)
                     ? local.Supply : Math.Max(value, Port(province) ? 100 : 70);
                 // Zero-supply provinces are neither stored nor used as sources.
@@ -276,8 +276,8 @@ namespace RiverOfHistory
         {
             LandLeg leg = Land(from, to);
             LinkKind kind = _state.Transport.Active(from, to);
-            // Any link other than Ordinary cuts the leg time by a fifth.
-            float seconds = leg.Seconds * (kind == LinkKind.Ordinary ? 1f : 0.8f);
+            // Any link other than None cuts the leg time by a fifth.
+            float seconds = leg.Seconds * (kind == LinkKind.None ? 1f : 0.8f);
             if (!leg.River) return seconds;
             // A bridge link divides out the 1.2 river penalty already inside leg.Seconds.
             if (kind == LinkKind.Bridge) return seconds / 1.2f;

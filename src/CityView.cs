@@ -393,7 +393,7 @@ namespace RiverOfHistory
                                    Vector3 offset, float yaw)
         {
             // The body color is picked by category, and categories not listed get a neutral grey.
-            Color bodyC = spec.Category == ProvinceDevelopment.Branch.Order
+            Color bodyC = spec.Category == ProvinceDevelopment.Branch.Economy
                 ? new Color(0.72f, 0.58f, 0.36f)
                 : spec.Category == ProvinceDevelopment.Branch.Research
                     ? new Color(0.55f, 0.62f, 0.72f)

@@ -866,6 +866,25 @@ namespace RiverOfHistory
         {
             _districtNames.Clear();
             DistrictSource = "代管区按相邻地块编组";
+            // Stamps one group as a district of this nation. The first listed province still
+            // unassigned becomes the seat and keeps its governor if its record already heads this
+            // nation's district; a province taken by an earlier group stays there, and provinces
+            // the nation does not own are skipped.
+            void Group(string name, params int[] provinceIds)
+            {
+                int seat = 0; var governor = Governor.None;
+                foreach (int id in provinceIds)
+                {
+                    if (!remaining.Remove(id)) continue;
+                    var c = Store(id);
+                    if (seat == 0)
+                    {
+                        seat = id; _districtNames[seat] = name;
+                        if (c.seat == id && c.districtOwner == nation.Id) governor = c.governor;
+                    }
+                    c.seat = seat; c.governor = governor; c.districtOwner = nation.Id;
+                }
+            }
             int era = _state.DistrictEra;
             bool ming = nation.Id == "CHINAMING" && era >= 1428 && era <= 1644;
             bool qing = nation.Id == "QING" && era >= 1667 && era <= 1911;
@@ -1217,6 +1236,11 @@ namespace RiverOfHistory
             /// advisor gives no expertise bonus and is recognised only by its id.
             /// </summary>
             public AdvisorProfile(string id, string name, int start, int end, string effect) { Id = id; Name = name; Start = start; End = end; Effect = effect; Field = Expertise.Legacy; Biography = null; Focus = null; }
+            /// <summary>
+            /// Expertise constructor for court and local talents: no free-text effect, the field
+            /// and focus decide the bonuses, and local talents pass a null biography.
+            /// </summary>
+            public AdvisorProfile(string id, string name, int start, int end, Expertise field, TechId focus, string biography) { Id = id; Name = name; Start = start; End = end; Effect = null; Field = field; Biography = biography; Focus = focus; }
             /// <summary>
             /// Inclusive at both ends: a profile with Start 10 and End 20 is available in both year
             /// 10 and year 20.
@@ -1626,8 +1650,8 @@ namespace RiverOfHistory
             // Random starting office from 1 to 8.
             int field = 1 + book.Roll(Offices.Length - 1);
             bool coastal = false;
-            foreach (int id in n.OwnedProvinceIds)
-                if (_state.Map.GetProvinceById(id)?.IsCoastal ?? false) { coastal = true; break; }
+            foreach (int province in n.OwnedProvinceIds)
+                if (_state.Map.GetProvinceById(province)?.IsCoastal ?? false) { coastal = true; break; }
             // Steps through the offices cyclically until it finds one not held by another local
             // talent; for a nation without coastal provinces, navigator (7) counts as held. If
             // every office is taken, the loop stops after eight steps on the last office tried.
@@ -1640,11 +1664,11 @@ namespace RiverOfHistory
                 // Field 8 wraps to 1, and field 3 moves on to 4.
                 field = field % (Offices.Length - 1) + 1;
             }
-            // Office 6, like any value not listed, maps to Trade.
-            var subject = field == 1 ? TechnologyTree.Subject.Study : field == 2 ? TechnologyTree.Subject.Agriculture :
-                field == 3 ? TechnologyTree.Subject.Welfare : field == 4 ? TechnologyTree.Subject.RuleOfLaw :
-                field == 5 ? TechnologyTree.Subject.Transit : field == 7 ? TechnologyTree.Subject.Navigation :
-                field == 8 ? TechnologyTree.Subject.Engineering : TechnologyTree.Subject.Trade;
+            // Office 6, like any value not listed, maps to Commerce.
+            var subject = field == 1 ? TechnologyTree.Subject.Learning : field == 2 ? TechnologyTree.Subject.Farming :
+                field == 3 ? TechnologyTree.Subject.Governance : field == 4 ? TechnologyTree.Subject.Administration :
+                field == 5 ? TechnologyTree.Subject.RoadsAndSupply : field == 7 ? TechnologyTree.Subject.Maritime :
+                field == 8 ? TechnologyTree.Subject.Industry : TechnologyTree.Subject.Commerce;
             // The focus defaults to BronzeWorking when no node of the nation's previous era is
             // available.
             int seen = 0, strongest = -1; TechId focus = TechId.BronzeWorking;

@@ -1193,7 +1193,7 @@ namespace RiverOfHistory
                             foreach (int pid in tn.OwnedProvinceIds)
                                 if (System.Linq.Enumerable.Any(Map.Adjacent(pid), adj => Map.GetProvinceById(adj)?.OwnerId == a.Id))
                                     { if (w.GoalProvince == 0 || WasHeldBy(pid, a.Id)) w.GoalProvince = pid; if (WasHeldBy(pid, a.Id)) break; }
-                            w.Goal = w.GoalProvince == 0 ? WarGoal.AnnexAll : WasHeldBy(w.GoalProvince, a.Id) ? WarGoal.Reconquest : WarGoal.Province;
+                            w.Goal = w.GoalProvince == 0 ? WarGoal.None : WasHeldBy(w.GoalProvince, a.Id) ? WarGoal.Reconquest : WarGoal.Province;
                         }
                     }
                 }

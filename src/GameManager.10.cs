@@ -299,6 +299,17 @@ namespace RiverOfHistory
             GUI.EndScrollView();
         }
         /// <summary>
+        /// One maritime treaty button of a sandbox row. A negative y puts it on the free line 61 px
+        /// below the row top. A charter opens the preview, which signs it; the other kinds are
+        /// proposed at once.
+        /// </summary>
+        void DrawTreatyButton(Rect row, string rowTag, MaritimeTreatyKind kind, string label, float x, float y, Nation n)
+        {
+            if (!RowButton("diplo.rows", row, rowTag, new Rect(x, y < 0f ? row.y + 61f : y, 121, 26), label, label, _btn)) return;
+            if (kind == MaritimeTreatyKind.Charter) _charterReview = n.Id;
+            else Feed(_state.Maritime.Propose(_state.Player, n, kind));
+        }
+        /// <summary>
         /// Shows the current history event and its buttons. _hoverUI is set even when there is no
         /// event, and then only the frame and heading draw.
         /// </summary>

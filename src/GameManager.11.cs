@@ -507,7 +507,7 @@ namespace RiverOfHistory
         private void ApplyMode()
         {
             // 切换模式时回到政治图层。
-            if (_mapRenderer != null && _strategyLayer != StrategyLayer.Political) SelectStrategyLayer(StrategyLayer.Political);
+            if (_mapRenderer != null && _strategyLayer != StrategyLayer.None) SelectStrategyLayer(StrategyLayer.None);
             // Writes _historicalMode into the state, the map and GameSettings, sets AIAggression
             // to 1.0 for history or 1.8 for sandbox, and reapplies the historical vassals and
             // diplomacy. If _state is null it returns after the layer switch.

@@ -167,7 +167,7 @@ namespace RiverOfHistory
                 var good = (RegionalTrade.Good)i;
                 // Rate without the flag gives the current export tax and Rate with true gives the
                 // charter rate, so each row shows both directions as now → under charter.
-                int homeNow = RegionalTrade.Rate(home, good), partnerNow = RegionalTrade.Rate(partner, good);
+                int homeNow = RegionalTrade.Rate(home, good, false), partnerNow = RegionalTrade.Rate(partner, good, false);
                 Line($"{RegionalTrade.GoodNames[i]}　我国出口税 {homeNow} → {RegionalTrade.Rate(home, good, true)} 金　对方出口税 {partnerNow} → {RegionalTrade.Rate(partner, good, true)} 金");
             }
             Line("买方少付的税等于出口国少收的关税。每交付 1 单位，两端商人支持各 +1。");

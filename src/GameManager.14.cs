@@ -109,6 +109,15 @@ namespace RiverOfHistory
                 GUI.Label(new Rect(4, y, width - 8, h), text, _smallL);
                 y += h;
             }
+            // A general peace among more than two nations is shared out by the conference; its
+            // rows show what each participant would get if the terms were signed now.
+            void DrawPeaceTerms(PeaceTerms terms)
+            {
+                var shares = system.Conference(terms);
+                if (shares == null) return;
+                Line("和平会议 · 签约分配预览");
+                foreach (var share in shares) Line(system.AwardText(share));
+            }
             if (_conflictTab == 1)
             {
                 // Only the first offer addressed to the player gets a shortcut. It jumps to that

@@ -98,6 +98,7 @@ namespace RiverOfHistory
             // before drawing: 160 px plus 100 per row.
             foreach (int a in _map.Adjacent(p.Id)) { Province q = _map.GetProvinceById(a); if (q?.OwnerId == p.OwnerId && !q.IsSea) land++; }
             _transportScroll = GUI.BeginScrollView(view, _transportScroll, new Rect(0, 0, w, 160 + land * 100));
+            void Line(float y, string s, bool title) { EconomyLine(new Rect(2, y, w - 4, 26), s, title ? _paperHeading : _paperBody); }
             Line(0, "道路缩短陆路行军时间 20%，两端每月控制恢复 +1，同省只计一次。", false);
             Line(26, "道路可升级为桥梁或货运运河。桥梁消除渡河延误，运河仅用于货运。", false);
             Line(52, "每段每单位运费　原路 0.08　道路 0.06　桥梁 0.05　运河 0.03 金", false);
@@ -108,7 +109,7 @@ namespace RiverOfHistory
             {
                 Province q = _map.GetProvinceById(a); if (q == null || q.IsSea || q.OwnerId != p.OwnerId) continue;
                 // A pair with no link record is shown and priced as a plain path.
-                LandLink l = tn.Find(p.Id, a); LinkKind cur = l != null ? l.built : LinkKind.Path;
+                LandLink l = tn.Find(p.Id, a); LinkKind cur = l != null ? l.built : LinkKind.None;
                 string text = TransportNetwork.Names[(int)cur];
                 // A link with months left has work in progress, shown as the target kind and the
                 // months remaining.
@@ -121,7 +122,7 @@ namespace RiverOfHistory
                 // From a path there is one upgrade button (kind 1); from a road there are two
                 // (kinds 2 and 3) side by side, each half width. With cur = Road, i = 0 gives kind
                 // 2 at x = 2 and i = 1 gives kind 3 at x = 2 + w/2.
-                int first = cur == LinkKind.Path ? 1 : 2;
+                int first = cur == LinkKind.None ? 1 : 2;
                 for (int i = 0; i < first; i++)
                 {
                     int kind = first == 1 ? 1 : 2 + i; LinkKind k = (LinkKind)kind; string why = tn.Blocker(p, q, k);

@@ -28,7 +28,7 @@ namespace RiverOfHistory
             EnsurePaperStyles();
             UiTheme.DrawPapyrusPage(box, UiTheme.Jade);
             bool held = _state.Conflict.IsHeld(p.Id);
-            var cover = local.Cover.InBattle();
+            var cover = local.Cover.InBattle(false);
             int policyRemaining = development.PolicyMonths(p);
             // The content height is a fixed base plus a fixed amount for each optional section
             // that will be drawn. Each condition here must match the one guarding that section

@@ -17,21 +17,27 @@ namespace RiverOfHistory
                 {
                     Province = province,
                     Seat = civil.Seat(province.Id),
-                    Cell = civil.Of(province.Id),
-                    Local = dev.Economy(province),
-                    Tier = civil.Of(province.Id).Tier
+                    Cell = civil.Snapshot(province.Id),
+                    Local = dev.Economy(province, nation.TechMask),
+                    Tier = civil.CityTier(province)
                 })
                 .ToList();
             var districtRows = rows.Where(r => r.Seat == seat).ToList();
             if (districtRows.Count == 0) return;
             UiTheme.DrawPapyrusPage(box, UiTheme.Jade);
             float x = box.x + 12f, y = box.y + 8f, width = box.width - 24f;
+            // Title rows use the heading style; every row moves y down by its height plus 2.
+            void Text(string text, bool title = false)
+            {
+                EconomyLine(new Rect(x, y, width, title ? 28f : 24f), text, title ? _paperHeading : _paperBody);
+                y += title ? 30f : 26f;
+            }
             Text($"全国 {rows.Select(r => r.Seat).Distinct().Count()} 辖区 · {rows.Count} 地 · 人口指数均值 {rows.Average(r => r.Cell.population):0.0} · 城市及以上 {rows.Count(r => r.Tier >= 3)} · 缺粮 {rows.Count(r => r.Cell.grain < .5f)}", true);
             Text($"{civil.DistrictName(seat)} · {districtRows.Count} 地 · 平均控制 {districtRows.Average(r => r.Local.Control):0}% · " +
-                $"月上缴 {districtRows.Sum(r => civil.TaxToCentral(r.Province)):0.00} 金 · 净迁入 {districtRows.Sum(r => r.Cell.migration):+0.00;-0.00;0.00}", true);
+                $"月上缴 {districtRows.Sum(r => _state.ProvinceIncome(r.Province, nation, r.Local)):0.00} 金 · 净迁入 {districtRows.Sum(r => r.Cell.migration):+0.00;-0.00;0.00}", true);
             Text($"{civil.DistrictSource} · 按游戏地块近似归组，未考定地区标为代管区");
 
-            int districtCapitals = districtRows.Count(r => r.Province == civil.GetDistrict(civil.Of(r.Seat).District).Provincial);
+            int districtCapitals = districtRows.Count(r => r.Province.Id == civil.Seat(r.Seat));
             for (int i = 0; i < CivilianSystem.GovernorNames.Length; i++)
             {
                 if (UnityEngine.GUI.Button(new Rect(x + i * 126f, y, 120f, 29f), CivilianSystem.GovernorNames[i],
@@ -56,7 +62,7 @@ namespace RiverOfHistory
             y += 34f;
 
             var work = ProvinceDevelopment.Buildings[(int)_publicWorks[_districtWork]];
-            var localCities = districtRows.Where(r => r.Tier >= 3 && r.Province == civil.GetDistrict(r.Seat).Provincial).ToList();
+            var localCities = districtRows.Where(r => r.Tier >= 3 && r.Province.Id == r.Seat).ToList();
             int cost = work.Price(1) * localCities.Count;
             if (UnityEngine.GUI.Button(new Rect(x, y, 150f, 29f), work.Name + " ↻", _btn))
                 _districtWork = (_districtWork + 1) % _publicWorks.Length;
@@ -204,6 +210,20 @@ namespace RiverOfHistory
             Rect listBox = new Rect(cardX, y + 124f, cardWidth, box.yMax - y - 134f);
             const float row = 64f;
             float content = cardWidth - 20f;
+            // The mode toolbar keeps all nations, the eight powers, or the nations the player may
+            // post an envoy to now; the area toolbar keeps the continent of SphereTags, where an
+            // empty tag is the whole world.
+            bool InScope(Nation n) =>
+                (_powerMode == 1 ? powers.IsPower(n.Id) : _powerMode != 2 || powers.Blocker(player.Id, n.Id) == null) &&
+                (string.IsNullOrEmpty(SphereTags[_powerArea]) || powers.Region(n) == SphereTags[_powerArea]);
+            // x and w are fractions of the content width; title cells use the heading style.
+            void Cell(float x, float y, float w, string text, bool title = false) =>
+                EconomyLine(new Rect(content * x, y, content * w, 26f), text, title ? _paperHeading : _paperBody);
+            // The five score columns share the space between the name and influence columns.
+            void NumRow(float y, params string[] values)
+            {
+                for (int i = 0; i < values.Length; i++) Cell(.31f + i * .092f, y, .092f, values[i]);
+            }
             var visible = rankings.Where(s => InScope(s.country)).ToList();
             _powerScroll = UnityEngine.GUI.BeginScrollView(listBox, _powerScroll,
                 new Rect(0, 0, content, Mathf.Max(80, 34 + visible.Count * row)));

@@ -470,6 +470,11 @@ namespace RiverOfHistory
         }
 
         /// <summary>
+        /// The type that names the probe nodes in the PlayerLoop tree; it holds nothing.
+        /// </summary>
+        struct LoopProbeMarker { }
+
+        /// <summary>
         /// Builds an empty marker node whose only work is appending a trace line.
         /// </summary>
         UnityEngine.LowLevel.PlayerLoopSystem MakeLoopProbe(string tag)

@@ -69,7 +69,7 @@ namespace RiverOfHistory
             TechnologyTree.ResearchPlan plan =
                 TechnologyTree.Plan(viewer, _techSelected.Value);
             TechnologyTree.Node next = plan.Next ??
-                TechnologyTree.Next(viewer);
+                TechnologyTree.Next(viewer, specialtyNeed);
             string progress = active != null
                 ? "研究中 · " + active.Name + " · " + viewer.ResearchMonths +
                     " / " + active.Months +

@@ -254,7 +254,7 @@ namespace RiverOfHistory
             // The next target is the plan's next step. If the route is already complete, it is the
             // tree's general next item for the nation. The button is hidden when that target is
             // the tech already shown.
-            var next = plan.Next ?? (plan.Missing == 0 ? TechnologyTree.Next(nation) : null);
+            var next = plan.Next ?? (plan.Missing == 0 ? TechnologyTree.Next(nation, TroopCatalog.RequiredTech(specialty)) : null);
             if (next != null && next != node && GUI.Button(
                 new Rect(research.xMax + 7, research.y, textWidth - research.width - 7, research.height),
                 "定位下一项", _btn))
@@ -392,6 +392,12 @@ namespace RiverOfHistory
             var p = _map.GetProvinceById(_selProvId);
             float x = area.width - 54;
             _reserveScroll = GUI.BeginScrollView(area, _reserveScroll, new Rect(0,0,area.width-20,420));
+            // Rows start at y 16 and are 31 pixels apart; rows 5 and 6 hold the buttons.
+            void Line(int row, string s, bool title)
+            {
+                EconomyLine(new Rect(16, 16 + row * 31, x, 30),
+                    s, title ? _paperHeading : _paperBody);
+            }
             int reserve = a.ReserveStrength;
             // The status shows the first state that applies: releasing, then resting, then at war,
             // then peace. Standing army is the total army minus reserves in service.

@@ -243,7 +243,7 @@ public partial class GameManager : MonoBehaviour
 
     string _placeQuery = "";
 
-    readonly List<(string name, CivilianSystem.AdvisorProfile advisor)> _people = new List<(string, CivilianSystem.AdvisorProfile)>();
+    readonly List<(string owner, CivilianSystem.AdvisorProfile profile)> _people = new List<(string, CivilianSystem.AdvisorProfile)>();
     string _peopleQuery = "";
 
     readonly List<Rect> _visibleStrategyLabels = new List<Rect>();

@@ -27,19 +27,6 @@ namespace RiverOfHistory
             People
         }
 
-        private enum StrategyLayer
-        {
-            Political,
-            Supply,
-            Occupations,
-            Unrest,
-            Economy,
-            Control,
-            Fortifications,
-            Culture,
-            Trade
-        }
-
         private enum TroopArt
         {
             Portrait,

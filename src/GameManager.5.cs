@@ -9,7 +9,6 @@
  * flag drawing complete the set.
  */
 using UnityEngine;
-using RiverOfHistory.UI;
 
 namespace RiverOfHistory
 {
@@ -220,7 +219,7 @@ namespace RiverOfHistory
             DrawStrategyLayer();
 
             // 冲突标记：只在未开策略图层时画。
-            if (_strategyLayer == StrategyLayerMode.None)
+            if (_strategyLayer == StrategyLayer.None)
                 DrawConflictMarkers();
 
             // 军队小旗（后画盖在底图上，让人一眼看出哪里驻军）
@@ -300,6 +299,9 @@ namespace RiverOfHistory
         // ------------------------------------------------------------------
         // 样式
         // ------------------------------------------------------------------
+        // Bold dark-ink heading for papyrus pages (the cabinet page).
+        GUIStyle _subtitle;
+
         private void BuildStyles()
         {
             // Only called while _panel is null, so these styles are built once. _darkBg is
@@ -328,6 +330,7 @@ namespace RiverOfHistory
             _listItem = UiTheme.ListRow(UiTheme.Brass);
             _h2 = UiTheme.Text(UiTheme.SizeSection, UiTheme.Brass, TextAnchor.MiddleLeft, true);
             _meta = UiTheme.Text(UiTheme.SizeMicro, UiTheme.PaperMute, TextAnchor.MiddleLeft, false);
+            _subtitle = UiTheme.Text(UiTheme.SizeSection, UiTheme.PapyrusInk, TextAnchor.MiddleLeft, true);
 
             // Dark ink on a light background for the province sheet. Both the body and the heading
             // wrap, so long names flow onto extra lines.

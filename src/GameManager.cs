@@ -129,13 +129,15 @@ namespace RiverOfHistory
         WorldMap _provinceHistoryMap;
         int _provinceHistoryId;
         string _provinceHistoryText;
-        static readonly float[] HistoricalRates;
-        static readonly float[] SandboxRates;
+        // 月/秒，与 _speedLabels 一一对应（0 = 暂停）：史实旁观跨越数千年走得快，沙盒逐月行军走得慢。
+        static readonly float[] HistoricalRates = { 0f, 1f, 3f, 6f, 12f };
+        static readonly float[] SandboxRates = { 0f, 0.5f, 1f, 2f, 4f };
         /// <summary>
-        /// Its length bounds -startera: an index is accepted only from 0 to Length-1, so with five
-        /// entries "-startera 5" is ignored and the default era stays.
+        /// Its length bounds -startera: an index is accepted only from 0 to Length-1, so with seven
+        /// entries "-startera 7" is ignored and the default era stays.
         /// </summary>
-        static readonly int[] _startYears;
+        // 按 Era 顺序各取一个典型开局年（同 StartCalendar.Typical），末项为默认开局 1444（_startEraIndex = 6）。
+        static readonly int[] _startYears = { -3000, -1000, -221, 800, 1600, 1800, 1444 };
         Nation _startSel;
         /// <summary>
         /// Chooses RebuildPlayable's ordering: Chinese name when true, province count when false.
@@ -188,22 +190,53 @@ namespace RiverOfHistory
         Vector2 _rulesScroll;
         /// <summary>
         /// Copied once from UiMetrics when the type initialises, so later changes to
-        /// UiMetrics.LineH are not seen here.
+        /// UiMetrics.LineHeight are not seen here.
         /// </summary>
-        static readonly float LineH = UiMetrics.LineH;
+        static readonly float LineH = UiMetrics.LineHeight;
         const string CreditFileName = "credits.tsv";
-        static readonly Dictionary<string, string> Eu4Zh;
+        // 省份数据键（地形 / 物产 / 大洲 / 宗教 / 文化）→ 中文；查不到的再交给 TermsZh。键不区分大小写。
+        static readonly Dictionary<string, string> Eu4Zh = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "farmlands", "农田" }, { "grasslands", "草地" }, { "plains", "平原" }, { "steppe", "草原" },
+            { "savannah", "稀树草原" }, { "drylands", "旱地" }, { "hills", "丘陵" }, { "highlands", "高地" },
+            { "mountain", "山地" }, { "mountains", "山地" }, { "desert", "沙漠" }, { "coastal_desert", "沿海沙漠" },
+            { "forest", "森林" }, { "woods", "林地" }, { "jungle", "丛林" }, { "marsh", "沼泽" },
+            { "arctic", "冻原" }, { "snow", "雪原" }, { "glacier", "冰川" }, { "impassable", "不可通行" }, { "pti", "不可通行" },
+            { "grain", "粮食" }, { "iron", "铁" }, { "copper", "铜" }, { "cloth", "布匹" }, { "naval_supplies", "船材" },
+            { "europe", "欧洲" }, { "asia", "亚洲" }, { "africa", "非洲" }, { "north_america", "北美洲" },
+            { "south_america", "南美洲" }, { "oceania", "大洋洲" },
+            { "catholic", "天主教" }, { "orthodox", "东正教" }, { "protestant", "新教" }, { "reformed", "归正宗" },
+            { "sunni", "逊尼派" }, { "shiite", "什叶派" }, { "mahayana", "大乘佛教" }, { "confucianism", "儒教" },
+            { "hinduism", "印度教" }, { "shinto", "神道教" },
+            { "han", "汉" }, { "bai", "白" },
+        };
         Nation _introNation;
         bool _confirmBattleRetreat;
         string _lastAutoBattleReport;
         float _lastAutoBattleReportUntil;
         string _expandedBattleReport;
         Vector2 _autoBattleReportScroll;
-        static readonly string[] SandboxLessons;
-        static readonly string[] SandboxTasks;
-        static readonly string[] ObserverLessons;
-        static readonly string[] ObserverTasks;
-        static readonly int[] WindowWidths;
+        // 新手教程：课题与正文同下标，每课一页；页码对应 DrawHelp 中部的快捷按钮。
+        static readonly string[] SandboxLessons = { "开局目标", "国家与省份", "征兵与行军", "科技研究", "外交与战争", "内政与委托" };
+        static readonly string[] SandboxTasks =
+        {
+            "沙盒乱斗中你执掌一国，与天下各国自由争雄。积累分数、扩大势力范围、收服附庸；顶栏左侧随时显示分数、势力范围与附庸数。",
+            "首都是国家的根本。左键点本国省份查看税收、人口与建筑，可修建建筑、提升稳定。顶栏数字依次为国库、月结余、军力、人力、稳定、科技与省份数。",
+            "在本国省份征兵，新军出现在地图上。左键选中军队，右键点目标省份行军或进攻；按住 Shift 追加军令，按住 Ctrl 右键围城。数字键 1–5 调用军队编组。",
+            "科技分五个分支、六个时代。在科技树中选中可研究的项目，支付金币开始研究，解锁新建筑、兵种与政策。也可把研究路线交给「委托」代办。",
+            "「外交」面板可赠礼、结盟、联姻、收附庸或宣战。宣战须选定战争目标；交战后在「战况与和平条约」中拟定和约，割地或索取赔款。",
+            "点顶栏国库数字打开地方治理，管理建设、商路、民生、财政与政策。「委托」按月自动补粮、征兵、科研与建设，只在预算与保留金之内支出。",
+        };
+        static readonly string[] ObserverLessons = { "旁观历史", "地图与时间", "史书与事件", "存档与读档" };
+        static readonly string[] ObserverTasks =
+        {
+            "史实旁观按史料推演世界：国界随年份变化，历史事件按年触发。你不扮演任何国家，只从开局年份起观看历史进程。",
+            "顶栏右侧五个按钮控制时间：暂停、慢速、中速、快速、极速，空格键暂停或继续。滚轮缩放，WASD 或方向键移动地图，按住中键拖动。左键点省份查看归属沿革，「国家资料」查看各国概况。",
+            "到达史料年份时弹出历史事件，可继续、查阅史书、暂停时间或屏蔽事件。顶栏「事件·开 / 事件·关」决定是否弹出。史书按时代收录史料，可按关键词检索。",
+            "顶栏「存读档」可随时保存旁观进度，之后从同一年份继续。「设置」中可切换国名显示与音乐，或回到主菜单改换开局年份与模式。",
+        };
+        // 窗口预设宽度（16:9），按钮编号 1..N；0 为桌面原生全屏。
+        static readonly int[] WindowWidths = { 1280, 1600, 1920, 2560 };
         /// <summary>
         /// PlayerPrefs keys; Awake reads DisplayChoiceKey to restore the saved display mode.
         /// </summary>
@@ -233,11 +266,18 @@ namespace RiverOfHistory
         bool _peaceCharter;
         string _peaceConfirmation;
         bool _showDelegation;
-        static readonly string[] DelegateNames;
-        static readonly string[] DelegateRules;
+        // 委托四项，下标即 PlayerDelegation.enabled 的位：1 补粮、2 征兵、4 科研、8 建设。
+        static readonly string[] DelegateNames = { "补粮", "征兵", "科研", "建设" };
+        static readonly string[] DelegateRules =
+        {
+            "经商路为缺粮省份进口粮食，每月补给最缺的一省",
+            "兵力低于目标时，每月在本国驻地征步兵 5k",
+            "自动选择可负担的科研；可在科技树设定研究路线",
+            "按预算与维护选择建设工程",
+        };
         bool _showDevelopment;
         DevelopmentPage _developmentPage;
-        static readonly string[] DevelopmentTabs;
+        static readonly string[] DevelopmentTabs = { "建设", "商路", "民生", "阶级", "财政", "政策", "事件", "改革", "国情", "辖区", "王室", "人物" };
         Vector2 _tradeScroll;
         Vector2 _receiptScroll;
         bool _showTransport;
@@ -249,7 +289,8 @@ namespace RiverOfHistory
         Vector2 _buildingScroll;
         Vector2 _buildingLedgerScroll;
         int _buildingFilter;
-        static readonly string[] BuildingTabs;
+        // 0 为全部，其余依 ProvinceDevelopment.Branch 顺序（筛选 t 显示类别 t − 1）。
+        static readonly string[] BuildingTabs = { "全部", "经济", "科研", "人力", "控制", "防务", "后勤" };
         Vector2 _courtScroll;
         RegionalTrade.Good _marketGood;
         bool _tiesOpen;
@@ -258,7 +299,8 @@ namespace RiverOfHistory
         string _tiesFocus;
         List<DiplomaticTie> _ties;
         float _tiesRefresh;
-        static readonly Color[] TieColors;
+        // 按 DiplomaticTie.Priority 取色：交战、宗藩、同盟/保障、联姻/互不侵犯、停战、通商条约、一般往来。
+        static readonly Color[] TieColors = { UiTheme.Vermilion, UiTheme.Brass, UiTheme.Jade, UiTheme.TitleGold, UiTheme.Terracotta, UiTheme.Azure, UiTheme.Stone };
         Vector2 _districtScroll;
         int _districtSort;
         bool _districtOnly;
@@ -272,10 +314,12 @@ namespace RiverOfHistory
         bool _showPowers;
         int _powerArea;
         int _powerMode;
-        static readonly string[] PowerModes;
+        // 榜单范围：全部独立国家 / 前八列强 / 本国可派驻使团的国家。
+        static readonly string[] PowerModes = { "全部", "列强", "可派驻" };
         Vector2 _powerScroll;
-        static readonly string[] SphereLabels;
-        static readonly string[] SphereTags;
+        // 地区筛选：SphereTags[i] 与 GreatPowers.Region（首都所在大洲）比较，"" 为全球。
+        static readonly string[] SphereLabels = { "全球", "欧洲", "亚洲", "非洲", "北美", "南美", "大洋洲" };
+        static readonly string[] SphereTags = { "", "europe", "asia", "africa", "north_america", "south_america", "oceania" };
         const float MapArmyDragThreshold = 7f;
         const float ArmyMarkerWidth = 100f;
         const float ArmyMarkerHeight = 28f;
@@ -308,7 +352,8 @@ namespace RiverOfHistory
         float _notesHeight;
         GUIStyle _personStamp;
         GUIStyle _personText;
-        static readonly string[] PeopleFilters;
+        // 0 全部；1 只列寻访所得；2 只列主动来投。
+        static readonly string[] PeopleFilters = { "全部人物", "寻访", "来投" };
         CampaignReplay _replayView;
         Texture2D _pastMap;
         int[] _pastOwners;
@@ -326,7 +371,7 @@ namespace RiverOfHistory
         Vector2 _eventScroll;
         StrategyLayer _strategyLayer;
         bool _strategyPickerOpen;
-        static readonly string[] StrategyNames;
+        static readonly string[] StrategyNames = { "政治", "经济", "税收", "补给", "占领", "叛乱", "控制", "工事", "文化", "商路" };
         string _declareTarget;
         bool _declarationBreaksTruce;
         WarGoal _declarationGoal;
@@ -340,12 +385,23 @@ namespace RiverOfHistory
         TechId? _measuredTech;
         const float TechColumn = 184f;
         const float TechLaneWidth = 116f;
-        static readonly TechnologyTree.Branch[] TechBranches;
+        static readonly TechnologyTree.Branch[] TechBranches =
+        {
+            TechnologyTree.Branch.Economy, TechnologyTree.Branch.Logistics, TechnologyTree.Branch.Military,
+            TechnologyTree.Branch.Civilian, TechnologyTree.Branch.Politics
+        };
         TechId? _techSelected;
         bool _techFocus;
         bool _techCatalog;
         Vector2 _catalogScroll;
-        static readonly TechnologyTree.Subject[] TechSubjects;
+        static readonly TechnologyTree.Subject[] TechSubjects =
+        {
+            TechnologyTree.Subject.Farming, TechnologyTree.Subject.Industry, TechnologyTree.Subject.Commerce,
+            TechnologyTree.Subject.Governance, TechnologyTree.Subject.Learning, TechnologyTree.Subject.RoadsAndSupply,
+            TechnologyTree.Subject.Maritime, TechnologyTree.Subject.Organization, TechnologyTree.Subject.Mounted,
+            TechnologyTree.Subject.Ranged, TechnologyTree.Subject.Fortifications, TechnologyTree.Subject.Representation,
+            TechnologyTree.Subject.Administration
+        };
         bool _showTroopDetails;
         bool _troopArtExpanded;
         bool _showReserves;
@@ -379,6 +435,7 @@ namespace RiverOfHistory
         static extern bool IsZoomed(IntPtr window);
         [DllImport("user32.dll")]
         static extern bool ShowWindow(IntPtr window, int command);
+        const int SW_RESTORE = 9;
 
         /// <summary>
         /// Returns the foreground window of this process if there is one, otherwise a top-level

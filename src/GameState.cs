@@ -249,14 +249,14 @@ namespace RiverOfHistory
             Replay = new CampaignReplay();
             Delegation = new PlayerDelegation();
             Diplomacy.Guarantees.Clear(); Diplomacy.Envoys.Clear(); Diplomacy.Subsidies.Clear(); Armies.Clear(); Campaign.Restore(null); Development.Clear(); Civilians.Clear(); Events.Clear(); Annual = new AnnualReview(); Fiscal = new FiscalRecord(); Conflict.Restore(null); Trade.Restore(null); Transport.Restore(null);
-            Maritime.Restore(null);
+            Maritime.Restore(null, null);
             // Sandbox nation names are used only outside historical mode.
             Map.SandboxNationNames = !HistoricalMode;
             if (Diplomacy != null) Diplomacy.ResetHistoricalBindings();
             _historicalVassalOwners.Clear();
             // Year 0 becomes 1, matching ChineseEraOf, which treats -1 and 1 as consecutive years.
             if (startYear == 0) startYear = 1;
-            Time.SetDate(startYear);
+            Time.SetDate(startYear, 1);
             Powers.Restore(null);
             DistrictEra = startYear;
             _firedEvents.Clear();
@@ -791,7 +791,7 @@ namespace RiverOfHistory
             {
                 RebuildSignificant();
                 Hre?.Tick(year);
-                if (!HistoricalMode && Time.TotalMonths % 36 == 0) Formations.TryAIFormations(_significant);
+                if (!HistoricalMode && Time.TotalMonths % 36 == 0) Formations.TryAIFormations(_significant, 1);
                 if (!HistoricalMode) CheckVictory();
                 Replay.Record(this);
             }

@@ -311,7 +311,7 @@ namespace RiverOfHistory
             // Each unit of grain received also lowers destination distress by 2, floored at zero.
             if (good == Good.Grain) { origin.grain -= moved; order.grain += moved; order.distress = Mathf.Max(0, order.distress - moved * 2); }
             else if (good == Good.Iron) { origin.iron -= moved; order.iron += moved; } else { origin.timber -= moved; order.timber += moved; }
-            row.delivered = moved; _state.Civilians.Contact(row.source, row.destination, moved); row.payment = payment; row.freight = freight; row.duty = duty;
+            row.delivered = moved; _state.Civilians.Contact(row.source, row.destination, moved, false); row.payment = payment; row.freight = freight; row.duty = duty;
             // A shortfall is a breach only if supply or room caused it; a shortfall from a
             // recovering route is not.
             return petition ? outcome : ContractOutcome(order, outcome, moved < row.ordered && (moved == ready || moved == room));

@@ -146,8 +146,8 @@ namespace RiverOfHistory
             if (kind == LinkKind.Road ? link != null : link?.built != LinkKind.Road) return kind == LinkKind.Road ? "已有道路" : "需已建道路";
             if (kind == LinkKind.Bridge && !River(a.Id, b.Id)) return "无跨河路线";
             if (kind == LinkKind.Canal && (!ProvinceDevelopment.CanIrrigate(a) || !ProvinceDevelopment.CanIrrigate(b) || (!Water(a) && !Water(b)))) return "需两端平坦且邻水";
-            // Roads and bridges both require RoadMetal; canals require ForcedLocks.
-            var tech = kind == LinkKind.Canal ? TechId.ForcedLocks : TechId.RoadMetal;
+            // Roads and bridges both require Roads; canals require CivilEngineering.
+            var tech = kind == LinkKind.Canal ? TechId.CivilEngineering : TechId.Roads;
             if (!TechnologyTree.Has(n, tech)) return "需" + TechnologyTree.Get(tech).Name;
             if (n.Treasury < Price(n, n.TechMask, kind)) return "国库不足";
             return null;

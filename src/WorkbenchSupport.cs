@@ -89,7 +89,7 @@ namespace RiverOfHistory
         {
             string n = fileName ?? "";
             if (n.Contains("青铜")) return (int)Era.Bronze;
-            if (n.Contains("铁器")) return (int)Era.Iron;
+            if (n.Contains("铁器")) return (int)Era.IronAge;
             if (n.Contains("古典")) return (int)Era.Classical;
             if (n.Contains("中世纪")) return (int)Era.Medieval;
             if (n.Contains("近代早期")) return (int)Era.EarlyModern;
@@ -101,7 +101,7 @@ namespace RiverOfHistory
                 if (string.IsNullOrEmpty(x)) continue;
                 if (x.Contains("中世纪")) return (int)Era.Medieval;
                 if (x.Contains("古典时代")) return (int)Era.Classical;
-                if (x.Contains("铁器时代")) return (int)Era.Iron;
+                if (x.Contains("铁器时代")) return (int)Era.IronAge;
                 if (x.Contains("近代早期")) return (int)Era.EarlyModern;
             }
             return -1;
@@ -238,12 +238,6 @@ namespace RiverOfHistory
             // Recomputed on every access by summing the wrapped line counts.
             get { int t = 0; for (int i = 0; i < _docs.Count; i++) t += _docs[i].Lines.Length; return t; }
         }
-    }
-
-    public struct HistoryHit
-    {
-        public int DocIndex, LineIndex;
-        public string Text;
     }
 
     public static class MapPlaceSearch
