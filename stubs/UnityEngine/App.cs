@@ -57,6 +57,7 @@ namespace UnityEngine
                 return _values;
             }
         }
+        internal static void Reload() { _values = null; }
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out int v) ? v : defaultValue;
         public static void SetInt(string key, int value) { Values[key] = value; }

@@ -123,7 +123,7 @@ namespace UnityEngine
             foreach (var b in behaviours.ToArray()) Drop(b);
         }
 
-        /// <summary>Forgets the whole scene; its objects read as destroyed.</summary>
+        /// <summary>Forgets the whole scene (its objects read as destroyed) and the engine state a new start reads.</summary>
         internal static void Reset()
         {
             foreach (var b in behaviours) { b.destroyed = true; b.gameObject.destroyed = true; }
@@ -132,6 +132,11 @@ namespace UnityEngine
             nextFrame.Clear();
             endOfFrame.Clear();
             UnityEngine.LowLevel.PlayerLoop.current = null;
+            // engine-wide state a new start reads: settings from the (possibly re-pointed) data folder, the screen, input
+            PlayerPrefs.Reload();
+            Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
+            Input.Held.Clear(); Input.Down.Clear(); Input.Events.Clear();
+            GUIUtility.hotControl = GUIUtility.keyboardControl = 0;
         }
     }
 }
