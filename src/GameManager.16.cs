@@ -560,12 +560,12 @@ namespace RiverOfHistory
                 float cx = modal.center.x, cy = root.center.y, k = nodeWidth / 2f + 3f;
                 return item switch
                 {
-                    0 => new Rect(cx - nodeWidth * .88f, modal.y + 180f, nodeWidth, 44f),
-                    1 => new Rect(cx + k, modal.y + 180f, nodeWidth, 44f),
-                    2 => new Rect(cx - nodeWidth * .88f, cy - 22f, nodeWidth, 44f),
+                    0 => new Rect(cx - k - nodeWidth, cy - 95f, nodeWidth, 44f),
+                    1 => new Rect(cx + k, cy - 95f, nodeWidth, 44f),
+                    2 => new Rect(cx - k - nodeWidth, cy - 22f, nodeWidth, 44f),
                     3 => new Rect(cx + k, cy - 22f, nodeWidth, 44f),
-                    4 => new Rect(cx - nodeWidth * .88f, modal.yMax - 78f, nodeWidth, 44f),
-                    _ => new Rect(cx + k, modal.yMax - 78f, nodeWidth, 44f),
+                    4 => new Rect(cx - k - nodeWidth, cy + 51f, nodeWidth, 44f),
+                    _ => new Rect(cx + k, cy + 51f, nodeWidth, 44f),
                 };
             }
             // Connector lines are drawn before the root and node boxes, so the boxes paint over

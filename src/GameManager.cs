@@ -468,7 +468,7 @@ namespace RiverOfHistory
             try { File.AppendAllText(@"C:\Users\player\Desktop\deepseek\river of history\_trace.txt", "AWK 进入 Awake（原始写文件通道）\n"); }
             catch (Exception e2) { Debug.Log("[AWK] 原始写文件失败：" + e2.GetType().Name + " " + e2.Message); }
             Debug.Log("[BOOT] cmdline = " + System.Environment.CommandLine);
-            _autoTest = -1;
+            _autoTest = 0;
             var args = System.Environment.GetCommandLineArgs();
             // Array.Exists matches whole arguments exactly, so "-autotest=1" would not count.
             _frameTraceEnabled = Array.Exists(args, arg => arg == "-riverFrameTrace"

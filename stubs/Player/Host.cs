@@ -44,13 +44,30 @@ namespace Player
         public void Frame()
         {
             Time.Advance(Step);
+            Loop("TimeUpdate", "Initialization", "EarlyUpdate", "FixedUpdate", "PreUpdate", "Update");
             foreach (var b in SceneRuntime.ActiveBehaviours()) Guard(() => SceneRuntime.Send(b, "Update"));
             Guard(() => SceneRuntime.ResumeCoroutines(false));
+            Loop("PreLateUpdate");
             foreach (var b in SceneRuntime.ActiveBehaviours()) Guard(() => SceneRuntime.Send(b, "LateUpdate"));
+            Loop("PostLateUpdate");
             OnGui();
             Guard(() => SceneRuntime.ResumeCoroutines(true));
             Guard(SceneRuntime.FlushDestroyed);
             Input.EndFrame();
+        }
+
+        // The update delegates of a player loop the game set (PlayerLoop.SetPlayerLoop), in tree order, in the
+        // frame's place of their top-level phases; the engine's own systems have none here.
+        static void Loop(params string[] phases)
+        {
+            if (UnityEngine.LowLevel.PlayerLoop.current is not { subSystemList: { } top }) return;
+            foreach (var s in top) if (Array.IndexOf(phases, s.type?.Name) >= 0) Guard(() => Run(s));
+        }
+
+        static void Run(UnityEngine.LowLevel.PlayerLoopSystem s)
+        {
+            s.updateDelegate?.Invoke();
+            foreach (var c in s.subSystemList ?? Array.Empty<UnityEngine.LowLevel.PlayerLoopSystem>()) Run(c);
         }
 
         public void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
@@ -127,10 +144,19 @@ namespace Player
 
         public void Move(float x, float y) { Input.mousePosition = new Vector3(x, UnityEngine.Screen.height - y, 0f); }
 
-        /// <summary>Press on one frame and release on the next. Button 0 left, 1 right, 2 middle.</summary>
+        // A real pointer rests over a spot before it presses there: when it moves, one frame lets the game see it hover.
+        void Reach(float x, float y)
+        {
+            bool moved = Mouse != new Vector2(x, y);
+            Move(x, y);
+            if (moved) Frame();
+        }
+
+        /// <summary>Press on one frame and release on the next (after a hover frame when the pointer moves there).
+        /// Button 0 left, 1 right, 2 middle.</summary>
         public void Click(float x, float y, int button = 0)
         {
-            Move(x, y);
+            Reach(x, y);
             Input.MouseHeld[button] = Input.MouseDown[button] = true;
             Queue(EventType.MouseDown, button);
             Frame();
@@ -151,30 +177,30 @@ namespace Player
             return true;
         }
 
-        /// <summary>Left-button drag: press at the start, move in steps over several frames, release at the end.</summary>
-        public void Drag(float x1, float y1, float x2, float y2)
+        /// <summary>Drag (button 0 left, 2 middle): press at the start, move in steps over several frames, release at the end.</summary>
+        public void Drag(float x1, float y1, float x2, float y2, int button = 0)
         {
             const int steps = 5;
-            Move(x1, y1);
-            Input.MouseHeld[0] = Input.MouseDown[0] = true;
-            Queue(EventType.MouseDown);
+            Reach(x1, y1);
+            Input.MouseHeld[button] = Input.MouseDown[button] = true;
+            Queue(EventType.MouseDown, button);
             Frame();
             for (int i = 1; i <= steps; i++)
             {
                 Vector2 from = Mouse;
                 Move(x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps);
-                Queue(EventType.MouseDrag).delta = new Vector2(Mouse.x - from.x, Mouse.y - from.y);
+                Queue(EventType.MouseDrag, button).delta = new Vector2(Mouse.x - from.x, Mouse.y - from.y);
                 Frame();
             }
-            Input.MouseHeld[0] = false;
-            Queue(EventType.MouseUp);
+            Input.MouseHeld[button] = false;
+            Queue(EventType.MouseUp, button);
             Frame();
         }
 
         /// <summary>The wheel at (x, y): n notches, positive up (away from the user), as Input.mouseScrollDelta.y.</summary>
         public void Scroll(float x, float y, int n)
         {
-            Move(x, y);
+            Reach(x, y);
             Input.mouseScrollDelta = new Vector2(0f, n);
             Queue(EventType.ScrollWheel).delta = new Vector2(0f, -3f * n);
             Frame();
@@ -214,6 +240,13 @@ namespace Player
         {
             string[] p = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (p.Length == 0 || p[0].StartsWith("#")) return true;
+            int plus = p[0].IndexOf('+');
+            if (plus > 0)   // "shift+click X Y", "ctrl+rclick X Y": the modifier is held through the command
+            {
+                var held = p[0].Substring(0, plus).ToLowerInvariant() == "ctrl" ? KeyCode.LeftControl : KeyCode.LeftShift;
+                Input.Held.Add(held);
+                try { return Run(line.Trim().Substring(plus + 1)); } finally { Input.Held.Remove(held); }
+            }
             string rest = line.Trim().Substring(p[0].Length).Trim();
             float F(int i) => float.Parse(p[i], System.Globalization.CultureInfo.InvariantCulture);
             bool xy = p.Length == 3 && float.TryParse(p[1], out _) && float.TryParse(p[2], out _);
@@ -226,6 +259,7 @@ namespace Player
                 case "rclick": Click(F(1), F(2), 1); break;
                 case "mclick": Click(F(1), F(2), 2); break;
                 case "drag": Drag(F(1), F(2), F(3), F(4)); break;
+                case "mdrag": Drag(F(1), F(2), F(3), F(4), 2); break;
                 case "scroll": Scroll(F(1), F(2), int.Parse(p[3])); break;
                 case "key": Key(p[1]); break;
                 case "type": Type(rest); break;

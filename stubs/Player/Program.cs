@@ -1,5 +1,5 @@
 // Stand-in for the Unity player: starts the game with the given switches, then reads one command a line from
-// standard input (frames N, move X Y, click X Y, rclick X Y, mclick X Y, click TEXT, drag X1 Y1 X2 Y2,
+// standard input (frames N, move X Y, click X Y, rclick X Y, mclick X Y, click TEXT, drag/mdrag X1 Y1 X2 Y2,
 // scroll X Y N, key NAME, type TEXT, screen, quit) until quit or the end of input.
 using System;
 

@@ -69,6 +69,7 @@ namespace UnityEngine
             if (nextName == null) Names.Remove(id);
             else
             {
+                foreach (var old in new List<KeyValuePair<int, string>>(Names)) if (old.Value == nextName) Names.Remove(old.Key);   // a name moves with its control
                 Names[id] = nextName;
                 if (focusName == nextName) { GUIUtility.keyboardControl = id; focusName = null; }
                 nextName = null;

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the player loop description (UnityEngine.LowLevel) with a default
-// loop of the main phases (UnityEngine.PlayerLoop). SetPlayerLoop stores the loop; it is not run.
+// loop of the main phases (UnityEngine.PlayerLoop). SetPlayerLoop stores the loop; the player
+// runs the update delegates in it (stubs/Player/Host.cs).
 using System;
 
 namespace UnityEngine.LowLevel

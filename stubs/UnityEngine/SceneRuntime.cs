@@ -133,7 +133,7 @@ namespace UnityEngine
             endOfFrame.Clear();
             UnityEngine.LowLevel.PlayerLoop.current = null;
             // engine-wide state a new start reads: settings from the (possibly re-pointed) data folder, the screen, input
-            PlayerPrefs.Reload();
+            PlayerPrefs.Reload(); Time.Reset();
             Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
             Input.Held.Clear(); Input.Down.Clear(); Input.Events.Clear();
             GUIUtility.hotControl = GUIUtility.keyboardControl = 0;

@@ -20,5 +20,12 @@ namespace UnityEngine
             deltaTime = step * timeScale; time += deltaTime;
             frameCount++;
         }
+
+        // A new start of the program (SceneRuntime.Reset) counts its frames and time from zero again.
+        internal static void Reset()
+        {
+            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f; timeScale = 1f;
+            frameCount = 0; Clock.Restart();
+        }
     }
 }
