@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using RiverOfHistory;
 using Xunit;
@@ -9,26 +8,11 @@ namespace Game.Tests
     // 外交 / 宣战 puts 澜国 (LAN) in the first row, whose buttons are the first drawn with their labels.
     public class DiplomacyTests
     {
-        /// <summary>Clicks the first drawn enabled control (not a label) whose text is exactly `text`.</summary>
-        static void ClickFirst(Play play, string text)
-        {
-            string line = play.Host.Screen.First(l => !l.StartsWith("Label") && l.EndsWith("\tenabled\t" + text));
-            float[] r = line.Split('\t')[1].Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            play.Host.Click(r[0] + r[2] / 2f, r[1] + r[3] / 2f);
-            play.Host.Frames(2);
-        }
-
-        static void Escape(Play play) { play.Host.Key("Escape"); play.Host.Frames(1); }
-
         /// <summary>A sandbox game as 岱 with the diplomacy panel open on the nation holding the point.</summary>
         static Play DiplomacyWith(float x = 580, float y = 460, string era = null)
         {
-            var play = new Play();
-            play.Click("沙盒乱斗模式");
-            if (era != null) play.Click(era);
-            play.Click("岱");
-            play.Click("开始游戏");
-            play.Host.Click(x, y); play.Host.Frames(2);
+            var play = new Play().StartSandbox("岱", era);
+            play.At(x, y);
             play.Click("外交 / 宣战");
             return play;
         }
@@ -40,11 +24,11 @@ namespace Game.Tests
         {
             var play = DiplomacyWith();
             Nation dai = play.State.Player;
-            ClickFirst(play, "赠礼");
+            play.ClickExact("赠礼", first: true, kind: "Button");
             Assert.Equal(12f, Dip(play).GetRelation("DAI", "LAN"));
-            ClickFirst(play, "赠礼");
+            play.ClickExact("赠礼", first: true, kind: "Button");
             Assert.True(dai.Treasury < 25);
-            ClickFirst(play, "赠礼");
+            play.ClickExact("赠礼", first: true, kind: "Button");
             Assert.True(play.Shows("赠礼需要 25 金。"));
             Assert.Equal(24f, Dip(play).GetRelation("DAI", "LAN"));
         }
@@ -53,15 +37,15 @@ namespace Game.Tests
         public void AllianceNeedsRelationAndBreakingItCostsFifty()
         {
             var play = DiplomacyWith();
-            ClickFirst(play, "同盟");
+            play.ClickExact("同盟", first: true, kind: "Button");
             Assert.True(play.Shows("澜国 暂不接受结盟，关系需达到 40。"));
-            ClickFirst(play, "互不侵犯");
-            ClickFirst(play, "联姻");
-            ClickFirst(play, "赠礼");
-            ClickFirst(play, "同盟");
+            play.ClickExact("互不侵犯", first: true, kind: "Button");
+            play.ClickExact("联姻", first: true, kind: "Button");
+            play.ClickExact("赠礼", first: true, kind: "Button");
+            play.ClickExact("同盟", first: true, kind: "Button");
             Assert.True(Dip(play).IsAllied("DAI", "LAN"));
             float relation = Dip(play).GetRelation("DAI", "LAN");
-            ClickFirst(play, "断盟");
+            play.ClickExact("断盟", first: true, kind: "Button");
             Assert.False(Dip(play).IsAllied("DAI", "LAN"));
             Assert.Equal(relation - 50f, Dip(play).GetRelation("DAI", "LAN"));
         }
@@ -70,10 +54,10 @@ namespace Game.Tests
         public void RoyalMarriageNeedsTenRelationAndGivesACasusBelli()
         {
             var play = DiplomacyWith(1780, 540);
-            ClickFirst(play, "联姻");
+            play.ClickExact("联姻", first: true, kind: "Button");
             Assert.True(play.Shows("汀州国 拒绝了联姻（关系需 ≥ 10）。"));
-            ClickFirst(play, "互不侵犯");
-            ClickFirst(play, "联姻");
+            play.ClickExact("互不侵犯", first: true, kind: "Button");
+            play.ClickExact("联姻", first: true, kind: "Button");
             Assert.True(Dip(play).HasMarriage("DAI", "TIN"));
             Assert.True(Dip(play).HasCasusBelli("DAI", "TIN"));
         }
@@ -82,7 +66,7 @@ namespace Game.Tests
         public void WarIsDeclaredThroughTheDeclarationDialog()
         {
             var play = DiplomacyWith();
-            ClickFirst(play, "宣战");
+            play.ClickExact("宣战", first: true, kind: "Button");
             Assert.True(play.Shows("向 澜国 宣战"));
             play.Click("收复失地");
             Assert.True(play.Shows("对方当前领土中没有找到本国旧领地记录。"));
@@ -103,9 +87,9 @@ namespace Game.Tests
             // An unjustified war on 汀州国 ends when the player accepts its peace offer, which leaves a truce.
             var play = DiplomacyWith(1780, 540);
             Nation dai = play.State.Player;
-            ClickFirst(play, "宣战");
+            play.ClickExact("宣战", first: true, kind: "Button");
             play.Click("确认宣战");
-            Escape(play);
+            play.Escape();
             play.Click("极速");
             for (int i = 0; i < 200 && !play.State.Conflict.Offers.Any(o => o.recipient == "DAI"); i++) play.Host.Frames(10);
             play.Click("暂停");
@@ -115,14 +99,14 @@ namespace Game.Tests
             play.Click("接受提案");
             play.Click("确认接受和约");
             Assert.True(Dip(play).IsTruce("DAI", "TIN"));
-            Escape(play);
-            play.Host.Click(1780, 540); play.Host.Frames(2);
+            play.Escape();
+            play.At(1780, 540);
             play.Click("外交 / 宣战");
-            ClickFirst(play, "撕约");
+            play.ClickExact("撕约", first: true, kind: "Button");
             Assert.True(play.Shows("处于停战期。撕约宣战的代价为稳定 −25"));
             Assert.False(Dip(play).AtWar("DAI", "TIN"));
             float stability = dai.Stability;
-            ClickFirst(play, "确认撕约");
+            play.ClickExact("确认撕约", first: true, kind: "Button");
             Assert.True(play.Shows("撕约代价 · 稳定 −25"));
             play.Click("确认宣战");
             Assert.True(Dip(play).AtWar("DAI", "TIN"));
@@ -134,31 +118,31 @@ namespace Game.Tests
         {
             var play = DiplomacyWith();
             Nation lan = play.State.Map.GetNation("LAN");
-            ClickFirst(play, "附庸(未满)");
+            play.ClickExact("附庸(未满)", first: true, kind: "Button");
             Assert.Equal("", lan.OverlordTag);
-            Escape(play);
-            play.Host.Click(740, 260); play.Host.Frames(2);
+            play.Escape();
+            play.At(740, 260);
             play.Click("征兵…");
             play.Click("招募 5k");
             play.Click("招募 5k");
-            Escape(play);
-            play.Host.Click(580, 460); play.Host.Frames(2);
+            play.Escape();
+            play.At(580, 460);
             play.Click("外交 / 宣战");
-            ClickFirst(play, "互不侵犯");
-            ClickFirst(play, "联姻");
-            ClickFirst(play, "派使");
-            Escape(play);
+            play.ClickExact("互不侵犯", first: true, kind: "Button");
+            play.ClickExact("联姻", first: true, kind: "Button");
+            play.ClickExact("派使", first: true, kind: "Button");
+            play.Escape();
             play.Click("极速");
             play.Host.Frames(30);
-            ClickFirst(play, "外交");
-            ClickFirst(play, "同盟");
-            Escape(play);
+            play.ClickExact("外交", first: true, kind: "Button");
+            play.ClickExact("同盟", first: true, kind: "Button");
+            play.Escape();
             play.Click("极速");
             for (int i = 0; i < 20 && Dip(play).GetRelation("DAI", "LAN") < 50; i++) play.Host.Frames(5);
-            ClickFirst(play, "外交");
-            ClickFirst(play, "外交附庸");
+            play.ClickExact("外交", first: true, kind: "Button");
+            play.ClickExact("外交附庸", first: true, kind: "Button");
             Assert.Equal("DAI", lan.OverlordTag);
-            ClickFirst(play, "释放附庸");
+            play.ClickExact("释放附庸", first: true, kind: "Button");
             Assert.Equal("", lan.OverlordTag);
             Assert.True(play.Shows("已释放附庸国 澜国。"));
         }
@@ -171,25 +155,25 @@ namespace Game.Tests
             play.Click("征兵…");
             play.Click("招募 5k");
             play.Click("招募 5k");
-            Escape(play);
-            play.Host.Click(580, 460); play.Host.Frames(2);
+            play.Escape();
+            play.At(580, 460);
             play.Click("外交 / 宣战");
-            ClickFirst(play, "宣战");
+            play.ClickExact("宣战", first: true, kind: "Button");
             play.Click("确认宣战");
-            Escape(play);
-            play.Host.Click(770, 268); play.Host.Frames(2);
-            play.Host.Click(580, 460, 1); play.Host.Frames(2);
+            play.Escape();
+            play.At(770, 268);
+            play.At(580, 460, 1);
             play.Click("极速");
             var map = play.State.Map;
             for (int i = 0; i < 100 && map.GetProvinceById(6).OwnerId != "DAI"; i++) play.Host.Frames(10);
             play.Host.Drag(450, 350, 700, 560);
-            play.Host.Click(540, 660, 1); play.Host.Frames(2);
+            play.At(540, 660, 1);
             play.Click("极速");
             War war = Dip(play).WarBetween("DAI", "LAN");
             for (int i = 0; i < 150 && war.Score < 50; i++) play.Host.Frames(10);
             Assert.True(war.Score >= 50);
-            ClickFirst(play, "外交");
-            ClickFirst(play, "收为附庸");
+            play.ClickExact("外交", first: true, kind: "Button");
+            play.ClickExact("收为附庸", first: true, kind: "Button");
             Assert.Equal("DAI", map.GetNation("LAN").OverlordTag);
             Assert.False(Dip(play).AtWar("DAI", "LAN"));
         }
@@ -198,14 +182,14 @@ namespace Game.Tests
         public void InfoBlockHidesANationsFigures()
         {
             var play = DiplomacyWith();
-            ClickFirst(play, "屏蔽");
+            play.ClickExact("屏蔽", first: true, kind: "Button");
             Assert.True(play.State.IsInfoBlocked("LAN"));
             Assert.Contains(play.Host.Screen, l => l.EndsWith("\t澜国（已屏蔽）"));
-            Escape(play);
-            play.Host.Click(580, 460); play.Host.Frames(2);
+            play.Escape();
+            play.At(580, 460);
             Assert.True(play.Shows("（你已单独屏蔽该国的军力/国库/科技）"));
-            ClickFirst(play, "外交");
-            ClickFirst(play, "放行");
+            play.ClickExact("外交", first: true, kind: "Button");
+            play.ClickExact("放行", first: true, kind: "Button");
             Assert.False(play.State.IsInfoBlocked("LAN"));
         }
 
@@ -214,27 +198,27 @@ namespace Game.Tests
         {
             var play = DiplomacyWith();
             var dip = Dip(play);
-            ClickFirst(play, "派使");
+            play.ClickExact("派使", first: true, kind: "Button");
             Assert.Equal("LAN", dip.EnvoyOf("DAI").target);
-            ClickFirst(play, "召回");
+            play.ClickExact("召回", first: true, kind: "Button");
             Assert.Null(dip.EnvoyOf("DAI"));
-            ClickFirst(play, "互不侵犯");
+            play.ClickExact("互不侵犯", first: true, kind: "Button");
             Assert.True(dip.HasNap("DAI", "LAN"));
-            ClickFirst(play, "宣战");
+            play.ClickExact("宣战", first: true, kind: "Button");
             play.Click("确认宣战");
             Assert.True(play.Shows("须先解除互不侵犯条约，再宣战。"));
-            ClickFirst(play, "关闭");
-            ClickFirst(play, "外交");
-            ClickFirst(play, "解除条约");
+            play.ClickExact("关闭", first: true, kind: "Button");
+            play.ClickExact("外交", first: true, kind: "Button");
+            play.ClickExact("解除条约", first: true, kind: "Button");
             Assert.False(dip.HasNap("DAI", "LAN"));
-            ClickFirst(play, "财政援助");
+            play.ClickExact("财政援助", first: true, kind: "Button");
             Assert.Equal("LAN", dip.AidFrom("DAI").recipient);
-            ClickFirst(play, "停止援助");
+            play.ClickExact("停止援助", first: true, kind: "Button");
             Assert.Null(dip.AidFrom("DAI"));
-            ClickFirst(play, "保障独立");
+            play.ClickExact("保障独立", first: true, kind: "Button");
             Assert.Equal("LAN", dip.GuaranteeOf("DAI").beneficiary);
             Assert.True(play.Shows("独立由 岱 保障"));
-            ClickFirst(play, "撤回保障");
+            play.ClickExact("撤回保障", first: true, kind: "Button");
             Assert.Null(dip.GuaranteeOf("DAI"));
         }
 
@@ -243,24 +227,24 @@ namespace Game.Tests
         {
             var play = DiplomacyWith();
             var sea = play.State.Maritime;
-            ClickFirst(play, "商贸条约");
+            play.ClickExact("商贸条约", first: true, kind: "Button");
             Assert.True(play.Shows("对方拒绝，需同盟或关系达到 20。"));
-            ClickFirst(play, "通商特许");
+            play.ClickExact("通商特许", first: true, kind: "Button");
             Assert.True(play.Shows("通商特许 · 澜国"));
             play.Click("签署特许");
             Assert.True(play.Shows("通商特许须先签商贸条约。"));
-            ClickFirst(play, "互不侵犯");
-            ClickFirst(play, "联姻");
-            ClickFirst(play, "赠礼");
-            ClickFirst(play, "同盟");
-            ClickFirst(play, "商贸条约");
-            ClickFirst(play, "港口通行");
+            play.ClickExact("互不侵犯", first: true, kind: "Button");
+            play.ClickExact("联姻", first: true, kind: "Button");
+            play.ClickExact("赠礼", first: true, kind: "Button");
+            play.ClickExact("同盟", first: true, kind: "Button");
+            play.ClickExact("商贸条约", first: true, kind: "Button");
+            play.ClickExact("港口通行", first: true, kind: "Button");
             Assert.NotNull(sea.Find("DAI", "LAN", MaritimeTreatyKind.Trade));
             Assert.NotNull(sea.Find("DAI", "LAN", MaritimeTreatyKind.PortAccess));
-            ClickFirst(play, "通商特许");
+            play.ClickExact("通商特许", first: true, kind: "Button");
             play.Click("返回");
             Assert.False(play.Shows("通商特许 · 澜国"));
-            ClickFirst(play, "通商特许");
+            play.ClickExact("通商特许", first: true, kind: "Button");
             play.Click("签署特许");
             Assert.NotNull(sea.Find("DAI", "LAN", MaritimeTreatyKind.Charter));
             Assert.True(play.Shows("现行每百金铁货税"));
@@ -272,7 +256,7 @@ namespace Game.Tests
             // In 前2999 ten realms stand: 汀 ranks among the eight powers, 砚 and 翠 are the two it may post to.
             var play = new Play();
             play.Click("沙盒乱斗模式"); play.Click("青铜时代"); play.Click("+1 年"); play.Click("汀"); play.Click("开始游戏");
-            ClickFirst(play, "外交");
+            play.ClickExact("外交", first: true, kind: "Button");
             play.Click("列强与势力");
             Assert.True(play.Shows("汀　第 3 名　·　独立国家 10"));
             play.Click("可派驻");
@@ -280,7 +264,7 @@ namespace Game.Tests
             play.Click("欧洲");
             Assert.True(play.Shows("此范围暂无符合条件的国家"));
             play.Click("亚洲");
-            ClickFirst(play, "派驻使团");
+            play.ClickExact("派驻使团", first: true, kind: "Button");
             var powers = play.State.Powers;
             Assert.Equal("YAN", powers.Focus("TIN").target);
             play.Click("改派至此");
@@ -299,7 +283,7 @@ namespace Game.Tests
         public void TiesGraphFocusesRootsLocatesAndNegotiates()
         {
             var play = DiplomacyWith();
-            ClickFirst(play, "互不侵犯");
+            play.ClickExact("互不侵犯", first: true, kind: "Button");
             play.Click("关系图");
             Assert.True(play.Shows("外交关系图") && play.Shows("岱  与  澜国"));
             play.Click("棠\n一般往来");
@@ -314,7 +298,7 @@ namespace Game.Tests
             play.Click("关系图");
             play.Click("地图定位");
             Assert.Equal("LAN", play.State.Map.GetProvinceById(Play.Get<int>(play.Game, "_selProvId")).OwnerId);
-            ClickFirst(play, "外交");
+            play.ClickExact("外交", first: true, kind: "Button");
             play.Click("关系图");
             play.Click("返回外交");
             Assert.False(play.Shows("外交关系图"));
@@ -325,12 +309,12 @@ namespace Game.Tests
             yao.Click("沙盒乱斗模式"); yao.Click("青铜时代"); yao.Click("+1 年"); yao.Click("瑶"); yao.Click("开始游戏");
             foreach (var (x, y) in new[] { (1846f, 390f), (325f, 300f) })
             {
-                yao.Host.Click(x, y, 1); yao.Host.Frames(2);
+                yao.At(x, y, 1);
                 yao.Click("打开外交面板");
-                ClickFirst(yao, "互不侵犯");
-                Escape(yao);
+                yao.ClickExact("互不侵犯", first: true, kind: "Button");
+                yao.Escape();
             }
-            ClickFirst(yao, "外交");
+            yao.ClickExact("外交", first: true, kind: "Button");
             yao.Click("关系图");
             Assert.True(yao.Shows("第 1 / 2 页 · 7 国"));
             yao.Click("下一页");

@@ -1,6 +1,5 @@
 // Jobs I1–I15: local governance (DrawDevelopmentPanel and its tabs), played from the start screen
 // through the player's frame loop; the capital 岱阳 (2) is selected when the game starts.
-using System.Linq;
 using RiverOfHistory;
 using Xunit;
 
@@ -8,13 +7,6 @@ namespace Game.Tests
 {
     public class GovernanceTests
     {
-        static Play Start()
-        {
-            var play = new Play().StartSandbox("岱");
-            play.Click("暂停");
-            return play;
-        }
-
         /// <summary>The governance window of the selected province on the given tab.</summary>
         static Play Open(Play play, string tab)
         {
@@ -25,40 +17,20 @@ namespace Game.Tests
 
         static Province Province(Play play, int id) => play.State.Map.GetProvinceById(id);
 
-        /// <summary>Clicks the first (or last) drawn enabled control whose text is exactly the text.</summary>
-        static void ClickExact(Play play, string text, bool first = false)
-        {
-            var lines = play.Host.Screen.Where(l => l.EndsWith("\tenabled\t" + text));
-            string line = first ? lines.First() : lines.Last();
-            float[] r = line.Split('\t')[1].Split(' ').Select(float.Parse).ToArray();
-            play.Host.Click(r[0] + r[2] / 2, r[1] + r[3] / 2);
-            play.Host.Frames(2);
-        }
-
-        static void Months(Play play, int months)
-        {
-            play.Host.Key("Escape");
-            long target = play.State.Time.TotalMonths + months;
-            play.Click("极速");
-            for (int i = 0; i < 40 * months && play.State.Time.TotalMonths < target; i++) play.Host.Frame();
-            play.Click("暂停");
-            Assert.True(play.State.Time.TotalMonths >= target);
-        }
-
         /// <summary>Selects a province of the player through the districts list and starts a market there.</summary>
         static void MarketIn(Play play, string name)
         {
             Open(play, "辖区");
             play.Click(name + " · ");
             play.Click("建设");
-            ClickExact(play, "修建", first: true);
+            play.ClickExact("修建", first: true);
             play.Host.Key("Escape");
         }
 
         [Fact]
         public void BuildingsAreBuiltCancelledUpgradedAndTheProvinceGoverned()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player; var dev = play.State.Development; var capital = Province(play, 2);
             Open(play, "建设");
             play.Click("科研");
@@ -82,8 +54,8 @@ namespace Game.Tests
             play.Click("加征");
             Assert.Equal(Nation.TaxLevel.Surtax, dai.Taxation);
             Assert.True(play.Shows("6 个月后可改"));
-            ClickExact(play, "修建", first: true);
-            Months(play, 4);
+            play.ClickExact("修建", first: true);
+            play.Months(4);
             Assert.Equal(1, dev.ActiveLevel(capital, dai, BuildingId.Market));
             Open(play, "建设");
             play.Click("升级");
@@ -93,7 +65,7 @@ namespace Game.Tests
         [Fact]
         public void MarketStoresGrainTogglesDutiesAndTakesAndCancelsAPurchaseOrder()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player; var civil = play.State.Civilians;
             Open(play, "商路");
             play.Click("收储 1 粮");
@@ -108,7 +80,7 @@ namespace Game.Tests
             play.Host.Key("Escape");
             MarketIn(play, "松岭");
             MarketIn(play, "岱阳");
-            Months(play, 4);
+            play.Months(4);
             Open(play, "商路");
             play.Click("签订粮食采购单");
             Assert.Equal(6, civil.Snapshot(2).deliveries);
@@ -120,18 +92,18 @@ namespace Game.Tests
         [Fact]
         public void StateContractNeedsATreatyRouteAndItsGoodsRule()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player; var lan = play.State.Map.GetNation("LAN");
             play.State.Diplomacy.AddRelation("DAI", "LAN", 20);
             Assert.Contains("已生效", play.State.Maritime.Propose(dai, lan, MaritimeTreatyKind.Trade));
             play.State.Development.Start(lan, Province(play, 6), ProvinceDevelopment.Buildings[(int)BuildingId.Market]);
             MarketIn(play, "中丘");
-            Months(play, 4);
+            play.Months(4);
             Open(play, "商路");
             Assert.True(play.Shows("跨境陆贸 · 中丘（Zhongqiu） → 澜京"));
-            ClickExact(play, "铁");
+            play.ClickExact("铁");
             Assert.True(play.Shows("铁料供应要求收货省有运作中的工坊"));
-            ClickExact(play, "粮食");
+            play.ClickExact("粮食");
             if (play.State.Civilians.Snapshot(7).grain >= 3) play.Click("收储 1 粮");
             float relation = play.State.Diplomacy.GetRelation("DAI", "LAN");
             play.Click("签订国家合同 · 粮食保供");
@@ -145,13 +117,13 @@ namespace Game.Tests
         [Fact]
         public void TradeLedgerListsDeliveriesAndFilters()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             MarketIn(play, "松岭");
             MarketIn(play, "岱阳");
-            Months(play, 4);
+            play.Months(4);
             Open(play, "商路");
             play.Click("签订粮食采购单");
-            Months(play, 1);
+            play.Months(1);
             Open(play, "商路");
             play.Click("收支账本");
             Assert.Single(play.State.Trade.Ledger);
@@ -165,13 +137,13 @@ namespace Game.Tests
         [Fact]
         public void TransportWorksBuildARoad()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             Open(play, "商路");
             play.Click("交通建设");
             play.Click("道路 · 12 金 / 2 月");
             Assert.Equal(LinkKind.Road, play.State.Transport.Find(2, 3).work);
             Assert.Equal(38.0, play.State.Player.Treasury, 3);
-            Months(play, 2);
+            play.Months(2);
             Assert.Equal(LinkKind.Road, play.State.Transport.Find(2, 3).built);
             Open(play, "商路");
             play.Click("交通建设");
@@ -182,7 +154,7 @@ namespace Game.Tests
         [Fact]
         public void ReliefFillsTheGranaryAndCoolsDown()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             Open(play, "民生");
             play.Click("地方赈济");
             Assert.Equal(37.0, play.State.Player.Treasury, 3);
@@ -194,7 +166,7 @@ namespace Game.Tests
         [Fact]
         public void AssemblyRaisesAClassAndWaits()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             Open(play, "阶级");
             play.Click("召开议事");
             Assert.Equal(60f, play.State.Civilians.Snapshot(2).opinion.Support(SocialClass.Military));
@@ -205,17 +177,17 @@ namespace Game.Tests
         [Fact]
         public void PetitionIsRaisedAnsweredAndRunsItsTerm()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             Open(play, "财政");
             play.Click("加征 · 120%");
             play.Click("阶级");
             Assert.True(play.Shows("地方请愿 · 暂无请愿"));
-            Months(play, 1);
+            play.Months(1);
             Open(play, "阶级");
             Assert.True(play.Shows("地方请愿 · 商人减税"));
             play.Click("批准请愿");
             Assert.NotEqual(0, play.State.Civilians.Snapshot(2).petitionKind);
-            Months(play, 3);
+            play.Months(3);
             Open(play, "阶级");
             Assert.True(play.Shows("履约期满"));
             Assert.True(play.State.Civilians.Snapshot(2).opinion.Support(SocialClass.Merchants) > 50f);
@@ -224,14 +196,14 @@ namespace Game.Tests
         [Fact]
         public void TreasuryPageSetsTaxAndReserveAndLinksToProvinces()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             play.Click("国库 50");
             Assert.True(play.Shows("国家财政 · 国库 50.00 金"));
             play.Click("轻税 · 85%");
             Assert.Equal(Nation.TaxLevel.Light, play.State.Player.Taxation);
             play.Click("50 金");
             Assert.Equal(50, play.State.Events.Reserve);
-            Months(play, 2);
+            play.Months(2);
             play.Click("国库");
             play.Click("云泽（Yunze）");
             Assert.Equal(8, Play.Get<int>(play.Game, "_selProvId"));
@@ -241,7 +213,7 @@ namespace Game.Tests
         [Fact]
         public void LocalEventSettingsChangeCadenceAndOverduePolicy()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             play.Click("事件设置");
             Assert.True(play.Shows("地方事件 · 发生频率"));
             play.Click("稀少");
@@ -254,9 +226,9 @@ namespace Game.Tests
         [Fact]
         public void NationalPolicyIsAdoptedAndHoldsItsTerm()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             Open(play, "政策");
-            ClickExact(play, "施行", first: true);
+            play.ClickExact("施行", first: true);
             Assert.Equal(NationalPolicy.Agriculture, play.State.Player.Policy);
             Assert.True(play.Shows("国家政策 · 劝课农桑"));
             // The other unlocked policy now shows why it cannot start.
@@ -266,7 +238,7 @@ namespace Game.Tests
         [Fact]
         public void CivicReformPassesByVoteAndNeedsTheMoney()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player;
             Open(play, "改革");
             play.Click("点击加入地方让步");
@@ -281,17 +253,17 @@ namespace Game.Tests
         [Fact]
         public void AnnualReportShowsTheYearAndJumpsToItsItems()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             play.Click("科技");
-            ClickExact(play, "仓窖通风");
+            play.ClickExact("仓窖通风");
             play.Click("开始研究");
-            Months(play, 3);
+            play.Months(3);
             MarketIn(play, "松岭");
             MarketIn(play, "岱阳");
-            Months(play, 4);
+            play.Months(4);
             Open(play, "商路");
             play.Click("签订粮食采购单");
-            Months(play, 12 - play.State.Time.Month + 1);
+            play.Months(12 - play.State.Time.Month + 1);
             Open(play, "国情");
             Assert.True(play.Shows("岱 · 1444 年国情报告 · 1 至 12 月"));
             play.Click("完成 1 项科技 · 仓窖通风");
@@ -307,7 +279,7 @@ namespace Game.Tests
         [Fact]
         public void DistrictsAreGroupedGovernedAndFiltered()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var civil = play.State.Civilians; var dai = play.State.Player;
             Open(play, "辖区");
             Assert.True(play.Shows("全国 1 辖区 · 5 地"));
@@ -332,7 +304,7 @@ namespace Game.Tests
         [Fact]
         public void RoyalHouseSetsSuccessionAndSeatsAnAdvisor()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player;
             Open(play, "王室");
             Assert.True(play.Shows("岱本家"));
@@ -349,7 +321,7 @@ namespace Game.Tests
         [Fact]
         public void PeoplePageSeeksFiltersAppointsAndDismisses()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player;
             Open(play, "人物");
             play.Click("寻访人才 · 8 金");
@@ -365,7 +337,7 @@ namespace Game.Tests
             play.Click("清空");
             play.Click("任命顾问");
             Assert.Equal(dai.Talents.known[0].id, dai.Advisor);
-            Months(play, 1);
+            play.Months(1);
             Open(play, "人物");
             play.Click("卸任");
             Assert.True(string.IsNullOrEmpty(dai.Advisor));

@@ -79,14 +79,14 @@ namespace Game.Tests
         {
             var play = new Play().StartSandbox();
             play.Click("暂停");
-            ClickProvince(play, 16);
+            play.ClickProvince(16);
             Assert.Equal(16, Play.Get<int>(play.Game, "_selProvId"));
             Assert.True(play.Shows("苇泽（Weize）") && play.Shows("归属：苇"));
-            ClickProvince(play, 6, 1);
+            play.ClickProvince(6, 1);
             Assert.Equal("LAN", Play.Get<string>(play.Game, "_selNationId"));
             Assert.True(play.Shows("国家信息 · 外交") && play.Shows("tag LAN"));
             play.Host.Key("Escape");
-            ClickProvince(play, 24, 1);                   // the Ximing Sea: a right click on sea selects nothing
+            play.ClickProvince(24, 1);                    // the Ximing Sea: a right click on sea selects nothing
             Assert.Equal(6, Play.Get<int>(play.Game, "_selProvId"));
             Assert.False(play.Shows("国家信息"));
         }
@@ -96,7 +96,7 @@ namespace Game.Tests
         {
             var play = new Play().StartSandbox();
             play.Host.Frames(600);                        // the sound is set up 600 frames after the opening
-            ClickExact(play, "Button", "设置");
+            play.ClickExact("设置", kind: "Button");
             bool music = AudioManager.Instance.MusicOn;
             play.Click("音乐");
             Assert.Equal(!music, AudioManager.Instance.MusicOn);
@@ -110,13 +110,13 @@ namespace Game.Tests
             foreach (var (link, title) in new[] { ("史书", "世界史资料库"), ("百科", "历史百科"), ("帮助", "新手指南"), ("鸣谢", "鸣谢 · 旗帜素材") })
             {
                 play.Host.Key("Escape");
-                ClickExact(play, "Button", "设置");
+                play.ClickExact("设置", kind: "Button");
                 play.Click("详细");
                 play.Click(link);
                 Assert.True(play.Shows(title), link);
             }
             play.Host.Key("Escape");
-            ClickExact(play, "Button", "设置");
+            play.ClickExact("设置", kind: "Button");
             play.Click("主菜单");
             Assert.False(Play.Get<bool>(play.Game, "_inGame"));
             Assert.True(play.Shows("沙盒乱斗模式") && !play.Shows("主菜单"));
@@ -212,32 +212,12 @@ namespace Game.Tests
             play.Host.Frames(1);
         }
 
-        /// <summary>Clicks (button 0 left, 1 right) where the province is drawn: its anchor, or a sea's centre cell.</summary>
-        internal static void ClickProvince(Play play, int id, int button = 0)
-        {
-            var map = Play.Get<WorldMap>(play.Game, "_map");
-            Province p = map.GetProvinceById(id);
-            if (!map.TryProvinceAnchor(id, out Vector2 w)) w = new Vector2(map.WorldXOfGrid(p.Cx + 0.5f), map.WorldYOfGrid(p.Cy + 0.5f));
-            Vector3 s = Play.Get<Camera>(play.Game, "_cam").WorldToScreenPoint(new Vector3(w.x, w.y, 0f));
-            play.Host.Click(s.x, Screen.height - s.y, button);
-            play.Host.Frames(2);
-        }
-
-        /// <summary>Clicks the last drawn control of the kind whose text is exactly the text (null: any).</summary>
-        internal static void ClickExact(Play play, string kind, string text)
-        {
-            string[] f = play.Host.Screen.Last(l => l.StartsWith(kind + "\t") && (text == null || l.EndsWith("\t" + text))).Split('\t');
-            float[] r = f[1].Split(' ').Select(float.Parse).ToArray();
-            play.Host.Click(r[0] + r[2] / 2, r[1] + r[3] / 2);
-            play.Host.Frames(2);
-        }
-
         /// <summary>From the start screen: the era, the year typed into 开局年份 and applied, the toggles, then 开始旁观.</summary>
         internal static Play Observer(int year, params string[] toggles)
         {
             var play = new Play();
             play.Click(year > 1789 ? "工业时代" : year > 1453 ? "近代早期" : "古典时代");
-            ClickExact(play, "TextField", null);
+            play.ClickExact(null, kind: "TextField");
             for (int i = 0; i < 4; i++) play.Host.Key("Backspace");
             play.Host.Type(year.ToString());
             play.Click("应用");

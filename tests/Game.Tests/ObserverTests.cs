@@ -17,7 +17,7 @@ namespace Game.Tests
             play.Click("国家资料");                        // no nation chosen yet: only the explanation
             Assert.True(play.Shows("没有国家可查询"));
             play.Host.Key("Escape");
-            ClickProvince(play, 6, 1);
+            play.ClickProvince(6, 1);
             Assert.True(play.Shows("国家资料 · 旁观") && play.Shows("tag LAN") && play.Shows("首都 澜京（Lanjing）"));
             Assert.True(play.Shows("史实旁观 · 国家关系与战争按史料推进") && play.Shows("澜国 → 苇"));
             Assert.False(play.Shows("打开外交面板"));       // an observer cannot act
@@ -60,13 +60,13 @@ namespace Game.Tests
             var play = Observer(1806, "历史事件");          // no event popups over the map
             var map = play.State.Map;
             play.Click("暂停");
-            ClickProvince(play, 13);
+            play.ClickProvince(13);
             Assert.True(play.Shows("归属：嘉（TAN 的附庸）") && play.Shows("公元前800年　嘉\\n1818年　棠"));
             play.Host.Key("Escape");
-            ClickProvince(play, 18);                      // with its evidence row for the year
+            play.ClickProvince(18);                       // with its evidence row for the year
             Assert.True(play.Shows("归属（区域合并推定）：汀州国") && play.Shows("证据说明：翠角由汀经营"));
             play.Host.Key("Escape");
-            ClickProvince(play, 24);                      // a sea has no owners to tell
+            play.ClickProvince(24);                       // a sea has no owners to tell
             Assert.True(play.Shows("类型：海洋 / 海域") && !play.Shows("史实归属变迁"));
             play.Host.Key("Escape");
             Assert.True(play.State.Diplomacy.AtWar("LAN", "WEI"));
@@ -82,7 +82,7 @@ namespace Game.Tests
             Assert.Equal("TAN", map.GetProvinceById(13).OwnerId);       // annexed in 1818
             Assert.Equal("WEI", map.GetProvinceById(12).OwnerId);       // the last row, 1820
             play.Click("继续游戏");
-            ClickProvince(play, 12);
+            play.ClickProvince(12);
             Assert.True(play.Shows("归属：苇") && play.Shows("1550年　澜国\\n1820年　苇"));
         }
 
@@ -93,7 +93,7 @@ namespace Game.Tests
             Nation wei = play.State.Map.GetNation("WEI");
             Assert.Equal("LAN", wei.OverlordTag);
             play.Click("暂停");
-            ClickProvince(play, 16);
+            play.ClickProvince(16);
             Assert.True(play.Shows("归属：苇（LAN 的附庸）"));
             play.Host.Key("Escape");
             play.Click("极速");

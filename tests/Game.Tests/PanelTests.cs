@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using RiverOfHistory;
 using UnityEngine;
@@ -10,19 +9,6 @@ namespace Game.Tests
     // Map points are screen pixels of the sandbox camera (1920x1080): 澜京 580,460; 棠城 1380,460; 孤屿 1860,930.
     public class PanelTests
     {
-        /// <summary>Clicks the first drawn enabled control (not a label) whose text is exactly `text`.</summary>
-        static void ClickFirst(Play play, string text)
-        {
-            string line = play.Host.Screen.First(l => !l.StartsWith("Label") && l.EndsWith("\tenabled\t" + text));
-            float[] r = line.Split('\t')[1].Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            play.Host.Click(r[0] + r[2] / 2f, r[1] + r[3] / 2f);
-            play.Host.Frames(2);
-        }
-
-        static void At(Play play, float x, float y, int button = 0) { play.Host.Click(x, y, button); play.Host.Frames(2); }
-
-        static void Escape(Play play) { play.Host.Key("Escape"); play.Host.Frames(1); }
-
         [Fact]
         public void OwnProvinceButtonsOpenTheirPanelsAndStabilityCostsGold()
         {
@@ -31,10 +17,10 @@ namespace Game.Tests
             Assert.True(play.Shows("岱阳（Daiyang）"));
             play.Click("征兵…");
             Assert.True(play.Shows("兵种图鉴与招募"));
-            Escape(play);
+            play.Escape();
             play.Click("科技");
             Assert.True(play.Shows("岱 · 科技"));
-            Escape(play);
+            play.Escape();
             for (int i = 0; i < 3; i++) play.Click("稳定 +10");
             Assert.Equal(90f, dai.Stability);
             Assert.True(dai.Treasury < 15);
@@ -43,7 +29,7 @@ namespace Game.Tests
             Assert.Equal(90f, dai.Stability);
             play.Click("省份详情");
             Assert.True(play.Shows("省份信息") && play.Shows("岱阳（Daiyang）    编号 2"));
-            Escape(play);
+            play.Escape();
             play.Click("建筑");
             Assert.True(play.Shows("岱阳 · 地方治理"));
         }
@@ -56,13 +42,13 @@ namespace Game.Tests
             play.Click("他国信息");
             play.Click("岱");
             play.Click("开始游戏");
-            At(play, 580, 460);
+            play.At(580, 460);
             Assert.True(play.Shows("（他国信息显示已关闭，故不显示其军力/国库/科技）"));
             Assert.False(play.Shows("外交 / 宣战"));
-            ClickFirst(play, "设置");
+            play.ClickExact("设置", first: true, kind: "Button");
             play.Click("他国情报 · 关");
-            Escape(play);
-            At(play, 580, 460);
+            play.Escape();
+            play.At(580, 460);
             Assert.True(play.Shows("省份 4   军力 4"));
             play.Click("查看该国首都");
             Assert.True(play.Shows("已定位到 澜国 的首都"));
@@ -76,7 +62,7 @@ namespace Game.Tests
         {
             // The unowned coast's page locates it; an observer's page of a held province opens its nation.
             var play = new Play().StartSandbox("岱");
-            At(play, 1860, 930);
+            play.At(1860, 930);
             play.Click("定居远征详情");
             Assert.True(play.Shows("孤屿（Guyu）    编号 23") && play.Shows("相邻 0 省 · 孤岛"));
             var before = Play.Get<Vector2>(play.Game, "_camPos");
@@ -86,7 +72,7 @@ namespace Game.Tests
             var observer = new Play();
             observer.Click("史实旁观模式");
             observer.Click("开始旁观");
-            At(observer, 900, 550);
+            observer.At(900, 550);
             Assert.True(observer.Shows("苇亭（Weiting）    编号 12") && observer.Shows("史实归属变迁"));
             Assert.False(observer.Shows("打开外交面板"));
             observer.Click("查看该国资料");
@@ -99,16 +85,15 @@ namespace Game.Tests
             // Before the overseas technology the expedition is refused and its button greyed.
             var early = new Play().StartSandbox("岱");
             early.Click("造船"); early.Click("造船");
-            At(early, 1860, 930);
+            early.At(1860, 930);
             early.Click("定居远征详情");
             Assert.True(early.Shows("需先研究远洋补给。"));
             Assert.Contains(early.Host.Screen, l => l.EndsWith("disabled\t定居远征"));
 
-            var play = new Play();
-            play.Click("沙盒乱斗模式"); play.Click("工业时代"); play.Click("岱"); play.Click("开始游戏");
+            var play = new Play().StartSandbox("岱", "工业时代");
             Nation dai = play.State.Player;
             play.Click("造船"); play.Click("造船");
-            At(play, 1860, 930);
+            play.At(1860, 930);
             play.Click("定居远征详情");
             Assert.True(play.Shows("舰队已就绪"));
             double gold = dai.Treasury;
@@ -119,13 +104,13 @@ namespace Game.Tests
             play.Click("召回远征");
             Assert.Equal(0, fleet.settlement);
             Assert.True(play.Shows("舰队将沿航线返航。"));
-            Escape(play);
+            play.Escape();
             play.Click("极速");
             for (int i = 0; i < 60 && (fleet.destination != 0 || dai.Treasury < 24); i++) play.Host.Frames(10);
-            At(play, 1860, 930);
+            play.At(1860, 930);
             play.Click("定居远征详情");
             play.Click("定居远征");
-            Escape(play);
+            play.Escape();
             play.Click("极速");
             Province guyu = play.State.Map.GetProvinceById(23);
             for (int i = 0; i < 100 && guyu.OwnerId != "DAI"; i++) play.Host.Frames(10);
@@ -138,11 +123,11 @@ namespace Game.Tests
             // A long unjustified war wears the nation out until its provinces rise.
             var play = new Play().StartSandbox("岱");
             Nation dai = play.State.Player;
-            At(play, 1780, 540);
+            play.At(1780, 540);
             play.Click("外交 / 宣战");
-            ClickFirst(play, "宣战");
+            play.ClickExact("宣战", first: true, kind: "Button");
             play.Click("确认宣战");
-            Escape(play);
+            play.Escape();
             play.Click("极速");
             var conflict = play.State.Conflict;
             int rising = 0;
@@ -168,7 +153,7 @@ namespace Game.Tests
         public void NationInfoPanelShowsEmpireLinesAndBlocksInfo()
         {
             var play = new Play().StartSandbox("岱");
-            At(play, 1380, 460, 1);
+            play.At(1380, 460, 1);
             Assert.True(play.Shows("国家信息 · 外交") && play.Shows("tag TAN"));
             Assert.True(play.Shows("★ 神圣罗马帝国选帝侯"));
             play.Click("屏蔽信息");
@@ -180,8 +165,8 @@ namespace Game.Tests
             Assert.True(play.Shows("省份 3   军力 4"));
             play.Click("打开外交面板");
             Assert.Contains(play.Host.Screen, l => l.EndsWith("\t棠  省份 3  军力 4"));
-            Escape(play);
-            At(play, 740, 260, 1);
+            play.Escape();
+            play.At(740, 260, 1);
             Assert.True(play.Shows("这是你自己的国家。"));
         }
     }

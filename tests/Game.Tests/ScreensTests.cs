@@ -3,38 +3,15 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using RiverOfHistory;
-using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
 {
     public class ScreensTests
     {
-        /// <summary>Clicks the screen point of a province's anchor, as the camera shows it.</summary>
-        static void ClickProvince(Play play, int id)
-        {
-            Assert.True(play.State.Map.TryProvinceAnchor(id, out Vector2 at));
-            Vector3 s = Play.Get<Camera>(play.Game, "_cam").WorldToScreenPoint(new Vector3(at.x, at.y, 0f));
-            play.Host.Click(s.x, UnityEngine.Screen.height - s.y);
-            play.Host.Frames(2);
-            Assert.Equal(id, Play.Get<int>(play.Game, "_selProvId"));
-        }
-
-        static void At(Play play, float x, float y) { play.Host.Click(x, y); play.Host.Frames(2); }
-
-        /// <summary>Closes panels, lets about one month pass at top speed, pauses again.</summary>
-        static void Month(Play play)
-        {
-            play.Host.Key("Escape"); play.Host.Frames(2);
-            long month = play.State.Time.TotalMonths;
-            play.Click("极速");
-            while (play.State.Time.TotalMonths == month) play.Host.Frame();
-            play.Click("暂停");
-        }
-
         static void Settings(Play play, string page)
         {
-            At(play, 1827, 22);   // 设置 (top bar, right end)
+            play.At(1827, 22);   // 设置 (top bar, right end)
             play.Click("详细");
             play.Click(page);
         }
@@ -43,10 +20,10 @@ namespace Game.Tests
         static void DeclareWarOnSelected(Play play, string title)
         {
             play.Click("外交 / 宣战");
-            At(play, 1665, 132);
+            play.At(1665, 132);
             Assert.True(play.Shows(title));
             play.Click("确认宣战");
-            play.Host.Key("Escape"); play.Host.Frames(2);
+            play.Escape(2);
         }
 
         [Fact]
@@ -56,15 +33,15 @@ namespace Game.Tests
             var d = play.State.Delegation; var dai = play.State.Player;
             play.Click("委托");
             play.Click("征兵 · 已关闭");
-            Month(play);
+            play.Months(1, 2);
             // The reserve of 100 is above the treasury of 50: nothing is spent.
             Assert.Equal("保留国库资金", d.report[1]);
             Assert.Equal(4, dai.Army);
             play.Click("委托");
-            for (int i = 0; i < 4; i++) At(play, 865, 411);   // 国库保留金 −
-            At(play, 815, 411);                                // 每月总预算 +
+            for (int i = 0; i < 4; i++) play.At(865, 411);   // 国库保留金 −
+            play.At(815, 411);                                // 每月总预算 +
             Assert.Equal(0, d.reserve); Assert.Equal(70, d.budget);
-            Month(play);
+            play.Months(1, 2);
             Assert.Contains("步兵 +5k", d.report[1]);
             Assert.Equal(9, dai.Army);
             Assert.True(d.spent > 0 && d.spent <= d.budget);
@@ -108,20 +85,19 @@ namespace Game.Tests
         [Fact]
         public void FleetSettlesBlockadesEscortsAndReturns()
         {
-            var play = new Play();
-            play.Click("沙盒乱斗模式"); play.Click("工业时代"); play.Click("汀州国"); play.Click("开始游戏");
+            var play = new Play().StartSandbox("汀州国", "工业时代");
             play.Host.Key("Space"); play.Host.Frames(2);
             var s = play.State; var m = s.Maritime;
-            ClickProvince(play, 21);
+            play.ClickProvince(21, selects: true);
             play.Click("造船");
-            ClickProvince(play, 23);
+            play.ClickProvince(23, selects: true);
             play.Click("定居远征 · 24 金");
             Assert.True(play.Shows("需在本国港口集结至少两艘完好舰船。"));
-            ClickProvince(play, 21);
+            play.ClickProvince(21, selects: true);
             play.Click("造船");
             NavalFleet fleet = m.Fleet("TIN");
             Assert.Equal(2, fleet.ships);
-            ClickProvince(play, 23);
+            play.ClickProvince(23, selects: true);
             play.Click("定居远征 · 24 金");
             Assert.Equal(23, fleet.settlement);
             play.Click("极速");
@@ -131,9 +107,9 @@ namespace Game.Tests
             for (int i = 0; i < 600 && fleet.destination != 0; i++) play.Host.Frame();
             Assert.Equal(21, fleet.station);
 
-            ClickProvince(play, 14);
+            play.ClickProvince(14, selects: true);
             DeclareWarOnSelected(play, "向 棠 宣战");
-            ClickProvince(play, 14);
+            play.ClickProvince(14, selects: true);
             play.Click("封锁此岸");
             Assert.True(fleet.destination == 14 && fleet.destinationBlockade);
             play.Click("舰队返航");
@@ -143,7 +119,7 @@ namespace Game.Tests
             play.Click("封锁此岸");
             for (int i = 0; i < 600 && fleet.destination != 0; i++) play.Host.Frame();
             Assert.True(fleet.station == 14 && fleet.stationBlockade);
-            ClickProvince(play, 21);
+            play.ClickProvince(21, selects: true);
             play.Click("护航此港");
             Assert.True(fleet.destination == 21 && !fleet.destinationBlockade);
             for (int i = 0; i < 600 && fleet.destination != 0; i++) play.Host.Frame();
@@ -162,7 +138,7 @@ namespace Game.Tests
             Assert.False(CityView.Instance.IsOn);
             Assert.True(play.Shows("政权决策"));
             play.Click("城池");
-            play.Host.Key("Escape"); play.Host.Frames(2);
+            play.Escape(2);
             Assert.False(CityView.Instance.IsOn);
         }
 
@@ -200,7 +176,7 @@ namespace Game.Tests
             play.Host.Key("Space"); play.Host.Frames(50);
             Assert.Equal(1, Frame());
             Assert.Equal(month, play.State.Time.TotalMonths);
-            play.Host.Key("Escape"); play.Host.Frames(2);
+            play.Escape(2);
             Assert.Null(Play.Get<CampaignReplay>(play.Game, "_replayView"));
             Assert.True(play.Shows("政权决策"));
         }
@@ -239,29 +215,28 @@ namespace Game.Tests
         [Fact]
         public void SavedGameLoadsBackEqualIntoARunningGame()
         {
-            var play = new Play();
-            play.Click("沙盒乱斗模式"); play.Click("工业时代"); play.Click("汀州国"); play.Click("开始游戏");
+            var play = new Play().StartSandbox("汀州国", "工业时代");
             play.Host.Key("Space"); play.Host.Frames(2);
             var s = play.State;
-            ClickProvince(play, 21);
+            play.ClickProvince(21, selects: true);
             play.Click("造船");
-            ClickProvince(play, 14);
+            play.ClickProvince(14, selects: true);
             DeclareWarOnSelected(play, "向 棠 宣战");
             play.Click("委托"); play.Click("建设 · 已关闭");
-            Month(play);
+            play.Months(1, 2);
             play.Click("存读档");
-            At(play, 1535, 137);   // 槽位 1 · 保存
+            play.At(1535, 137);   // 槽位 1 · 保存
             string saved = File.ReadAllText(SaveSystem.PathOf(1));
             long month = s.Time.TotalMonths;
 
-            Month(play); Month(play);
+            play.Months(1, 2); play.Months(1, 2);
             Assert.NotEqual(month, s.Time.TotalMonths);
             play.Click("存读档");
-            At(play, 1607, 137);   // 槽位 1 · 读取
+            play.At(1607, 137);   // 槽位 1 · 读取
             Assert.True(play.Shows("已读取存档（槽位 1）"));
             Assert.Equal(month, s.Time.TotalMonths);
             play.Click("存读档");
-            At(play, 1535, 201);   // 槽位 2 · 保存
+            play.At(1535, 201);   // 槽位 2 · 保存
             // savedAt is the clock time; quietSeconds runs down in real seconds between the two saves.
             string Plain(string json) => Regex.Replace(json, "\"(savedAt|quietSeconds)\":(\"[^\"]*\"|[-0-9.eE]+)", "");
             Assert.Equal(Plain(saved), Plain(File.ReadAllText(SaveSystem.PathOf(2))));
@@ -276,19 +251,19 @@ namespace Game.Tests
             var play = new Play().StartSandbox();
             play.Host.Key("Space"); play.Host.Frames(2);
             play.Click("存读档");
-            At(play, 1535, 137);   // 槽位 1 · 保存
+            play.At(1535, 137);   // 槽位 1 · 保存
             Assert.True(File.Exists(SaveSystem.PathOf(1)));
-            At(play, 1679, 137);   // 槽位 1 · 删除
+            play.At(1679, 137);   // 槽位 1 · 删除
             Assert.True(play.Shows("已删除槽位 1"));
             Assert.False(File.Exists(SaveSystem.PathOf(1)));
-            At(play, 1679, 137);
+            play.At(1679, 137);
             Assert.True(play.Shows("槽位 1 本来就是空的"));
 
             File.WriteAllText(SaveSystem.PathOf(3), "not a save {{{");
             play.Host.Frames(1);
             Assert.True(play.Shows("损坏"));
             long month = play.State.Time.TotalMonths;
-            At(play, 1607, 265);   // 槽位 3 · 读取
+            play.At(1607, 265);   // 槽位 3 · 读取
             Assert.True(play.Shows("读取失败："));
             Assert.Equal(month, play.State.Time.TotalMonths);
             Assert.Equal("DAI", play.State.Player.Id);
@@ -298,7 +273,7 @@ namespace Game.Tests
         public void DataTablesFilterByGroupAndSearch()
         {
             var play = new Play().StartSandbox();
-            At(play, 1827, 22);   // 设置
+            play.At(1827, 22);   // 设置
             play.Click("常规");
             play.Click("史料数据表");
             play.Click("汴梁城");
@@ -309,7 +284,7 @@ namespace Game.Tests
             Assert.True(play.Shows("【节庆】上元观灯"));
             Assert.False(play.Shows("【市井】早市"));
             play.Click("唐代官制");
-            At(play, 1000, 100);   // the search field
+            play.At(1000, 100);   // the search field
             play.Host.Type("门下"); play.Host.Frames(2);
             Assert.True(play.Shows("共 1 条（搜索：门下）"));
             Assert.True(play.Shows("【三省】门下省"));
@@ -332,12 +307,12 @@ namespace Game.Tests
             play.Click("汀海志");
             Assert.True(play.Shows("《汀海志》（其他时代）"));
             play.Click("澜岱纪略");
-            At(play, 1200, 113);   // the search field
+            play.At(1200, 113);   // the search field
             play.Host.Type("孤屿"); play.Host.Frames(2);
             Assert.True(play.Shows("检索结果 3 条"));
             play.Click("驻留半年");
             Assert.True(play.Shows("《汀海志》"));
-            At(play, 1200, 113);
+            play.At(1200, 113);
             play.Host.Type("无此词"); play.Host.Frames(2);
             Assert.True(play.Shows("在上方输入关键词"));
             play.Click("返回");
@@ -353,7 +328,7 @@ namespace Game.Tests
             play.Click("返回");
             Settings(play, "帮助");
             Assert.True(play.Shows("沙盒乱斗   1 / 6"));
-            At(play, 690, 695);   // 上一课, disabled on the first lesson
+            play.At(690, 695);   // 上一课, disabled on the first lesson
             Assert.True(play.Shows("沙盒乱斗   1 / 6"));
             play.Click("下一课");
             Assert.True(play.Shows("沙盒乱斗   2 / 6"));

@@ -1,6 +1,5 @@
 // Jobs H1–H5: the troop catalogue and recruiting, war mobilisation, the technology tree and research,
 // played from the start screen through the player's frame loop.
-using System.Linq;
 using RiverOfHistory;
 using UnityEngine;
 using Xunit;
@@ -9,41 +8,15 @@ namespace Game.Tests
 {
     public class TroopTechTests
     {
-        static Play Start()
-        {
-            var play = new Play().StartSandbox("岱");
-            play.Click("暂停");
-            return play;
-        }
-
-        /// <summary>Clicks the last drawn enabled control whose text is exactly the text (row labels sit on blank buttons).</summary>
-        static void ClickExact(Play play, string text)
-        {
-            string line = play.Host.Screen.Last(l => l.EndsWith("\tenabled\t" + text));
-            float[] r = line.Split('\t')[1].Split(' ').Select(float.Parse).ToArray();
-            play.Host.Click(r[0] + r[2] / 2, r[1] + r[3] / 2);
-            play.Host.Frames(2);
-        }
-
-        static void Months(Play play, int months)
-        {
-            play.Host.Key("Escape");
-            long target = play.State.Time.TotalMonths + months;
-            play.Click("极速");
-            for (int i = 0; i < 40 * months && play.State.Time.TotalMonths < target; i++) play.Host.Frame();
-            play.Click("暂停");
-            Assert.True(play.State.Time.TotalMonths >= target);
-        }
-
         [Fact]
         public void TroopCatalogueListsTheKindsAndSwitchesTheArtTabs()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             play.Click("征兵…");
             Assert.True(play.Shows("兵种图鉴与招募"));
             Assert.True(play.Shows("罗马军团步兵"));
             Assert.False(play.Shows("骑乘"));
-            ClickExact(play, "蒙古骑射手");
+            play.ClickExact("蒙古骑射手");
             Assert.Equal(TroopKind.MongolHorseArchers, Play.Get<TroopKind>(play.Game, "_detailTroop"));
             play.Click("骑乘");
             Assert.Equal("Mounted", Play.Get<object>(play.Game, "_troopArt").ToString());
@@ -56,7 +29,7 @@ namespace Game.Tests
         [Fact]
         public void RecruitingTakesBatchesAndTheChosenKindBecomesTheDefault()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player;
             play.Click("征兵…");
             play.Click("+");
@@ -68,7 +41,7 @@ namespace Game.Tests
             // Too few men left for another batch: the quote says so and the recruit button is gone.
             Assert.True(play.Shows("人力不足"));
             Assert.DoesNotContain(play.Host.Screen, l => l.Contains("\tenabled\t招募 "));
-            ClickExact(play, "骑兵");
+            play.ClickExact("骑兵");
             play.Click("设为征募兵种");
             Assert.Equal(TroopKind.Cavalry, Play.Get<TroopKind>(play.Game, "_recruitKind"));
             Assert.True(play.Shows("骑兵 · 35 金 ▾"));
@@ -77,7 +50,7 @@ namespace Game.Tests
         [Fact]
         public void WarMobilisationCallsUpReservesAndReleasesThem()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var levy = play.State.Armies;
             play.Click("征兵…");
             play.Click("战争动员");
@@ -95,7 +68,7 @@ namespace Game.Tests
             Assert.True(play.Shows("本轮征召已达上限"));
             play.Click("开始分批复员");
             Assert.True(levy.Releasing);
-            Months(play, 1);
+            play.Months(1);
             Assert.Equal(0, levy.Called);
             Assert.Equal(6, levy.RestMonths);
         }
@@ -103,7 +76,7 @@ namespace Game.Tests
         [Fact]
         public void TechTreeBrowsesErasBranchesCatalogueAndPans()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             play.Click("科技");
             play.Click("全部时代");
             Assert.Equal(-1, Play.Get<int>(play.Game, "_treeEra"));
@@ -112,7 +85,7 @@ namespace Game.Tests
             var before = Play.Get<Vector2>(play.Game, "_techScroll");
             play.Host.Drag(700, 300, 600, 280);
             Assert.NotEqual(before, Play.Get<Vector2>(play.Game, "_techScroll"));
-            ClickExact(play, "骑兵战术");
+            play.ClickExact("骑兵战术");
             Assert.Equal(TechId.CavalryDoctrine, Play.Get<TechId?>(play.Game, "_techSelected"));
             play.Click("分类目录");
             play.Host.Click(700, 200);
@@ -129,19 +102,19 @@ namespace Game.Tests
         [Fact]
         public void ResearchStartsAndARouteIsDelegated()
         {
-            var play = Start();
+            var play = new Play().StartSandbox(pause: true);
             var dai = play.State.Player;
             play.Click("科技");
             play.Click("开始研究");
             Assert.Equal("骑兵战术", TechnologyTree.Active(dai).Name);
             Assert.Equal(12.0, dai.Treasury, 3);
-            ClickExact(play, "义仓赈济");
+            play.ClickExact("义仓赈济");
             play.Click("委托研究至此");
             Assert.Equal(TechId.CharityGrain, play.State.Delegation.Goal.Id);
             Assert.True(play.Shows("目标 · 义仓赈济"));
             play.Click("仓窖通风   ");
             Assert.Equal(TechId.GranaryVents, Play.Get<TechId?>(play.Game, "_techSelected"));
-            Months(play, 1);
+            play.Months(1);
             Assert.True(dai.ResearchMonths > 0);
         }
     }

@@ -1,7 +1,6 @@
 // Jobs F1–F4: the war overview, drafting and sending a peace offer, answering an enemy's offer, the alert and
 // treaty tabs and the map's conflict markers; played as 澜国 in 1800 against 苇 on the small world.
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using RiverOfHistory;
@@ -17,41 +16,16 @@ namespace Game.Tests
         public const int Lanjing = 6, Lanyin = 11, Weiting = 12, Jiahe = 13, Shazhou = 15, Weize = 16;
 
         /// <summary>From the start screen: 沙盒乱斗模式, the era of 1800, 澜国, 开始游戏.</summary>
-        public static Play Lan()
-        {
-            var play = new Play();
-            play.Click("沙盒乱斗模式");
-            play.Click("工业时代");
-            play.Click("澜国");
-            play.Click("开始游戏");
-            return play;
-        }
+        public static Play Lan() => new Play().StartSandbox("澜国", "工业时代");
 
         /// <summary>A province's anchor on the screen, from the top left.</summary>
-        public static Vector2 At(Play play, int province)
-        {
-            play.State.Map.TryProvinceAnchor(province, out Vector2 anchor);
-            Vector3 s = Play.Get<Camera>(play.Game, "_cam").WorldToScreenPoint(new Vector3(anchor.x, anchor.y, 0f));
-            return new Vector2(s.x, UnityEngine.Screen.height - s.y);
-        }
+        public static Vector2 At(Play play, int province) => play.ProvincePoint(province);
 
         /// <summary>The centre of an army's marker on the map.</summary>
         public static Vector2 Marker(Play play, ProvinceArmy army) =>
             ((Rect)typeof(GameManager).GetMethod("ArmyMarker", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(play.Game, new object[] { army })).center;
 
-        public static void Click(Play play, Vector2 at, int button = 0)
-        {
-            play.Host.Click(at.x, at.y, button);
-            play.Host.Frames(2);
-        }
-
-        /// <summary>Clicks the first (not the last) enabled button showing the text.</summary>
-        public static void ClickFirst(Play play, string text)
-        {
-            string line = play.Host.Screen.First(l => l.StartsWith("Button") && l.Contains("\tenabled\t") && l.EndsWith(text));
-            float[] r = line.Split('\t')[1].Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            Click(play, new Vector2(r[0] + r[2] / 2f, r[1] + r[3] / 2f));
-        }
+        public static void Click(Play play, Vector2 at, int button = 0) => play.At(at.x, at.y, button);
 
         /// <summary>Right-clicks a province of the nation, opens the diplomacy panel (its row comes first), 宣战,
         /// the trade-charter goal, 确认宣战. The conflict panel opens on the new war.</summary>
@@ -59,7 +33,7 @@ namespace Game.Tests
         {
             Click(play, At(play, province), 1);
             play.Click("打开外交面板");
-            ClickFirst(play, "宣战");
+            play.ClickExact("宣战", first: true, kind: "Button");
             play.Click("争取通商");
             play.Click("确认宣战");
             return play.State.Diplomacy.WarsOf("LAN").Single();
