@@ -20,9 +20,14 @@ namespace Game.Tests
             Assert.Equal(TroopKind.MongolHorseArchers, Play.Get<TroopKind>(play.Game, "_detailTroop"));
             play.Click("骑乘");
             Assert.Equal("Mounted", Play.Get<object>(play.Game, "_troopArt").ToString());
+            Assert.True(play.Shows("点击放大立绘"));
             play.Click("兵模参考");
             Assert.Equal("Model", Play.Get<object>(play.Game, "_troopArt").ToString());
-            play.Click("放大立绘");
+            play.Click("点击放大立绘");
+            Assert.True(play.Shows("点击返回详情") && play.Shows("返回兵种详情"));
+            play.Click("点击返回详情");
+            Assert.True(play.Shows("点击放大立绘"));
+            play.ClickExact("放大立绘");
             Assert.True(play.Shows("返回兵种详情"));
         }
 
