@@ -1227,7 +1227,8 @@ namespace RiverOfHistory
         public readonly partial struct AdvisorProfile
         {
             /// <summary>
-            /// Effect is the free-text description used by legacy profiles. Focus is the technology
+            /// Effect is the text shown under 任职效果: a legacy profile's own, or its field's from
+            /// FieldEffects. Focus is the technology
             /// that earns an extra research bonus once the nation holds it.
             /// </summary>
             public readonly string Id, Name, Effect; public readonly int Start, End; public readonly string Biography; public readonly TechId? Focus; public readonly Expertise Field;
@@ -1237,10 +1238,10 @@ namespace RiverOfHistory
             /// </summary>
             public AdvisorProfile(string id, string name, int start, int end, string effect) { Id = id; Name = name; Start = start; End = end; Effect = effect; Field = Expertise.Legacy; Biography = null; Focus = null; }
             /// <summary>
-            /// Expertise constructor for court and local talents: no free-text effect, the field
-            /// and focus decide the bonuses, and local talents pass a null biography.
+            /// Expertise constructor for court and local talents: the field and focus decide the
+            /// bonuses, Effect states the field's bonus, and local talents pass a null biography.
             /// </summary>
-            public AdvisorProfile(string id, string name, int start, int end, Expertise field, TechId focus, string biography) { Id = id; Name = name; Start = start; End = end; Effect = null; Field = field; Biography = biography; Focus = focus; }
+            public AdvisorProfile(string id, string name, int start, int end, Expertise field, TechId focus, string biography) { Id = id; Name = name; Start = start; End = end; Effect = FieldEffects[(int)field]; Field = field; Biography = biography; Focus = focus; }
             /// <summary>
             /// Inclusive at both ends: a profile with Start 10 and End 20 is available in both year
             /// 10 and year 20.
@@ -1624,6 +1625,12 @@ namespace RiverOfHistory
         /// and Offices.Length − 1 is the number of offices.
         /// </summary>
         static readonly string[] Offices = { "", "学者", "农师", "医官", "仓吏", "驿官", "商人", "领航员", "工程师" };
+        /// <summary>
+        /// The bonus each field gives while its advisor serves, indexed like Offices. A property,
+        /// not a field: Courts builds its profiles before the fields declared here are set.
+        /// </summary>
+        static string[] FieldEffects => new[] { null, "研究加速 +5 个百分点", "非占领省月产粮 +5%", "非占领省公共服务 +2", "赈济费用 −20%",
+            "国内粮食调拨通达率 +12 个百分点，上限 100%", "购货运费 −12%", "舰队航速 +10%", "修建道路、桥梁、运河 −2 金" };
         /// <summary>
         /// Adds one talent to the ledger. If any court advisor is available and unknown, one of
         /// them is picked at random. Otherwise, while below the local limit, it generates a local

@@ -327,6 +327,9 @@ namespace Game.Tests
             play.Click("寻访人才 · 8 金");
             Assert.Single(dai.Talents.known);
             Assert.Equal(42.0, dai.Treasury, 3);
+            string first = dai.Talents.known[0].Profile.Effect;
+            Assert.False(string.IsNullOrEmpty(first));
+            Assert.True(play.Shows("任职效果") && play.Shows(first));
             Assert.DoesNotContain(play.Host.Screen, l => l.Contains("\tenabled\t寻访人才"));
             play.Click("来投");
             Assert.True(play.Shows("暂无人才来投"));
@@ -341,6 +344,15 @@ namespace Game.Tests
             Open(play, "人物");
             play.Click("卸任");
             Assert.True(string.IsNullOrEmpty(dai.Advisor));
+            // Five months on, a second talent of another office shows its own effect, and both on the royal house rows.
+            play.Months(4);
+            Open(play, "人物");
+            play.Click("寻访人才 · 8 金");
+            string second = dai.Talents.known[dai.Talents.known.Count - 1].Profile.Effect;
+            Assert.NotEqual(first, second);
+            Assert.True(play.Shows(second));
+            play.Click("王室");
+            Assert.True(play.Shows("年　" + first) && play.Shows("年　" + second));
         }
     }
 }
