@@ -36,6 +36,7 @@ namespace RiverOfHistory
         private readonly List<Transform> _sideB = new List<Transform>();
         private int _seedA, _seedB;
         private float _advance;
+        private readonly List<Material> _mats = new List<Material>();
 
         public bool IsOn => _on;
         public bool OnMap { get; private set; }
@@ -89,6 +90,7 @@ namespace RiverOfHistory
             // A call while the view is on closes it instead, so the same action opens and shuts
             // the staged battle.
             if (_on) { Close(); return; }
+            if (Command != null) return;
             Show(title);
             _seedA = Mathf.Abs(tagA.GetHashCode()) % 997;
             _seedB = Mathf.Abs(tagB.GetHashCode()) % 997;
@@ -140,7 +142,6 @@ namespace RiverOfHistory
         public void SetMapCommand(bool onMap)
         {
             if (Command == null) return;
-            onMap = true;
             // OnMap and _on are kept opposite, so IsOn reports false while the battle runs on the
             // map even though Command stays alive.
             OnMap = onMap;
@@ -190,6 +191,8 @@ namespace RiverOfHistory
                 c.gameObject.SetActive(false);
                 Destroy(c.gameObject);
             }
+            foreach (var m in _mats) if (m != null) Destroy(m);
+            _mats.Clear();
         }
 
         private void RebuildScene(Color colA, Color colB, int sa, int sb)
@@ -263,6 +266,7 @@ namespace RiverOfHistory
                     if (sh != null)
                     {
                         var mat = new Material(sh);
+                        _mats.Add(mat);
                         mat.color = color;
                         r.material = mat;
                     }
@@ -297,8 +301,10 @@ namespace RiverOfHistory
                 if (t == null) continue;
                 var pos = t.position;
                 // Only x and y are rewritten, so each soldier keeps the z of its file from Spawn;
-                // i % 3 adds 0, 1.7 or 3.4 to x, and the bob stays within 0.12 above 0.9.
-                pos.x = Origin.x + (-7f + _advance + sway) + (i % 3) * 1.7f;
+                // Spawn laid the soldiers out rank by rank, so the rank is the index over the file
+                // count and keeps its 0, 1.7 or 3.4 further out, and the bob stays within 0.12
+                // above 0.9.
+                pos.x = Origin.x + (-7f + _advance + sway) - (i / (_sideA.Count / 3)) * 1.7f;
                 pos.y = Origin.y + 0.9f + Mathf.Abs(Mathf.Sin(_phase * 6f + i)) * 0.12f;
                 t.position = pos;
             }
@@ -309,7 +315,7 @@ namespace RiverOfHistory
                 var pos = t.position;
                 // Side B mirrors side A in x and bobs on a cosine, so the two armies step out of
                 // time.
-                pos.x = Origin.x + (7f - _advance - sway) - (i % 3) * 1.7f;
+                pos.x = Origin.x + (7f - _advance - sway) + (i / (_sideB.Count / 3)) * 1.7f;
                 pos.y = Origin.y + 0.9f + Mathf.Abs(Mathf.Cos(_phase * 6f + i)) * 0.12f;
                 t.position = pos;
             }
