@@ -224,7 +224,7 @@ namespace RiverOfHistory
             UiSeqTick();
 
             // 失焦时不重建地图纹理
-            if (!Application.isFocused) _state.MapDirty = false;
+            if (!Application.isFocused) _lastMapBuild = Time.time;
 
             // 延迟初始化音频：等场景渲染数百帧后再初始化
             if (_audioInitPending)
@@ -526,6 +526,8 @@ namespace RiverOfHistory
             return sys;
         }
 
+        private volatile bool _wdStop;
+
         // 后台看门狗线程：每 500ms 往文件追尾"最后一次完成的帧号 + GC数"
         void StartWatchdog()
         {
@@ -534,9 +536,10 @@ namespace RiverOfHistory
                 new System.Threading.Thread(() =>
                 {
                     int n = 0;
-                    while (true)
+                    while (!_wdStop)
                     {
                         System.Threading.Thread.Sleep(500);
+                        if (_wdStop) break;
                         n++;
                         try { File.AppendAllText(@"C:\Users\player\Desktop\river of history\_trace_hb.txt", "WD n=" + n + " frames=" + _wdFrame + " rt=" + _wdRt.ToString("F2") + " gc0=" + System.GC.CollectionCount(0) + " gc2=" + System.GC.CollectionCount(2) + " mem=" + (System.GC.GetTotalMemory(false)/1048576) + "MB\n"); }
                         catch { }
@@ -560,12 +563,14 @@ namespace RiverOfHistory
             try { File.AppendAllText(@"C:\Users\player\Desktop\river of history\_trace.txt", "ONDISABLE f=" + Time.frameCount + " rt=" + Time.realtimeSinceStartup.ToString("F2") + "\n"); } catch { }
         }
         /// <summary>
-        /// Releases the two runtime objects this component holds, then logs the teardown.
+        /// Releases the two runtime objects this component holds and stops the watchdog, then logs
+        /// the teardown.
         /// </summary>
         void OnDestroy()
         {
             if (_armyMiniatureMaterial != null) Destroy(_armyMiniatureMaterial);
             if (_marchStroke != null) Destroy(_marchStroke);
+            _wdStop = true;
             try { File.AppendAllText(@"C:\Users\player\Desktop\river of history\_trace.txt", "ONDESTROY f=" + Time.frameCount + " rt=" + Time.realtimeSinceStartup.ToString("F2") + "\n"); } catch { }
         }
         void OnApplicationQuit()
