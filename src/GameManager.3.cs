@@ -35,22 +35,26 @@ namespace RiverOfHistory
             // rendering, including the IMGUI panels.
             yield return new UnityEngine.WaitForEndOfFrame();
             string dbg = null;
+            Texture2D tex = null;
             try
             {
                 // The texture is sized to the current screen, in RGB24 with no alpha and no
                 // mipmaps, so the PNG is exactly one screen.
-                var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+                tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
                 tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
                 tex.Apply();
                 File.WriteAllBytes(dir + name + ".png", tex.EncodeToPNG());
-                // Destroying the texture frees it, because a new one is made for every shot.
-                UnityEngine.Object.Destroy(tex);
             }
             catch (System.Exception ex)
             {
                 // The error text is kept and added to the log line, so a failed capture still
                 // leaves a record of the state.
                 dbg = ex.GetType().Name + " " + ex.Message;
+            }
+            finally
+            {
+                // Destroying the texture frees it, because a new one is made for every shot.
+                if (tex != null) UnityEngine.Object.Destroy(tex);
             }
             try
             {
