@@ -164,10 +164,10 @@ namespace RiverOfHistory
                 if (st == null) continue;
                 string txt = _rcText[i] ?? "";
                 if (txt.Length == 0) continue;
-                // Required width is the style's CalcSize width plus horizontal padding, with 0.5px
-                // slack. Unlike Audit, word wrap is not considered here, so wrapped text that fits
-                // in height still counts as clipped.
-                float needW = st.CalcSize(new GUIContent(txt)).x + st.padding.left + st.padding.right;
+                // Required width is the style's CalcSize width, which already includes horizontal
+                // padding, with 0.5px slack. Unlike Audit, word wrap is not considered here, so
+                // wrapped text that fits in height still counts as clipped.
+                float needW = st.CalcSize(new GUIContent(txt)).x;
                 if (needW > _rcChild[i].width + 0.5f)
                 {
                     clip++;
@@ -226,7 +226,7 @@ namespace RiverOfHistory
                 float nw = st.CalcSize(new GUIContent(txt)).x;
                 // The stored text's width is measured again with the sample's own style on every
                 // call; it is not cached.
-                float ow = st.CalcSize(new GUIContent(_invTexts[ix])).x;
+                float ow = _invStyles[ix].CalcSize(new GUIContent(_invTexts[ix])).x;
                 if (nw <= ow) return;
                 _invRects[ix] = r;
                 _invTexts[ix] = txt;
