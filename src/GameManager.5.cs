@@ -162,10 +162,10 @@ namespace RiverOfHistory
             }
 
             // 沙盒事件决策弹窗打开时独占本帧。
-            if (_showSandboxEvent)
+            if (_showSandboxEvent && !(BattleView.Instance?.Command != null && BattleView.Instance.OnMap))
             {
                 // A sandbox decision drawn here hides the map and every panel for as long as it
-                // stays open.
+                // stays open, unless a delegated battle is shown on the map.
                 DrawSandboxEvent();
                 return;
             }
