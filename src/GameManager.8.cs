@@ -369,13 +369,13 @@ public partial class GameManager : MonoBehaviour
                 string slotTag = "槽" + i;
                 GUI.Box(row, "", _small);
                 bool selected = i == _saveSlot;
-                // The shared _btn style's text colour is saved here and restored after the slot
-                // name, so the highlight does not carry into later buttons this frame.
-                Color oldButtonColor = _btn.normal.textColor;
-                if (selected) _btn.normal.textColor = UiTheme.Brass;
+                // The shared _title style's text colour is saved here and restored after the slot
+                // name, so the highlight does not carry into later labels this frame.
+                Color oldTitleColor = _title.normal.textColor;
+                if (selected) _title.normal.textColor = UiTheme.Brass;
                 RowLabel("saves.slots", row, slotTag, new Rect(row.x + 10, row.y + 6, 90, 22),
                          "槽名", selected ? "▶ 槽位 " + i : "槽位 " + i, _title);
-                _btn.normal.textColor = oldButtonColor;
+                _title.normal.textColor = oldTitleColor;
                 RowLabel("saves.slots", row, slotTag, new Rect(row.x + 104, row.y + 8,
                          row.width - 330, 20), "槽信息", SaveSystem.Info(i), _small);
                 // Saving makes this slot the current one both in the panel and in persisted
