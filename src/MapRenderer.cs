@@ -288,6 +288,7 @@ namespace RiverOfHistory
             for (int i = 1; i < n; i++)
             {
                 Province p = _map.GetProvinceById(i);
+                float lighten = 1f + (float)(jitter.NextDouble() - 0.5) * 0.04f;
                 if (_topicPalette != null && p != null && !p.IsSea) _topicPalette[i] = TopicColor(p);
                 if (p == null || p.IsSea || p.OwnerId.Length == 0) { _provIdx[i] = 0; continue; }
                 int key;
@@ -309,7 +310,7 @@ namespace RiverOfHistory
                 }
                 _provIdx[i] = key;
                 // One jitter per province → stable between rebuilds
-                _idxLighten[i] = 1f + (float)(jitter.NextDouble() - 0.5) * 0.04f;
+                _idxLighten[i] = lighten;
             }
             _idxColor = colors.ToArray();
         }
