@@ -390,7 +390,7 @@ namespace RiverOfHistory
             if (!Ok(_music)) return;
             // Restarts only when switching clips; if the menu clip is already set it resumes only
             // when music is on.
-            if (_music.clip != _menuMusic) { _music.clip = _menuMusic; _music.Play(); }
+            if (_music.clip != _menuMusic) { _music.clip = _menuMusic; if (_musicOn) _music.Play(); }
             else if (!_music.isPlaying && _musicOn) _music.Play();
         }
         public void PlayGameMusic()
@@ -526,7 +526,7 @@ namespace RiverOfHistory
                 int ch = raw[22] | (raw[23] << 8);
                 int rate = raw[24] | (raw[25] << 8) | (raw[26] << 16) | (raw[27] << 24);
                 int bits = raw[34] | (raw[35] << 8);
-                int pos = 44;
+                int pos = 12;
                 while (pos + 8 < raw.Length)
                 {
                     var chunk = "" + (char)raw[pos] + (char)raw[pos + 1] + (char)raw[pos + 2] + (char)raw[pos + 3];
