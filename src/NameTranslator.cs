@@ -391,7 +391,7 @@ namespace RiverOfHistory
             new[]{ "borough","伯勒" }, new[]{ "burgh","堡" }, new[]{ "burg","堡" }, new[]{ "berg","贝格" },
             new[]{ "shire","郡" }, new[]{ "ford","福德" }, new[]{ "field","菲尔德" }, new[]{ "holm","霍尔姆" },
             new[]{ "stadt","施塔特" }, new[]{ "statt","施塔特" }, new[]{ "stein","施泰因" }, new[]{ "ville","维尔" },
-            new[]{ "mark","马克" }, new[]{ "land","兰" }, new[]{ "gård","戈德" },
+            new[]{ "mark","马克" }, new[]{ "land","兰" }, new[]{ "gard","戈德" },
         };
 
         /// <summary>英文地名 → 尽量源语拼读的中文（替代"莫"）。
