@@ -175,7 +175,7 @@ namespace RiverOfHistory {
             bool changedThisMonth = !string.IsNullOrEmpty(n.Advisor) &&
                                     n.AdvisorStart == _state.Time.TotalMonths;
             bool appointable = island && civilians.Eligible(n, advisor.Id) && !changedThisMonth;
-            string status = current ? "在任" : "可任命";
+            string status = current ? "在任" : island && civilians.Eligible(n, advisor.Id) ? "可任命" : "不可任命";
             UiTheme.DrawPapyrusPage(detail, UiTheme.Jade);
             float x = detail.x + 22, w = detail.width - 44;
             // The stamp is vermilion for the sitting advisor, green for someone who can be
