@@ -205,6 +205,7 @@ namespace RiverOfHistory
             if (!tex.LoadImage(png))
             {
                 LastError = "LoadImage failed";
+                SafeDestroy(tex);
                 return false;
             }
             GridW = tex.width;
