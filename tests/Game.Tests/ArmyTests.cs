@@ -260,6 +260,13 @@ namespace Game.Tests
             float elapsed = battle.Elapsed;
             play.Host.Frames(30);
             Assert.Equal(elapsed, battle.Elapsed);
+            // A local event met while the battle waits opens over the battle panel, which stays drawn.
+            play.Click("极速");
+            Assert.True(Front.Until(play, () => s.Events.Pending != null, 4000), "no local event");
+            play.Click("地方事件");
+            Assert.True(play.Shows(s.Events.Choice(false)) && play.Shows("澜国 对阵 苇"));
+            play.Click("稍后");
+            play.Click("慢速");
             play.Click("继续交战");
             play.Host.Frames(30);
             Assert.True(battle.Elapsed > elapsed);
