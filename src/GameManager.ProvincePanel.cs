@@ -37,21 +37,21 @@ namespace RiverOfHistory
                 {
                     // Three 20 px rows stacked at offsets 36, 56 and 76, ending at 96, just above
                     // the explanatory note at offset 100.
-                    Rect onwerLine = new Rect(gate.x + 12, gate.y + 36, gate.width - 24, 20);
+                    Rect ownerLine = new Rect(gate.x + 12, gate.y + 36, gate.width - 24, 20);
                     Rect continentLine = new Rect(gate.x + 12, gate.y + 56, gate.width - 24, 20);
                     Rect economyLine = new Rect(gate.x + 12, gate.y + 76, gate.width - 24, 20);
                     // A suffix marks a nation the player has blocked individually, as opposed to
                     // foreign info being hidden in general.
-                    string onwerText = "归属：" + owner.NameZh + (_state.IsInfoBlocked(owner.Id) ? "（已屏蔽）" : "");
+                    string ownerText = "归属：" + owner.NameZh + (_state.IsInfoBlocked(owner.Id) ? "（已屏蔽）" : "");
                     string continentText = "大洲：" + Zh(p.Continent) + (p.IsCoastal ? "   沿海" : "   内陆");
                     string economyText = "税收 " + p.BaseTax.ToString("0") + "   生产 " + p.BaseProduction.ToString("0") +
                                             "   人力 " + p.BaseManpower.ToString() + "   面积 " + p.Cells.ToString();
                     // Audit receives the same fitted string that the label draws, so the layout
                     // check measures exactly what appears on screen.
-                    Audit("prov.f.hdr1", onwerLine, FitToWidth(_smallL, onwerText, onwerLine.width), _smallL);
+                    Audit("prov.f.hdr1", ownerLine, FitToWidth(_smallL, ownerText, ownerLine.width), _smallL);
                     Audit("prov.f.hdr2", continentLine, FitToWidth(_smallL, continentText, continentLine.width), _smallL);
                     Audit("prov.f.hdr3", economyLine, FitToWidth(_smallL, economyText, economyLine.width), _smallL);
-                    GUI.Label(onwerLine, FitToWidth(_smallL, onwerText, onwerLine.width), _smallL);
+                    GUI.Label(ownerLine, FitToWidth(_smallL, ownerText, ownerLine.width), _smallL);
                     GUI.Label(continentLine, FitToWidth(_smallL, continentText, continentLine.width), _smallL);
                     GUI.Label(economyLine, FitToWidth(_smallL, economyText, economyLine.width), _smallL);
                 }
@@ -146,17 +146,16 @@ namespace RiverOfHistory
             // ---------- 操作按钮 ----------
             float y = r.yMax - 110;
             float w = r.width - 24;
-            Nation player2 = _state.Player;
             // The row lists are rebuilt on every pass, so only the rectangles registered in this
             // call are checked at the end.
             _pnRowRects.Clear(); _pnRowTags.Clear();
-            if (owner != null && player2 != null && owner.Id == player2.Id)
+            if (owner != null && player != null && owner.Id == player.Id)
             {
-                var placeEco = _state.Development.Economy(p, player2.TechMask);
+                var placeEco = _state.Development.Economy(p, player.TechMask);
                 // Provinces with a troop transport port show that port in place of the monthly tax
                 // figure.
                 EconomyLine(new Rect(r.x + 12, r.yMax - 132, w, 20), "控制 " + placeEco.Control + " · 补给 " + _state.Armies.SupplyAt(p.Id) + "%" +
-                    (_state.Armies.HasTransportPort(p) ? " · 可运兵港口" : " · 月税 " + _state.ProvinceIncome(p, player2, placeEco).ToString("0.00")), _smallL);
+                    (_state.Armies.HasTransportPort(p) ? " · 可运兵港口" : " · 月税 " + _state.ProvinceIncome(p, player, placeEco).ToString("0.00")), _smallL);
                 Rect onProv = new Rect(r.x + 12, r.yMax - 110, w, 20);
                 var garrison = _state.Armies.GarrisonRoster(p.Id);
                 GUI.Label(onProv, FitToWidth(_smallL, "驻军 " + garrison.Total + "k · " + garrison.Describe(), w), _smallL);
@@ -230,7 +229,7 @@ namespace RiverOfHistory
             {
                 // Unowned land offers settlement details only to a player on a coastal province.
                 // The IsSea check cannot fail here, because sea provinces returned earlier.
-                if (player2 != null && p.IsCoastal && !p.IsSea && GUI.Button(new Rect(r.x + 12, r.yMax - 46, w, 34), "定居远征详情", MapButton))
+                if (player != null && p.IsCoastal && !p.IsSea && GUI.Button(new Rect(r.x + 12, r.yMax - 46, w, 34), "定居远征详情", MapButton))
                     OpenOnly("provInfo");
                 GUI.Label(new Rect(r.x + 12, y, w, 40), p.IsCoastal ? "沿海省份 · 查看详情可核对定居条件与舰队进度。" : "该省目前没有国家管辖。", _wrap);
             }
