@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace RiverOfHistory
 {
-    /// <summary>II.3.5/III.8: class loyalty and permanent civic reforms.</summary>
+    /// <summary>Class loyalty and permanent civic reforms.</summary>
     public static class CivicReforms
     {
         public static readonly string[] Names = { "统一商税", "地方公仓" };

@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace RiverOfHistory
 {
-    /// <summary>III.2.1/III.1b: a transparent opening-technology package.</summary>
+    /// <summary>A transparent opening-technology package.</summary>
     public static class OpeningTechnology
     {
         /// <summary>
