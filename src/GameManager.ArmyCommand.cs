@@ -463,7 +463,7 @@ namespace RiverOfHistory
             // The row after the 49 px label is shared evenly among the kinds present, minus 4 px
             // spacing, up to ArmyMarkerWidth. For example, a 672 px row with 3 kinds gives (672 −
             // 49) / 3 − 4 ≈ 203.7 px before that cap.
-            float cellWidth = Mathf.Min((float)ArmyMarkerWidth, (row.width - 49f) / present - 4f);
+            float cellWidth = Mathf.Min(ArmyMarkerWidth, (row.width - 49f) / present - 4f);
             float x = row.x + 49f;
             for (int i = 0; i < _selectedTroopCounts.Length; i++)
             {

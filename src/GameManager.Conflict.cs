@@ -205,14 +205,13 @@ namespace RiverOfHistory
                     incoming = system.Offer(war.Id);
                     if (incoming != null && incoming.recipient == player.Id)
                     {
-                        var terms = incoming;
                         Line($"对方提案 · {_state.Diplomacy.Name(incoming.proposer)} → {_state.Diplomacy.Name(incoming.recipient)}");
                         Line($"割让省份 · {TreatyProvinces(incoming.cede)}");
                         // Provinces to be returned are the treaty's occupations minus those being
                         // ceded, sorted by id.
-                        int[] returns = system.TreatyOccupations(war, incoming).Where(o => terms.cede == null || !terms.cede.Contains(o.province)).Select(o => o.province).OrderBy(id => id).ToArray();
+                        int[] returns = system.TreatyOccupations(war, incoming).Where(o => incoming.cede == null || !incoming.cede.Contains(o.province)).Select(o => o.province).OrderBy(id => id).ToArray();
                         Line($"归还省份 · {TreatyProvinces(returns)}");
-                        DrawPeaceTerms(terms);
+                        DrawPeaceTerms(incoming);
                     }
                     else
                     {

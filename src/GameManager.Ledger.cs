@@ -35,7 +35,7 @@ namespace RiverOfHistory
             // below, or the scroll area clips rows or leaves blank space. The supply section draws
             // a header (30) and two lines (21 each), which gives its 72. Each single optional line
             // adds `ArmyMiniatureLimit`.
-            float estimate = 1161f
+            float contentHeight = 1161f
                 + (development.SupplyOrigin(p.Id) > 0 ? 72f : 0f)
                 + (development.HasCouncil(p) ? 78f : 0f)
                 + (!held && local.Control < 100 ? 48f : 0f)
@@ -45,7 +45,6 @@ namespace RiverOfHistory
                 + (local.Supply > 0 ? ArmyMiniatureLimit : 0f)
                 + ((policyRemaining == 0 && !held) ? 30f : 0f)
                 + (job != null ? 84f : 0f);
-            float contentHeight = estimate;
             // Takes 17 px off the width for the vertical scrollbar only when the estimate is
             // taller than the visible box.
             float contentWidth = contentHeight > box.height ? box.width - 17f : box.width;

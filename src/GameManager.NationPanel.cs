@@ -205,11 +205,10 @@ public partial class GameManager : MonoBehaviour
                     CenterOnNation(n.Id);
                 return;
             }
-            Nation pl = player;
             // Viewing your own nation shows finances and vassal/bloc/score figures instead of
             // relations, then returns. The treasury change uses a three-part format, so a 120
             // treasury against a 100 opening shows "+20.00".
-            if (n == pl)
+            if (n == player)
             {
                 GUI.Label(new Rect(box.x + 14, y, box.width - 28, 24), FitToWidth(_smallL,
                     "月税 " + n.Income.ToString("0.00") + " · 军费 " + n.Expenses.ToString("0.00") +
@@ -222,14 +221,14 @@ public partial class GameManager : MonoBehaviour
                     "这是你自己的国家。\n附庸 " + _state.VassalCount +
                     " 国，势力范围 " + (_state.PlayerBlocShare * 100f).ToString("0.0") +
                     "%   分数 " + ((int)_state.PlayerScore) + "。" +
-                    (pl.OverlordTag.Length > 0
-                        ? "\n★ 你是「" + (_map.GetNation(pl.OverlordTag) != null ? _map.GetNation(pl.OverlordTag).NameZh : pl.OverlordTag) + "」的附庸国。"
-                        : "") + HrePanelLine(pl.Id), _wrap);
+                    (player.OverlordTag.Length > 0
+                        ? "\n★ 你是「" + (_map.GetNation(player.OverlordTag) != null ? _map.GetNation(player.OverlordTag).NameZh : player.OverlordTag) + "」的附庸国。"
+                        : "") + HrePanelLine(player.Id), _wrap);
                 return;
             }
             // Relation and aggressive expansion are both rounded to whole numbers on one
             // title-style row.
-            float rel = _state.Diplomacy.GetRelation(pl.Id, n.Id);
+            float rel = _state.Diplomacy.GetRelation(player.Id, n.Id);
             GUI.Label(new Rect(box.x + 14, y, box.width - 28, 22), "与你的关系： " + rel.ToString("0") + "    侵略扩张(AE)： " + _state.Diplomacy.GetAE(n.Id).ToString("0"), _title);
             y += 26;
 
@@ -237,13 +236,13 @@ public partial class GameManager : MonoBehaviour
             // When at war, only the first player war that involves this nation is shown. Its score
             // is multiplied by the player's SideOf value, so the figure is read from the player's
             // side.
-            if (_state.Diplomacy.AtWar(pl.Id, n.Id))
+            if (_state.Diplomacy.AtWar(player.Id, n.Id))
             {
-                List<War> wars = _state.Diplomacy.WarsOf(pl.Id);
+                List<War> wars = _state.Diplomacy.WarsOf(player.Id);
                 for (int i = 0; i < wars.Count; i++)
                     if (wars[i].Involves(n.Id))
                     {
-                        int side = wars[i].SideOf(pl.Id);
+                        int side = wars[i].SideOf(player.Id);
                         all.Append("【交战中】我方优势 ").Append((wars[i].Score * side).ToString("0")).Append("  "); break;
                     }
             }
@@ -251,12 +250,12 @@ public partial class GameManager : MonoBehaviour
             {
                 // In peace, every treaty that applies is appended in turn. The plain "no treaty"
                 // tag is used only when none matched.
-                if (_state.Diplomacy.IsAllied(pl.Id, n.Id)) all.Append("【同盟】 ");
-                if (_state.Diplomacy.HasMarriage(pl.Id, n.Id)) all.Append("【王室联姻】 ");
-                if (_state.Diplomacy.HasNap(pl.Id, n.Id)) all.Append("【互不侵犯】 ");
-                if (_state.Diplomacy.IsTruce(pl.Id, n.Id)) all.Append("【停战至 ")
-                        .Append(_state.Diplomacy.TruceUntil(pl.Id, n.Id)).Append(" 年】 ");
-                if (_state.Diplomacy.HasCasusBelli(pl.Id, n.Id)) all.Append("【有宣战理由】 ");
+                if (_state.Diplomacy.IsAllied(player.Id, n.Id)) all.Append("【同盟】 ");
+                if (_state.Diplomacy.HasMarriage(player.Id, n.Id)) all.Append("【王室联姻】 ");
+                if (_state.Diplomacy.HasNap(player.Id, n.Id)) all.Append("【互不侵犯】 ");
+                if (_state.Diplomacy.IsTruce(player.Id, n.Id)) all.Append("【停战至 ")
+                        .Append(_state.Diplomacy.TruceUntil(player.Id, n.Id)).Append(" 年】 ");
+                if (_state.Diplomacy.HasCasusBelli(player.Id, n.Id)) all.Append("【有宣战理由】 ");
                 if (all.Length == 0) all.Append("【无条约 · 和平】");
             }
             GUI.Label(new Rect(box.x + 14, y, box.width - 28, 24), all.ToString(), _small);

@@ -300,8 +300,7 @@ namespace RiverOfHistory
             // When there is a player, the summary takes the left 46% of the width and the figures
             // use the rest.
             float eraWidth = player != null ? Screen.width * 0.46f : Screen.width;
-            float eraTop = summaryTop;
-            var eraHit = new Rect(8f, eraTop, eraWidth - 12f, 20f);
+            var eraHit = new Rect(8f, summaryTop, eraWidth - 12f, 20f);
             string fittedSummary = FitToWidth(_smallL, summary, eraHit.width - 8f);
             Audit("topbar.era", eraHit, fittedSummary, _smallL); GUI.Label(eraHit, fittedSummary, _smallL);
             if (player != null)
@@ -314,7 +313,7 @@ namespace RiverOfHistory
                     + "  稳定 " + player.Stability.ToString("0")
                     + "  科技 " + player.TechLevel
                     + "  省份 " + player.ProvinceCount;
-                var statsHit = new Rect(eraWidth, eraTop, Screen.width - eraWidth - 8f, 20f);
+                var statsHit = new Rect(eraWidth, summaryTop, Screen.width - eraWidth - 8f, 20f);
                 string fittedStats = FitToWidth(_smallL, stats, statsHit.width - 8f);
                 Audit("topbar.stat", statsHit, fittedStats, _smallL);
                 // The figures become a button that opens the treasury page only in sandbox mode,
@@ -330,7 +329,7 @@ namespace RiverOfHistory
                 var vb = new StringBuilder("附庸 "); vb.Append(vassals.Count).Append(" 国："); int vn = Mathf.Min(vassals.Count, 5);
                 for (int i = 0; i < vn; i++) vb.Append(vassals[i].NameZh).Append("(").Append(vassals[i].OwnedProvinceIds.Count).Append("省) ");
                 if (vassals.Count > vn) vb.Append("…");
-                var vr = new Rect(8f, eraTop + 24f, Screen.width - 16f, 20f); MarkHover(vr);
+                var vr = new Rect(8f, summaryTop + 24f, Screen.width - 16f, 20f); MarkHover(vr);
                 string vassalText = vb.ToString(); Audit("topbar.vassal", vr, vassalText, _smallL);
                 GUI.Label(vr, FitToWidth(_smallL, vassalText, vr.width), _smallL);
             }

@@ -520,14 +520,14 @@ namespace RiverOfHistory
                 var p = ById[pid];
                 // Cy counts rows from the top, as in the PNG, so it is flipped to the grid's
                 // bottom-up row; with GridH = 1024, Cy = 100 becomes row 923.
-                int rowCx = GridH - 1 - p.Cy;
+                int centroidRow = GridH - 1 - p.Cy;
                 _provinceAnchorCells[pid] = -1;
                 anchorDistance[pid] = int.MaxValue;
                 // A centroid cell owned by the province wins outright at distance 0, and the scan
                 // below then leaves it alone.
-                if (ProvinceIdAt((int)p.Cx, rowCx) == pid)
+                if (ProvinceIdAt(p.Cx, centroidRow) == pid)
                 {
-                    _provinceAnchorCells[pid] = rowCx * GridW + (int)p.Cx;
+                    _provinceAnchorCells[pid] = centroidRow * GridW + p.Cx;
                     anchorDistance[pid] = 0;
                 }
             }
@@ -541,7 +541,7 @@ namespace RiverOfHistory
                     if (pa == null || pa.IsSea) continue;
                     if (anchorDistance[a] > 0)
                     {
-                        int dx = x - (int)pa.Cx, dy = y - (GridH - 1 - pa.Cy);
+                        int dx = x - pa.Cx, dy = y - (GridH - 1 - pa.Cy);
                         int d = dx * dx + dy * dy;
                         // Squared distance with strict less-than, so on a tie the cell met first
                         // in the bottom-up, left-to-right scan keeps the anchor.
