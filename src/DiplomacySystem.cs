@@ -821,7 +821,7 @@ namespace RiverOfHistory
         }
         public string ProposeNap(string player, string target) {
             if (_state.IsObserver) return "史实旁观模式无法干预国家或历史进程。";
-            var ref0 = ContactError(player,target); if(ref0!=null)return ref0;
+            var refusal = ContactError(player,target); if(refusal!=null)return refusal;
             if(HasNap(player,target))return "双方已有互不侵犯条约";
             // A non-negative relation is required; the treaty then adds 10 relation.
             if(AtWar(player,target))return "双方正在交战"; if(GetRelation(player,target)<0)return Name(target)+" 拒绝了互不侵犯条约（关系为负）。";
@@ -1120,13 +1120,13 @@ namespace RiverOfHistory
                 // AI 之间的海上条约与粮食订单
                 if (target != _state.PlayerNationId && !AtWar(a.Id, target) && GetRelation(a.Id, target) >= 20f && _rng.NextDouble() < 0.12 && a.Treasury >= 30.0)
                 {
-                    var tnHook = Map.GetNation(target);
+                    var targetNation = Map.GetNation(target);
                     var mar = _state.Maritime;
                     // 先订贸易条约，关系 ≥ 60 时再订特许条约
                     if (mar.Find(a.Id, target, MaritimeTreatyKind.Trade) == null)
-                        mar.Propose(a, tnHook, MaritimeTreatyKind.Trade);
+                        mar.Propose(a, targetNation, MaritimeTreatyKind.Trade);
                     else if (GetRelation(a.Id, target) >= 60f && mar.Find(a.Id, target, MaritimeTreatyKind.Charter) == null)
-                        mar.Propose(a, tnHook, MaritimeTreatyKind.Charter);
+                        mar.Propose(a, targetNation, MaritimeTreatyKind.Charter);
                     // 沿首条可用的贸易路线向对方港口下一笔粮食订单
                     foreach (var rt in _state.Trade.Routes(a)) {
                         // The first province of a route is the sending port and the last is the
@@ -1136,7 +1136,7 @@ namespace RiverOfHistory
                         // Skips a port that already has deliveries and a destination whose grain
                         // snapshot is below 2.5.
                         if (_state.Civilians.Snapshot(portA.Id).deliveries > 0 || _state.Civilians.Snapshot(last).grain < 2.5f) continue;
-                        if (_state.Trade.ContractBlocker(portA, a, tnHook, RegionalTrade.Good.Grain) != null) continue;
+                        if (_state.Trade.ContractBlocker(portA, a, targetNation, RegionalTrade.Good.Grain) != null) continue;
                         // Places at most one grain order per try, then stops scanning routes.
                         _state.Trade.Order(portA, a, last, RegionalTrade.Good.Grain, true); break;
                     }

@@ -303,8 +303,8 @@ namespace RiverOfHistory
                 {
                     var r = _rules[k];
                     if (r.ToTag == n.Id) continue;
-                    string rr; List<int> mm;
-                    if (!CanForm(n, r, out rr, out mm)) continue;
+                    string reason; List<int> missing;
+                    if (!CanForm(n, r, out reason, out missing)) continue;
                     if (best == null || r.Required.Length + r.OrGroups.Length > best.Required.Length + best.OrGroups.Length) best = r;
                 }
                 if (best == null) continue;

@@ -639,9 +639,9 @@ namespace RiverOfHistory
                     foreach (var unit in Armies.Units)
                         if (unit.IsMarching && Armies.PendingAssault == null)
                             step = Math.Min(step, Math.Max(1e-6, (double)(Armies.DaysToNextProvince(unit) / Time.DaysInMonth)));
-                    float marchDays = (float)(step * Time.DaysInMonth / 15.0);
-                    Armies.Advance(marchDays);
-                    Campaign.Advance(marchDays);
+                    float marchSeconds = (float)(step * Time.DaysInMonth / MarchDaysPerSecond);
+                    Armies.Advance(marchSeconds);
+                    Campaign.Advance(marchSeconds);
                 }
                 months -= step;
                 // A partial month only moves the month progress forward; ProcessMonth runs only

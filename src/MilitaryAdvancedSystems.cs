@@ -353,7 +353,7 @@ namespace RiverOfHistory
                 else _music.Pause();
             }
         }
-        bool _musicMusicOk = true;
+        bool _musicOk = true;
         public static void Init(GameObject host)
         {
             if (Instance != null) return;
@@ -369,7 +369,7 @@ namespace RiverOfHistory
             _music = null; _sfx = null;
             _menuMusic = null; _gameMusic = null;
             _click = null; _chime = null; _drum = null;
-            Debug.Log("[AUDIO] 初始化完成 music=" + (_musicMusicOk ? "有" : "无") + " menu=" + (_menuMusic != null) + " game=" + (_gameMusic != null));
+            Debug.Log("[AUDIO] 初始化完成 music=" + (_musicOk ? "有" : "无") + " menu=" + (_menuMusic != null) + " game=" + (_gameMusic != null));
         }
 
         AudioClip Load(string name)

@@ -46,7 +46,7 @@ public sealed class ProvinceArmies {
 	/// every recruitment or release step moves one batch.
 	/// </summary>
 	const int BatchSize=5,ShortContinuousLimit=15,ReserveRollCapacity=20,StandardContinuousLimit=30,MaxQueuedStops=6,SiegePreparationLimit=100,MaxSiegeMonths=1200,SiegePreparationGain=8,SiegeSupplyEffective=60,SiegeMinimumMonths=2,SiegeSupplyCritical=20;
-	const float SecondsPerDay=15f;
+	const float DaysPerSecond=15f;
 	/// <summary>
 	/// Per-kind counts are multiples of 5 and never exceed 500, because `RestoreTemplate` clamps
 	/// and then rounds up.
@@ -289,7 +289,7 @@ public bool AtWar() {
 	/// A returning ship moves progress back toward 0, so the remaining fraction is `progress`
 	/// rather than 1−progress. Progress 0.25 on a 2-second leg gives 0.75×2×15 = 22.5.
 	/// </summary>
-	public float DaysToNextProvince(ProvinceArmy unit){if (!unit.IsMarching) return 0;return (unit.SeaReturning?unit.progress:1-unit.progress)*_logistics.Seconds(unit.province,unit.route[unit.next],unit.SeaTransport,unit.SupplyReserve)*SecondsPerDay;}
+	public float DaysToNextProvince(ProvinceArmy unit){if (!unit.IsMarching) return 0;return (unit.SeaReturning?unit.progress:1-unit.progress)*_logistics.Seconds(unit.province,unit.route[unit.next],unit.SeaTransport,unit.SupplyReserve)*DaysPerSecond;}
 	bool CanLand(Province destination)=>destination!=null&&destination.IsCoastal&&(CanAttack(destination)||HasTransportPort(destination));
 	/// <summary>
 	/// Embarking needs a port at the origin, or a return to the port the unit landed from, provided
