@@ -338,10 +338,10 @@ namespace RiverOfHistory
             {
                 // int.MaxValue selects the scenario's historical end year; 0 and int.MinValue skip
                 // the jump, and the flag is cleared either way.
-                int td = _endTestYear == int.MaxValue
+                int targetYear = _endTestYear == int.MaxValue
                     ? _state.HistoricalEndYear
                     : _endTestYear;
-                if (td != 0 && td != int.MinValue) { _state.Time.SetDate(td, 1); _state.MapDirty = true; }
+                if (targetYear != 0 && targetYear != int.MinValue) { _state.Time.SetDate(targetYear, 1); _state.MapDirty = true; }
                 _endTest = false;
             }
 

@@ -692,10 +692,10 @@ namespace RiverOfHistory
             if (HistoricalMode && Time.TotalMonths % 12 == 0)
             {
                 var playerNow = Player; int before = playerNow != null ? playerNow.OwnedProvinceIds.Count : 0;
-                int af = Map.ApplyTimelineUpTo(year);
+                int applied = Map.ApplyTimelineUpTo(year);
                 ApplyHistoricalVassals(false);
                 Diplomacy.ApplyHistoricalDiplomacy(false);
-                if (af > 0) MapDirty = true;
+                if (applied > 0) MapDirty = true;
                 var playerAfter = Player; int after = playerAfter != null ? playerAfter.OwnedProvinceIds.Count : 0;
                 if (after != before && playerAfter != null) LastNotice = $"历史变迁：{year} 年，你的疆域变为 {after} 个省份。";
             }

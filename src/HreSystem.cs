@@ -646,7 +646,7 @@ namespace RiverOfHistory
 
         /// <summary>对外作战时，向帝国其余诸侯发出"公共防御"号召。排除防务对象、发起人
         /// 与皇帝本人，只返回仍存在且有领地的成员。这是纯登记，不改任何成员的实有兵力。</summary>
-        public List<string> CallUpMembers(string emperor, string defer, string attacker, int year, int max)
+        public List<string> CallUpMembers(string emperor, string defender, string attacker, int year, int max)
         {
             var result = new List<string>();
             if (!Enforced)
@@ -657,7 +657,7 @@ namespace RiverOfHistory
             for (int i = 0; i < mem.Count && result.Count < max; i++)
             {
                 string t = mem[i];
-                if (t == defer || t == attacker || t == emperor)
+                if (t == defender || t == attacker || t == emperor)
                     continue;
                 // State and map do not change during the loop, so this break happens before any
                 // add and the result is empty.

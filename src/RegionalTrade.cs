@@ -400,7 +400,7 @@ namespace RiverOfHistory
             return result;
         }
         public double Revenue(Nation nation, out double lost)
-        { double total = 0, gross = 0; foreach (var item in Routes(nation)) { total += item.Revenue; gross += item.Gross - item.Revenue; } lost = gross; return total; }
+        { double total = 0, loss = 0; foreach (var item in Routes(nation)) { total += item.Revenue; loss += item.Gross - item.Revenue; } lost = loss; return total; }
         public double LocalShare(Nation nation, int province)
         {
             double total = 0;
