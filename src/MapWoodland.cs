@@ -89,12 +89,12 @@ namespace RiverOfHistory
                 uint h = (uint)(pixelX * 73856093 ^ pixelY * 19349663);
                 float scale = 0.48f + (h % 251) * 0.0016f; // 0.48-0.88
                 // The whole crown footprint must stay inside the province.
-                Province up = map.ProvinceAtWorld(wx + scale * 0.36f, wy);
-                if (up == null || up.Id != provinceId) continue;
-                Province right = map.ProvinceAtWorld(wx - scale * 0.36f, wy);
-                if (right == null || right.Id != provinceId) continue;
-                Province forward = map.ProvinceAtWorld(wx, wy + scale * 0.72f);
-                if (forward == null || forward.Id != provinceId) continue;
+                Province east = map.ProvinceAtWorld(wx + scale * 0.36f, wy);
+                if (east == null || east.Id != provinceId) continue;
+                Province west = map.ProvinceAtWorld(wx - scale * 0.36f, wy);
+                if (west == null || west.Id != provinceId) continue;
+                Province north = map.ProvinceAtWorld(wx, wy + scale * 0.72f);
+                if (north == null || north.Id != provinceId) continue;
                 // TileSize*16 converts the sixteenth-cell coordinates into 32-cell tiles, matching
                 // the tile maths in SetVisibility.
                 Vector2Int bucket = new Vector2Int(pixelX / (TileSize * 16), pixelY / (TileSize * 16));

@@ -18,12 +18,12 @@ namespace RiverOfHistory {
 
         internal static ProvinceContours Load(WorldMap map){
             var asset=Resources.Load<TextAsset>("WorldRelief/ProvinceContours"); if(asset==null)return null;
-            var header=asset.bytes; if(header.Length<8||header[0]!=80||header[1]!=67||header[2]!=66||header[3]!=49)return null;
-            int w=header[4]+256*header[5],h=header[6]+256*header[7];
+            var bytes=asset.bytes; if(bytes.Length<8||bytes[0]!=80||bytes[1]!=67||bytes[2]!=66||bytes[3]!=49)return null;
+            int w=bytes[4]+256*bytes[5],h=bytes[6]+256*bytes[7];
             // CreateTexture uploads the whole grid, so it must fit in one texture.
             if(w!=map.GridW*2||h!=map.GridH*2||SystemInfo.maxTextureSize<w) return null;
             var data=new byte[w*h*3];
-            using(var input=new MemoryStream(header,8,header.Length-8,false))
+            using(var input=new MemoryStream(bytes,8,bytes.Length-8,false))
             using(var inflate=new DeflateStream(input,CompressionMode.Decompress))
             for(int read=0;read<data.Length;){int n=inflate.Read(data,read,data.Length-read); if(n==0)throw new InvalidDataException("Incomplete province contour samples"); read+=n;}
             map.ApplyIslandIndex(data);

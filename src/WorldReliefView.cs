@@ -252,21 +252,21 @@ namespace RiverOfHistory
             float u = (sampleX - x0) / spacing, v = (sampleY - y0) / spacing;
             // Flat runs merged in CreateTile have zero corners all along, so lattice interpolation
             // still returns 0 inside them.
-            float n = VertexZ(_heightData, baseVertex + span);
-            float w = VertexZ(_heightData, baseVertex + down);
+            float ne = VertexZ(_heightData, baseVertex + span);
+            float sw = VertexZ(_heightData, baseVertex + down);
             // Uses the same triangle of the quad that CreateTile emits, so heights match the drawn
             // surface. On the main diagonal, u < v selects the south-west triangle nw, sw, se.
             if (UsesMainDiagonal(_heightData, baseVertex))
             {
                 float nw = VertexZ(_heightData, baseVertex);
                 float se = VertexZ(_heightData, baseVertex + down + span);
-                if (u < v) return nw * (1f - v) + w * (v - u) + se * u;
-                return nw * (1f - u) + n * (u - v) + se * v;
+                if (u < v) return nw * (1f - v) + sw * (v - u) + se * u;
+                return nw * (1f - u) + ne * (u - v) + se * v;
             }
             // Otherwise the quad is split along ne-sw, and u + v ≤ 1 selects the north-west
             // triangle.
-            if (u + v <= 1f) return VertexZ(_heightData, baseVertex) * (1f - u - v) + n * u + w * v;
-            return VertexZ(_heightData, baseVertex + down + span) * (u + v - 1f) + n * (1f - v) + w * (1f - u);
+            if (u + v <= 1f) return VertexZ(_heightData, baseVertex) * (1f - u - v) + ne * u + sw * v;
+            return VertexZ(_heightData, baseVertex + down + span) * (u + v - 1f) + ne * (1f - v) + sw * (1f - u);
         }
 
         /// <summary>
