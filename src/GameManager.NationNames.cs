@@ -103,11 +103,11 @@ namespace RiverOfHistory
             float screenPerWorld = sh / Mathf.Max(1f, _cam.orthographicSize * 2f) * (_map.WorldWidth / Mathf.Max(1, _map.GridW));
             // World units per screen pixel: with orthographic size 54 on a 1080 px screen the
             // visible height is 108 units, so each pixel is 0.1 units.
-            float camHalfX = 2f * _cam.orthographicSize / Mathf.Max(1, sh), camHalfY = camHalfX;
+            float worldPerPixel = 2f * _cam.orthographicSize / Mathf.Max(1, sh);
             // Half the view size in world units plus the same 80 px / 30 px margins used by the
             // on-screen test; at 1920x1080 with 0.1 units per pixel this is 104 by 57 units around
             // _camPos.
-            float camEditW = (sw * 0.5f + 80f) * camHalfX, camEditH = (sh * 0.5f + 30f) * camHalfY;
+            float cullHalfW = (sw * 0.5f + 80f) * worldPerPixel, cullHalfH = (sh * 0.5f + 30f) * worldPerPixel;
             // Debug line every 60 frames listing the first three candidates' world and screen
             // points; failures are swallowed.
             if (_uiSeq && Time.frameCount % 60 == 0) { try {
@@ -163,15 +163,15 @@ namespace RiverOfHistory
                     // The cached bounds are trusted only when no map change or dirty flag is
                     // pending; if the whole box lies outside the padded view, the nation is
                     // skipped without further search.
-                    Rect ob; if (!_mapChangedForLabels && !_state.MapDirty && _nationLabelBounds.TryGetValue(n.Id, out ob) && (ob.xMax < _camPos.x - camEditW || ob.xMin > _camPos.x + camEditW || ob.yMax < _camPos.y - camEditH || ob.yMin > _camPos.y + camEditH)) continue;
+                    Rect ob; if (!_mapChangedForLabels && !_state.MapDirty && _nationLabelBounds.TryGetValue(n.Id, out ob) && (ob.xMax < _camPos.x - cullHalfW || ob.xMin > _camPos.x + cullHalfW || ob.yMax < _camPos.y - cullHalfH || ob.yMin > _camPos.y + cullHalfH)) continue;
                     // Otherwise the nation may still reach into view, so an owned province near
                     // the camera is tried as the anchor and must itself pass the same screen test.
                     Vector3 cand; if (!NearestOwnedProvinceToCam(n, 256, out cand)) continue; sp = _cam.WorldToScreenPoint(cand); sx = sp.x; sy = sh - sp.y; if (sp.z < 0f || sx < -80f || sy < -30f || sx > sw + 80f || sy > sh + 30f) continue;
                 }
                 string baseText = n.NameZh;
                 // Without a cached area, the province count stands in as the area.
-                float area2; if (!_nationLabelAreas.TryGetValue(n.Id, out area2)) area2 = n.OwnedProvinceIds.Count;
-                int size = NationLabelFontSize(area2, screenPerWorld);
+                float labelArea; if (!_nationLabelAreas.TryGetValue(n.Id, out labelArea)) labelArea = n.OwnedProvinceIds.Count;
+                int size = NationLabelFontSize(labelArea, screenPerWorld);
                 NationLabelText cached = GetNationLabelText(baseText, size, wrapWidth);
                 Rect rect;
                 if (!TryNationLabel(n, cached, size, sx, sy, _placedMapNames, sw, sh, out rect)) continue;
@@ -499,10 +499,10 @@ namespace RiverOfHistory
             {
                 Province np = _map.GetProvinceById(neighbors[i]); if (np == null) continue;
                 sb.Append(" · ").Append(_map.ProvLabel(np.Id));
-                Nation on2 = _map.GetNation(np.OwnerId);
+                Nation neighborOwner = _map.GetNation(np.OwnerId);
                 // A neighbour's owner is shown only when it differs from this province's owner and
                 // this province has one.
-                if (on2 != null && owner != null && on2 != owner) sb.Append("（").Append(on2.NameZh).Append("）");
+                if (neighborOwner != null && owner != null && neighborOwner != owner) sb.Append("（").Append(neighborOwner.NameZh).Append("）");
             }
             if (neighbors.Count > 6) sb.Append(" …");
             top = ProvincePaperLine(14f, top, inner, sb.ToString(), _provincePaperText);
