@@ -173,8 +173,8 @@ namespace RiverOfHistory
             if (!modal && _inGame)
             {
                 left = ProvincePanelRect().xMax + 8f;
-                var right2 = StrategyButtonRect();
-                if (right2.width > 0f) right = right2.xMin - 8f;
+                var strategyButton = StrategyButtonRect();
+                if (strategyButton.width > 0f) right = strategyButton.xMin - 8f;
             }
             // The bar is at most 600 px wide and is skipped if the free span leaves 20 px or less.
             float w = Mathf.Min(600f, right - left); if (w <= 20f) return;
@@ -219,7 +219,7 @@ namespace RiverOfHistory
             string name = _state.IsObserver ? "历史旁观" : player != null ? player.NameZh : null;
             // This name-and-date string is passed only to Audit. The drawn label is built
             // separately below so that it can be fitted to the available width.
-            string left = name + "   " + _state.Time.DisplayDate;
+            string nameAndDate = name + "   " + _state.Time.DisplayDate;
             // Permanent controls are right anchored; in fullscreen they stop short of the restore button.
             _rowCtl.Clear();
             _rowCtlTag.Clear();
@@ -234,41 +234,41 @@ namespace RiverOfHistory
             }
             // In compact mode the panel buttons use the full width on the lower toolbar row. The
             // edge is then reset to hitWall for the permanent controls on the top row.
-            float right2 = compactTop ? Screen.width - 8f : hitWall;
+            float buttonRight = compactTop ? Screen.width - 8f : hitWall;
             // Each TopBarButton call reads this row position, so it must be set before the buttons
             // for that row are drawn.
             _toolbarY = compactTop ? 43f : 5f;
-            TopBarButton(ref right2, "设置", 54f, () => OpenOnly("settings"));
-            TopBarButton(ref right2, "存读档", 64f, () => ToggleOnly("saves"));
+            TopBarButton(ref buttonRight, "设置", 54f, () => OpenOnly("settings"));
+            TopBarButton(ref buttonRight, "存读档", 64f, () => ToggleOnly("saves"));
             if (_state.IsObserver)
-                TopBarButton(ref right2, _state.ShowHistoryEvents ? "事件·开" : "事件·关", 70f,
+                TopBarButton(ref buttonRight, _state.ShowHistoryEvents ? "事件·开" : "事件·关", 70f,
                     () => { _state.ShowHistoryEvents = !_state.ShowHistoryEvents; GameSettings.Capture(_state); });
-            else TopBarButton(ref right2, "事件设置", 72f, () => OpenCabinet(DevelopmentPage.Events));
-            TopBarButton(ref right2, "城池", 52f, ToggleCity);
-            TopBarButton(ref right2, "回放", 52f, BeginReplay);
+            else TopBarButton(ref buttonRight, "事件设置", 72f, () => OpenCabinet(DevelopmentPage.Events));
+            TopBarButton(ref buttonRight, "城池", 52f, ToggleCity);
+            TopBarButton(ref buttonRight, "回放", 52f, BeginReplay);
             if (!_state.IsObserver)
             {
-                TopBarButton(ref right2, "委托", 52f, () => ToggleOnly("delegate"));
-                TopBarButton(ref right2, "人物", 52f, OpenPeople); TopBarButton(ref right2, "科技", 52f, () => OpenOnly("tech"));
-                TopBarButton(ref right2, "政权决策", 72f, () => ToggleOnly("form"));
+                TopBarButton(ref buttonRight, "委托", 52f, () => ToggleOnly("delegate"));
+                TopBarButton(ref buttonRight, "人物", 52f, OpenPeople); TopBarButton(ref buttonRight, "科技", 52f, () => OpenOnly("tech"));
+                TopBarButton(ref buttonRight, "政权决策", 72f, () => ToggleOnly("form"));
             }
-            TopBarButton(ref right2, _state.IsObserver ? "国家资料" : "外交", 54f, () => ToggleOnly(_state.IsObserver ? "nationInfo" : "diplo"));
-            if (compactTop) right2 = hitWall;
+            TopBarButton(ref buttonRight, _state.IsObserver ? "国家资料" : "外交", 54f, () => ToggleOnly(_state.IsObserver ? "nationInfo" : "diplo"));
+            if (compactTop) buttonRight = hitWall;
             _toolbarY = 5f;
-            TopBarButton(ref right2, "居中", 50f, () => CenterOnPlayer());
-            TopBarButton(ref right2, "搜索", 52f, () => ToggleOnly("places"));
-            if (!_state.HistoricalMode && player != null) TopBarButton(ref right2, ConflictTopLabel(), 72f, () => OpenConflict(0, 1));
-            right2 -= 4f; // small gap between hit-button block and speed controls
+            TopBarButton(ref buttonRight, "居中", 50f, () => CenterOnPlayer());
+            TopBarButton(ref buttonRight, "搜索", 52f, () => ToggleOnly("places"));
+            if (!_state.HistoricalMode && player != null) TopBarButton(ref buttonRight, ConflictTopLabel(), 72f, () => OpenConflict(0, 1));
+            buttonRight -= 4f; // small gap between hit-button block and speed controls
             // Buttons are placed from the highest speed index, at the right, down to pause, at the
             // left. Each is 44 px wide with a 3 px gap, and the edge moves left after each one.
             for (int i = _monthsPerSec.Length - 1; i >= 0; i--)
             {
-                var sr = new Rect(right2 - 44f, 5f, 44f, 34f); MarkHover(sr); _rowCtl.Add(sr); _rowCtlTag.Add(""); DrawSpeedButton(sr, i); right2 = sr.x - 3f;
+                var sr = new Rect(buttonRight - 44f, 5f, 44f, 34f); MarkHover(sr); _rowCtl.Add(sr); _rowCtlTag.Add(""); DrawSpeedButton(sr, i); buttonRight = sr.x - 3f;
             }
             TopBarRowEnd();
 
             // Name and date fill the space left of the speed controls.
-            float leftMax = Mathf.Max(0f, right2 - 50f);
+            float leftMax = Mathf.Max(0f, buttonRight - 50f);
             if (leftMax > 24f)
             {
                 var hit = new Rect(50f, 5f, leftMax, 32f);
@@ -278,7 +278,7 @@ namespace RiverOfHistory
                 // The date's width is reserved first and only the name is shortened, so the date
                 // is always shown in full.
                 string fittedName = FitToWidth(_title, plainName, Mathf.Max(0f, leftMax - dateW - 4f));
-                Audit("topbar.player", hit, left, _title);
+                Audit("topbar.player", hit, nameAndDate, _title);
                 GUI.Label(hit, fittedName + "   " + plainDate, _title);
             }
 
