@@ -39,7 +39,7 @@ namespace RiverOfHistory
             var scrollView = new Rect(details.x + 8, details.y + 42, details.width - 16,
                                       Mathf.Max(20, footerY - details.y - 50));
             float viewWidth = Mathf.Max(70, scrollView.width - 25);
-            var cp = _state.Delegation;
+            var delegation = _state.Delegation;
             var unlocked = new List<(string name, string effect)>();
             // Building levels 1 and 2 share the building's own Required tech and have no effect
             // text. From level 3 up, each level carries its own requirement and effect, so a
@@ -110,17 +110,17 @@ namespace RiverOfHistory
             if (!plan.Restricted && plan.Missing != 0)
             {
                 // The tech counts as routed only when this node is the delegation goal and bit 4
-                // of cp.enabled is set. If the goal matches but the bit is clear, the label offers
-                // to continue the route instead of cancelling it.
-                bool routed = cp.Goal == node && (cp.enabled & 4) != 0;
+                // of delegation.enabled is set. If the goal matches but the bit is clear, the label
+                // offers to continue the route instead of cancelling it.
+                bool routed = delegation.Goal == node && (delegation.enabled & 4) != 0;
                 string routeLabel = routed ? "取消路线委托" :
-                    cp.Goal == node ? "继续委托此路线" :
-                    cp.Goal != null ? "改为委托此路线" : "委托研究至此";
+                    delegation.Goal == node ? "继续委托此路线" :
+                    delegation.Goal != null ? "改为委托此路线" : "委托研究至此";
                 if (GUI.Button(new Rect(5, y, viewWidth - 5, ArmyMarkerHeight), routeLabel, _btn))
                 {
                     // Passing null clears the route, while the node id sets it. The button
                     // therefore toggles between cancelling and delegating.
-                    cp.SetRoute(routed ? (TechId?)null : node.Id);
+                    delegation.SetRoute(routed ? (TechId?)null : node.Id);
                     Feed(routed ? "已取消路线，当前项目继续研究" :
                         "下月按路线研究，完成目标后停止");
                 }
@@ -138,10 +138,10 @@ namespace RiverOfHistory
                 // The budget shortcut appears when this node is already the goal, or when any
                 // remaining step costs more than the monthly budget. In the second case the label
                 // reports the over-budget step cost.
-                if (cp.Goal == node || maxCost > cp.budget)
+                if (delegation.Goal == node || maxCost > delegation.budget)
                 {
-                    string adjust = maxCost > cp.budget ? $"单项最高 {maxCost} 金 · 调整预算" :
-                        $"月预算 {cp.budget} · 保留 {cp.reserve} 金";
+                    string adjust = maxCost > delegation.budget ? $"单项最高 {maxCost} 金 · 调整预算" :
+                        $"月预算 {delegation.budget} · 保留 {delegation.reserve} 金";
                     if (GUI.Button(new Rect(5, y, viewWidth - 5, 27), adjust, _btn)) OpenOnly("delegate");
                     y += 31;
                 }
@@ -390,12 +390,12 @@ namespace RiverOfHistory
             UiTheme.DrawPapyrusPage(area, UiTheme.Brass);
             var a = _state.Armies;
             var p = _map.GetProvinceById(_selProvId);
-            float x = area.width - 54;
+            float lineWidth = area.width - 54;
             _reserveScroll = GUI.BeginScrollView(area, _reserveScroll, new Rect(0,0,area.width-20,420));
             // Rows start at y 16 and are 31 pixels apart; rows 5 and 6 hold the buttons.
             void Line(int row, string s, bool title)
             {
-                EconomyLine(new Rect(16, 16 + row * 31, x, 30),
+                EconomyLine(new Rect(16, 16 + row * 31, lineWidth, 30),
                     s, title ? _paperHeading : _paperBody);
             }
             int reserve = a.ReserveStrength;
@@ -565,8 +565,8 @@ namespace RiverOfHistory
             { OpenOnly("tech"); FocusTech(required.Value); }
             // Recruiting needs no blocker. The kind is also saved as the default, and the batch
             // count resets to 1 after the attempt, whether or not it succeeded.
-            bool recruiting = GUI.enabled;
-            GUI.enabled = recruiting && blocked == null;
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && blocked == null;
             if (GUI.Button(new Rect(detail.xMax - action, actionY, action, 34),
                            "招募 " + men + "k", _btn))
             {
@@ -574,7 +574,7 @@ namespace RiverOfHistory
                 Feed(_state.Recruit(prov, _detailTroop, _recruitBatches));
                 _recruitBatches = 1;
             }
-            GUI.enabled = recruiting;
+            GUI.enabled = wasEnabled;
         }
 
     }

@@ -337,9 +337,9 @@ namespace RiverOfHistory
                 }
                 // Works on a copy so that changing fontSize does not change _title. The scan runs
                 // from 12 to 24 in steps of 2, giving seven readings of one character.
-                GUIStyle t3 = new GUIStyle(_title);
+                GUIStyle titleCopy = new GUIStyle(_title);
                 sb.Append("  汉字步进扫描(单字柏) :");
-                for (int fs = 12; fs <= 24; fs += 2) { t3.fontSize = fs; sb.Append(" fs").Append(fs).Append("=").Append(t3.CalcSize(new GUIContent("柏")).x.ToString("F1")); }
+                for (int fs = 12; fs <= 24; fs += 2) { titleCopy.fontSize = fs; sb.Append(" fs").Append(fs).Append("=").Append(titleCopy.CalcSize(new GUIContent("柏")).x.ToString("F1")); }
                 sb.Append('\n');
 
                 // 地图国名标签：按 _mapName 的 fontSize 输出本轮最坏的一条读数

@@ -214,11 +214,11 @@ namespace RiverOfHistory
             }
             // The clamp keeps a stale or out-of-range _bookDoc inside the current list.
             _bookDoc = Mathf.Clamp(_bookDoc, 0, HistoryLibrary.Docs.Count - 1);
-            var doc2 = HistoryLibrary.Docs[_bookDoc];
+            var openDoc = HistoryLibrary.Docs[_bookDoc];
 
             Rect body = new Rect(rx, r.y + 108f, rw, r.height - 122f);
             MarkHover(body);
-            float contentH = doc2.Lines.Length * LineH + 20f;
+            float contentH = openDoc.Lines.Length * LineH + 20f;
 
             // ==== 记录本页篇幅里的势力名（原样字面匹配）====
             //     只扫可见范围，滚动时顺带更新
@@ -226,14 +226,14 @@ namespace RiverOfHistory
             // The scanned range starts one line above the scroll position and adds two lines after
             // the visible count. With scroll.y 400 and LineH 20, firstVis is 19.
             int linesFit = Mathf.CeilToInt((body.height - 30f) / LineH) + 2;
-            int lastVis = Mathf.Min(doc2.Lines.Length - 1, firstVis + linesFit);
+            int lastVis = Mathf.Min(openDoc.Lines.Length - 1, firstVis + linesFit);
             CollectMentions(_bookDoc, firstVis, lastVis);
 
             // EraTag equal to the current era counts as this era, -1 counts as general, and
             // anything else counts as another era.
-            string how = doc2.EraTag == (int)cur ? "（★本时代）" : doc2.EraTag == -1 ? "（通用）" : "（其他时代）";
+            string how = openDoc.EraTag == (int)cur ? "（★本时代）" : openDoc.EraTag == -1 ? "（通用）" : "（其他时代）";
             GUI.Label(new Rect(rx, r.y + 86f, rw, 20f),
-                "《" + Trunc(doc2.Title, 30) + "》" + how + "   段落内提及的地图势力（点击定位）：", _small);
+                "《" + Trunc(openDoc.Title, 30) + "》" + how + "   段落内提及的地图势力（点击定位）：", _small);
 
             float chipY = r.y + 108f;
             float cx = rx;
@@ -272,13 +272,13 @@ namespace RiverOfHistory
             // just returned. The line range is measured against docView rather than body.
             int f = Mathf.Max(0, Mathf.FloorToInt(_bookScroll.y / LineH) - 1);
             int n = Mathf.CeilToInt(docView.height / LineH) + 2;
-            int last = Mathf.Min(doc2.Lines.Length - 1, f + n);
+            int last = Mathf.Min(openDoc.Lines.Length - 1, f + n);
             for (int i = f; i <= last; i++)
             {
                 Rect rV = new Rect(4f, i * LineH, rw - 26f, LineH);
                 Rect rC = new Rect(0f, i * LineH, rw - 22f, LineH);
-                Audit("book.line", rV, doc2.Lines[i], _book);
-                RowLabel("book.lines", rC, i.ToString(), rV, "正文行", doc2.Lines[i], _book);
+                Audit("book.line", rV, openDoc.Lines[i], _book);
+                RowLabel("book.lines", rC, i.ToString(), rV, "正文行", openDoc.Lines[i], _book);
             }
             GUI.EndScrollView();
         }
