@@ -549,16 +549,16 @@ namespace RiverOfHistory
             string validation = Validate(terms);
             if (validation != null) return validation;
             War war = WarById(terms.war);
-            float publicWeariness = war.Score * war.SideOf(terms.proposer);
+            float proposerScore = war.Score * war.SideOf(terms.proposer);
             float pressure = Mathf.Min(25, FatigueValue(terms.recipient) * .5f);
             // Without a start month, whole years are converted at 12 months each.
             long warMonths = war.StartMonth > 0 ? _state.Time.TotalMonths - war.StartMonth : Math.Max(0, _state.Time.Year - war.StartYear) * CharterScore;
             float warWeariness = Mathf.Min(18, warMonths * .5f);
             float payment = terms.payGold ? terms.gold / 5f : 0;
             float charter = terms.tradeCharter && terms.recipient == war.Attacker ? CharterScore : 0;
-            float endurance = publicWeariness - Cost(terms) + pressure + warWeariness + payment + charter - 12;
+            float willingness = proposerScore - Cost(terms) + pressure + warWeariness + payment + charter - 12;
             // The reply begins with the accept or reject word; Propose checks that prefix.
-            return $"{(endurance >= 0 ? "接受" : "拒绝")} · 意愿 {endurance:+0.0;-0.0;0}（≥0接受）\n战分 {publicWeariness:+0;-0;0} − 条款 {Cost(terms)} + 疲劳 {pressure:0.0} + 战期 {warWeariness:0.0} + 赔款诱因 {payment:0.0}" + (charter > 0 ? $" + 通商让步 {charter:0}" : "") + " − 继续作战意愿 12";
+            return $"{(willingness >= 0 ? "接受" : "拒绝")} · 意愿 {willingness:+0.0;-0.0;0}（≥0接受）\n战分 {proposerScore:+0;-0;0} − 条款 {Cost(terms)} + 疲劳 {pressure:0.0} + 战期 {warWeariness:0.0} + 赔款诱因 {payment:0.0}" + (charter > 0 ? $" + 通商让步 {charter:0}" : "") + " − 继续作战意愿 12";
         }
         public string Propose(PeaceTerms terms)
         {
@@ -782,12 +782,12 @@ namespace RiverOfHistory
             for (int i = 0; i < result.Count; i++)
             {
                 RebelCell cell = result[i];
-                Province seedProvince = _state.Map.GetProvinceById(cell.province);
+                Province cellProvince = _state.Map.GetProvinceById(cell.province);
                 foreach (int id in _state.Map.Adjacent(cell.province))
                 {
                     if (seen.Contains(id)) continue;
                     RebelCell c = Cell(id);
-                    if (c != null && c.strength > 0 && (!mature || c.months >= 9) && c.owner == seed.owner && c.faction == seed.faction && _state.Map.GetProvinceById(id)?.OwnerId == c.owner && SameSeparatistIdentity(seedProvince, cell.former, c)) { seen.Add(id); result.Add(c); }
+                    if (c != null && c.strength > 0 && (!mature || c.months >= 9) && c.owner == seed.owner && c.faction == seed.faction && _state.Map.GetProvinceById(id)?.OwnerId == c.owner && SameSeparatistIdentity(cellProvince, cell.former, c)) { seen.Add(id); result.Add(c); }
                 }
             }
             return result;
@@ -940,10 +940,10 @@ namespace RiverOfHistory
             foreach (int id in _offers.Keys.Where(id => WarById(id) == null).ToArray()) _offers.Remove(id);
             // Counts each owner's active cells in provinces it still owns; later code uses it both
             // to skip calm nations and to cap simultaneous uprisings.
-            Dictionary<string, int> faithful = new Dictionary<string, int>();
+            Dictionary<string, int> activeCells = new Dictionary<string, int>();
             foreach (RebelCell c in _rebels.Values)
                 if (c.strength > 0 && _state.Map.GetProvinceById(c.province)?.OwnerId == c.owner)
-                    faithful[c.owner] = faithful.TryGetValue(c.owner, out int held) ? held + 1 : 1;
+                    activeCells[c.owner] = activeCells.TryGetValue(c.owner, out int held) ? held + 1 : 1;
             foreach (int id in _state.Map.LandProvinceIds)
             {
                 Province province = _state.Map.GetProvinceById(id);
@@ -972,21 +972,21 @@ namespace RiverOfHistory
                 if (cell != null && cell.cooldown > 0) { cell.cooldown--; continue; }
                 // Stable, solvent, rested nations with no active rebels skip provinces that have
                 // no cell.
-                if (cell == null && nation.Treasury >= 10 && nation.Stability >= 55 && FatigueValue(nation.Id) < 20 && !faithful.ContainsKey(nation.Id)) continue;
+                if (cell == null && nation.Treasury >= 10 && nation.Stability >= 55 && FatigueValue(nation.Id) < 20 && !activeCells.ContainsKey(nation.Id)) continue;
                 float risk = Pressure(province, nation, out RebelFaction faction, out _);
                 // A new cell is created only when the monthly risk is positive.
                 if (cell == null) { if (risk <= 0) continue; _rebels[id] = cell = new RebelCell { province = id, owner = province.OwnerId }; }
                 cell.risk = Mathf.Clamp(cell.risk + risk, 0, 100);
-                faithful.TryGetValue(cell.owner, out int activeNearby);
+                activeCells.TryGetValue(cell.owner, out int ownerActiveCells);
                 // An active same-faction neighbour lowers the uprising threshold from 100 to 80.
                 // An owner with 3 active cells gets no new uprisings.
                 float threshold = RegionalNeighbors(province, faction) > 0 ? 80 : 100;
-                if (cell.risk >= threshold && activeNearby < 3)
+                if (cell.risk >= threshold && ownerActiveCells < 3)
                 {
                     // Strength is 4 + manpower/2 + fatigue/20, clamped to 4..14: manpower 6 and
                     // fatigue 45 give 4 + 3 + 2 = 9.
                     cell.strength = Mathf.Clamp(4 + province.BaseManpower / 2 + Mathf.FloorToInt(FatigueValue(nation.Id) / 20), 4, 14);
-                    cell.faction = faction; faithful[cell.owner] = activeNearby + 1;
+                    cell.faction = faction; activeCells[cell.owner] = ownerActiveCells + 1;
                 }
             }
             if (_state.Time.TotalMonths % 6 != 0 || _state.Armies.PendingAssault != null) return;
