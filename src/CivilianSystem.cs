@@ -153,8 +153,8 @@ namespace RiverOfHistory
         /// </summary>
         Society Describe(Province p, Nation n, CivilianProvince cell, bool disrupted)
         {
-            var prices = _state.Development.Economy(p, n.TechMask);
-            return new Society(p, n, _state.Development, cell, prices.Control, prices.Policy == IntegrationPolicy.Autonomy, disrupted, _state.Conflict.FatigueValue(n.Id));
+            var economy = _state.Development.Economy(p, n.TechMask);
+            return new Society(p, n, _state.Development, cell, economy.Control, economy.Policy == IntegrationPolicy.Autonomy, disrupted, _state.Conflict.FatigueValue(n.Id));
         }
         /// <summary>
         /// Uses a Snapshot, so queries through this overload never add a record to _provinces.
@@ -313,7 +313,7 @@ namespace RiverOfHistory
             // within the ranges AdvanceMonth keeps.
             var c = Cell(p.Id); float pop = (c != null ? c.population : 100f) / 100f;
             var mask = owner.TechMask;
-            var economicPrices = _state.Development.Economy(p, mask);
+            var economy = _state.Development.Economy(p, mask);
             bool held = _state.Conflict.IsHeld(p.Id);
             // Base fertility is 1.25 for irrigable land, 0.75 for desert or glacier, 0.85 for
             // mountains and 1.05 elsewhere. The technology lines below add flat increments to this
@@ -340,7 +340,7 @@ namespace RiverOfHistory
             // 100 and control 100, gives 1.25 × 1.0 × 1.0 = 1.25. The same province at population
             // 60 and control 50 gives 1.25 × 0.8 × 0.8 = 0.8. A grain good adds 0.42 and each
             // irrigation level 0.08 before the scaling.
-            float produced = (terrain + QanatYield(p, mask) + (p.TradeGood == "grain" ? .42f : 0) + Level(BuildingId.Irrigation) * .08f + (ProvinceDevelopment.CanIrrigate(p) && TechnologyTree.Has(mask, TechId.CropRotation) ? .12f : 0)) * (.5f + .5f * pop) * (.6f + .4f * economicPrices.Control / 100f);
+            float produced = (terrain + QanatYield(p, mask) + (p.TradeGood == "grain" ? .42f : 0) + Level(BuildingId.Irrigation) * .08f + (ProvinceDevelopment.CanIrrigate(p) && TechnologyTree.Has(mask, TechId.CropRotation) ? .12f : 0)) * (.5f + .5f * pop) * (.6f + .4f * economy.Control / 100f);
             if (owner.Policy == NationalPolicy.Agriculture) produced *= 1.08f;
             // Scaled by the owner's labour factor from the armies system, after the policy bonus
             // and before the held and siege penalties.
@@ -390,7 +390,7 @@ namespace RiverOfHistory
             // Access is 0 when held or besieged, otherwise 0.5 plus half the control percentage;
             // control 60 gives 0.8. Bonuses are added only when access is above zero, and the sum
             // is capped at 1.
-            float access = held || siege ? 0 : .5f + economicPrices.Control / 200f;
+            float access = held || siege ? 0 : .5f + economy.Control / 200f;
             if (access > 0) access = Mathf.Min(1, access + (Serving(owner, Kim) ? .15f : 0) + (TechnologyTree.Has(mask, TechId.TransitGranaries) ? .04f : 0) + (TechnologyTree.Has(mask, TechId.PackStations) ? .04f : 0) + (TechnologyTree.Has(mask, TechId.ElectricTelegraph) ? .06f : 0) + (advisor.Field == Expertise.Transit ? .12f : 0));
             // A blockade halves access after the cap, so a blockaded coastal province at full
             // access contributes half of its surplus or need.

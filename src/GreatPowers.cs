@@ -99,14 +99,14 @@ namespace RiverOfHistory
             foreach (Nation n in state.AliveNations)
             {
                 if (!Independent(n)) continue;
-                double treasury=Math.Max(0,n.Income-n.TradeRevenue)/state.TreasuryShare(n)+n.TradeRevenue;
+                double grossIncome=Math.Max(0,n.Income-n.TradeRevenue)/state.TreasuryShare(n)+n.TradeRevenue;
                 int tech=n.TechMask.Count;
                 ties.TryGetValue(n.Id,out int diplomacy);
-                // Logarithms flatten large values: a treasury of 99 gives 10×ln(100) ≈ 46 economy,
+                // Logarithms flatten large values: an income of 99 gives 10×ln(100) ≈ 46 economy,
                 // and an army of 999 gives 9×ln(1000) ≈ 62 military.
                 standings.Add(new Score{
                     country=n,
-                    economy=Mathf.RoundToInt((float)(10*Math.Log(1+Math.Max(0,treasury)))),
+                    economy=Mathf.RoundToInt((float)(10*Math.Log(1+Math.Max(0,grossIncome)))),
                     military=Mathf.RoundToInt((float)(9*Math.Log(1+Math.Max(0,n.Army)))),
                     science=tech+n.TechLevel*2,
                     diplomacy=Math.Min(32,diplomacy)

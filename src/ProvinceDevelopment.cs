@@ -555,7 +555,7 @@ namespace RiverOfHistory
             double tax = civilTax, maintenance = civilMaintenance;
             int recovery = 0, manpower = 0, science = 0, guard = 0, controlRecovery = 0, supply = 0;
             // Default cover cap of 30 percentage points; advanced defensive levels raise it below.
-            int minTurn = 30;
+            int coverLimit = 30;
             int meleeCover = 0, rangedCover = 0, landingCover = 0;
             var irrigation = Buildings[(int)BuildingId.Irrigation];
             int irrigationLevel = site != null ? site.Levels[(int)BuildingId.Irrigation] : 0;
@@ -680,11 +680,11 @@ namespace RiverOfHistory
                 // the default cap.
                 if (level > 2 && (tier.Melee > 0 || tier.Ranged > 0 || tier.Landing > 0))
                 {
-                    minTurn = Math.Max(minTurn, 30 + 5 * (level - 2));
+                    coverLimit = Math.Max(coverLimit, 30 + 5 * (level - 2));
                 }
                 supply += b.Supply * level;
             }
-            var fort = new Fortification(meleeCover, rangedCover, landingCover, minTurn);
+            var fort = new Fortification(meleeCover, rangedCover, landingCover, coverLimit);
             // Recovery is scaled by control. At 60 control the factor is 0.35 + 0.39 = 0.74, so a
             // raw 4 becomes round(2.96) = 3. Supply reports 68 plus the summed bonus: a level 2
             // Granary with FrontierDepots adds 20 + 4 = 24, giving 92. With no supply bonus the

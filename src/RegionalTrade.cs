@@ -572,15 +572,15 @@ namespace RiverOfHistory
             foreach (var enemyId in hostiles)
             {
                 var enemy = map.GetNation(enemyId); if (enemy == null || enemy.Army < 5) continue;
-                foreach (var sea in enemy.OwnedProvinceIds)
+                foreach (var enemyProvinceId in enemy.OwnedProvinceIds)
                 {
                     // An enemy coastal province counts only within 28 map units, since 784 is 28
                     // squared, and only if it shares a sea with the port.
-                    var sharedSea = map.GetProvinceById(sea); if (sharedSea == null || !sharedSea.IsCoastal || _state.Conflict.IsHeld(sea) || !map.TryProvinceAnchor(sea, out var point) || (point - coordinate).sqrMagnitude > 784 || !map.SharesSea(portId, sea)) continue;
+                    var enemyProvince = map.GetProvinceById(enemyProvinceId); if (enemyProvince == null || !enemyProvince.IsCoastal || _state.Conflict.IsHeld(enemyProvinceId) || !map.TryProvinceAnchor(enemyProvinceId, out var point) || (point - coordinate).sqrMagnitude > 784 || !map.SharesSea(portId, enemyProvinceId)) continue;
                     // A player enemy needs a garrison of 5 there. Any other enemy needs 5
                     // stationed there, or 5 spare troops beyond its field strength plus a capital,
                     // harbor or outpost in that province.
-                    bool fitted = enemy == _state.Player ? _state.Armies.Garrison(sea) >= 5 : _state.Campaign.Stationed(enemy.Id, sea) >= 5 || enemy.Army - _state.Campaign.FieldStrength(enemy.Id) >= 5 && (sea == enemy.CapitalProvinceId || Level(sharedSea, enemy, BuildingId.Harbor) > 0 || Level(sharedSea, enemy, BuildingId.Outpost) > 0);
+                    bool fitted = enemy == _state.Player ? _state.Armies.Garrison(enemyProvinceId) >= 5 : _state.Campaign.Stationed(enemy.Id, enemyProvinceId) >= 5 || enemy.Army - _state.Campaign.FieldStrength(enemy.Id) >= 5 && (enemyProvinceId == enemy.CapitalProvinceId || Level(enemyProvince, enemy, BuildingId.Harbor) > 0 || Level(enemyProvince, enemy, BuildingId.Outpost) > 0);
                     if (fitted) return true;
                 }
             }
