@@ -161,11 +161,11 @@ namespace RiverOfHistory
             bool hasSelection = _selectedMapArmies.Count > 0;
             if (GUI.Button(new Rect(x, y, ArmyMarkerWidth, 26), "保存编成", _btn)) Feed(_state.Armies.SaveTemplate(_selectedMapArmies));
             TroopRoster roster = _state.Armies.RecruitmentTemplate;
-            Province template = _map.GetProvinceById(_selProvId);
+            Province recruitProvince = _map.GetProvinceById(_selProvId);
             // TemplateBlocker returns null when recruiting is possible and always outputs
             // templateCost, which the tooltip and the economy line both use. A non-null blocker
             // replaces the cost text.
-            string templateBlocker = _state.Armies.TemplateBlocker(template, out int templateCost);
+            string templateBlocker = _state.Armies.TemplateBlocker(recruitProvince, out int templateCost);
             string recruitTip = roster.Total > 0
                 ? roster.Describe() + "\n在" + _map.ProvLabel(_selProvId) + "招募；每种兵按 5k 批次；" + (templateBlocker ?? string.Format("合计 {0} 金 / {1} 人力", templateCost, roster.Total))
                 : "框选部队后保存编成";
@@ -173,7 +173,7 @@ namespace RiverOfHistory
             // The recruit button is disabled while a blocker exists. The earlier GUI.enabled is
             // restored right after, so a disabled outer scope stays disabled.
             GUI.enabled = wasEnabled && templateBlocker == null;
-            if (GUI.Button(new Rect(x + 106, y, 148, 26), new GUIContent("按编成招募 " + roster.Total + "k", recruitTip), _btn)) Feed(_state.Armies.RecruitTemplate(template));
+            if (GUI.Button(new Rect(x + 106, y, 148, 26), new GUIContent("按编成招募 " + roster.Total + "k", recruitTip), _btn)) Feed(_state.Armies.RecruitTemplate(recruitProvince));
             GUI.enabled = wasEnabled;
             EconomyLine(new Rect(x + 261, y, box.width - 340, 26), templateBlocker ?? string.Format("{0} · {1} 金 / {2} 人力", _map.ProvLabel(_selProvId), templateCost, roster.Total), _smallL);
             GUI.Label(new Rect(x, y + 29, box.width - 16, 41), roster.Total > 0 ? "招募编成 · " + roster.Describe() + " · " + templateCost + " 金 / " + roster.Total + "k 人力" : "保存所选混编部队后，可在选中的本国省份整队招募。", _wrap);

@@ -24,11 +24,11 @@ namespace RiverOfHistory
         {
             // Button index 2 is the middle mouse button. While in game, its press and release are
             // consumed here, before any control is drawn, so no IMGUI button reacts to them.
-            Event rmbE = Event.current;
-            if (_inGame && rmbE.button == 2)
+            Event e = Event.current;
+            if (_inGame && e.button == 2)
             {
-                if (rmbE.type == EventType.MouseDown || rmbE.type == EventType.MouseUp)
-                    rmbE.Use();
+                if (e.type == EventType.MouseDown || e.type == EventType.MouseUp)
+                    e.Use();
             }
             // Diagnostic trace, written only while the flag is set and during the early frames.
             // Write failures are swallowed so that tracing can never break drawing.
@@ -183,10 +183,10 @@ namespace RiverOfHistory
             // Keyboard and pointer reading happens only on the plain map path, after every
             // early-return screen. The pointer reader gets last frame's panel rectangle so it can
             // ignore clicks that land on a panel.
-            ReadArmyGroupKeys(rmbE);
+            ReadArmyGroupKeys(e);
 
             // 战地视图左键（单击前线格插旗 / 拖动战地地图）。
-            ReadMapArmyPointer(rmbE, panelRectLastFrame);
+            ReadMapArmyPointer(e, panelRectLastFrame);
 
             if (_frameTraceEnabled && Time.frameCount < 1400)
             {

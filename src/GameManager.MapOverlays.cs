@@ -547,8 +547,8 @@ namespace RiverOfHistory
                     (problem ?? PeaceGoalPreview(offer)), _wrap);
                 // The previous GUI.enabled is saved and restored, so disabling accept does not
                 // disable reject.
-                bool confirm = GUI.enabled;
-                GUI.enabled = confirm && problem == null;
+                bool wasEnabled = GUI.enabled;
+                GUI.enabled = wasEnabled && problem == null;
                 // The offer's JSON serves as the confirmation key. The first click stores it and a
                 // second click on the same terms accepts. Any change to the offer changes the key
                 // and returns the button to its first stage.
@@ -558,7 +558,7 @@ namespace RiverOfHistory
                     if (_peaceConfirmation == acceptKey) { Feed(c.Respond(draft.war, _state.PlayerNationId, true)); ResetPeaceDraft(); }
                     else _peaceConfirmation = acceptKey;
                 }
-                GUI.enabled = confirm;
+                GUI.enabled = wasEnabled;
                 if (GUI.Button(new Rect(x + 166, box.yMax - 38, 125, 30), "拒绝提案", _btn))
                 {
                     Feed(c.Respond(draft.war, _state.PlayerNationId, false));

@@ -460,15 +460,15 @@ namespace RiverOfHistory
             foreach (var defend in _fleets.Values)
             {
                 if (defend.ships == 0 || defend.station != port || defend.destination != 0 || !_state.Diplomacy.AtWar(attack.nation, defend.nation) || !MayOperate(defend.nation, defend.station, defend.stationBlockade)) continue;
-                int before = attack.ships, before2 = defend.ships, startStrength = attack.ReadyShips, defenseStrength = defend.ReadyShips;
-                bool attackerWins = startStrength > defenseStrength;
-                attack.ships = Math.Max(0, before - (defenseStrength + 1) / 2);
-                defend.ships = attackerWins ? 0 : Math.Max(1, before2 - startStrength / 2);
+                int attackerShips = attack.ships, defenderShips = defend.ships, attackStrength = attack.ReadyShips, defenseStrength = defend.ReadyShips;
+                bool attackerWins = attackStrength > defenseStrength;
+                attack.ships = Math.Max(0, attackerShips - (defenseStrength + 1) / 2);
+                defend.ships = attackerWins ? 0 : Math.Max(1, defenderShips - attackStrength / 2);
                 // Each battle adds one damaged ship per side, capped at the surviving ship count.
                 attack.damaged = Math.Min(attack.ships, attack.damaged + 1);
                 defend.damaged = Math.Min(defend.ships, defend.damaged + 1);
                 if (attack.nation == _state.PlayerNationId || defend.nation == _state.PlayerNationId)
-                    _state.LastNotice = $"{Map.ProvLabel(port)}海战 · 来袭舰队损失 {before - attack.ships} 艘，驻守舰队损失 {before2 - defend.ships} 艘。";
+                    _state.LastNotice = $"{Map.ProvLabel(port)}海战 · 来袭舰队损失 {attackerShips - attack.ships} 艘，驻守舰队损失 {defenderShips - defend.ships} 艘。";
                 if (!attackerWins) return false;
             }
             return true;
