@@ -795,7 +795,7 @@ namespace RiverOfHistory
             // Missile troops stand at 72% of their reach, melee at 1.16, just inside contact
             // range.
             var distance = profile.Ranged ? profile.Reach * 0.72f : 1.16f;
-            var bestDistance = float.PositiveInfinity;
+            var bestScore = float.PositiveInfinity;
             var fallback = _terrain.NearestWalkable(target);
             // A flanking rider heads for a clear charge lane beside the target.
             if (flank)
@@ -866,9 +866,9 @@ namespace RiverOfHistory
                     }
                 }
 
-                if (score < bestDistance)
+                if (score < bestScore)
                 {
-                    bestDistance = score;
+                    bestScore = score;
                     fallback = candidate;
                 }
             }
@@ -2403,10 +2403,10 @@ namespace RiverOfHistory
             }
 
             var columns = Mathf.CeilToInt(Mathf.Sqrt(selected));
-            var tightestX = (Mathf.CeilToInt(selected / (float)columns) - 1) * 0.68f;
-            var tightestZ = (columns - 1) * 0.68f;
-            target.x = Mathf.Clamp(target.x, -HalfWidth + tightestX, HalfWidth - tightestX);
-            target.z = Mathf.Clamp(target.z, -HalfDepth + tightestZ, HalfDepth - tightestZ);
+            var halfExtentX = (Mathf.CeilToInt(selected / (float)columns) - 1) * 0.68f;
+            var halfExtentZ = (columns - 1) * 0.68f;
+            target.x = Mathf.Clamp(target.x, -HalfWidth + halfExtentX, HalfWidth - halfExtentX);
+            target.z = Mathf.Clamp(target.z, -HalfDepth + halfExtentZ, HalfDepth - halfExtentZ);
             // A blocked target is moved to the nearest walkable point and the status says so.
             var autoMoved = !_terrain.Walkable(target);
             target = _terrain.NearestWalkable(target);
@@ -2422,8 +2422,8 @@ namespace RiverOfHistory
                     unit.Moving = true;
                     unit.Holding = false;
                     var slot = target + new Vector3(
-                        (ordinal / columns) * 1.36f - tightestX,
-                        0f, (ordinal % columns) * 1.36f - tightestZ);
+                        (ordinal / columns) * 1.36f - halfExtentX,
+                        0f, (ordinal % columns) * 1.36f - halfExtentZ);
                     // Each slot is snapped separately, so slots on obstacles move to nearby
                     // walkable cells.
                     unit.Target = _terrain.NearestWalkable(slot);
@@ -2814,7 +2814,7 @@ namespace RiverOfHistory
         {
             var counts = new int[TroopCatalog.Count];
             var chosenModels = new int[counts.Length];
-            var given = Mathf.Min(15, roster.Total);
+            var modelsLeft = Mathf.Min(15, roster.Total);
             for (var kind = 0; kind < counts.Length; kind++)
             {
                 counts[kind] = roster.Count((TroopKind)kind);
@@ -2822,13 +2822,13 @@ namespace RiverOfHistory
                 {
                     // Every kind present gets at least one model.
                     chosenModels[kind] = 1;
-                    given--;
+                    modelsLeft--;
                 }
             }
 
-            // given is the number of models still to hand out; with fewer troops than 15 every
+            // modelsLeft is the number of models still to hand out; with fewer troops than 15 every
             // model holds one.
-            while (given-- > 0)
+            while (modelsLeft-- > 0)
             {
                 var choice = 0;
                 for (var kind = 1; kind < counts.Length; kind++)
