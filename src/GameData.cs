@@ -488,7 +488,7 @@ namespace RiverOfHistory
             { "威尼斯", "VENIC" }, { "米兰", "MILA" }, { "热那亚", "GENOA" },
             { "萨伏依", "SAVOY" }, { "教皇", "VATICAN" }, { "教宗", "VATICAN" },
             { "那不勒斯", "NAPLE" }, { "卡斯蒂利亚", "CASTI" }, { "卡斯提尔", "CASTI" },
-            { "西班牙", "SPAIN" }, { "葡萄牙", "PORTU" }, { "阿拉贡", "ARAGO" },
+            { "西班牙", "SPAIN" }, { "葡萄牙", "PORTU" }, { "阿拉贡", "ARAGON" },
             { "格拉纳达", "GRANA" },
             // 西欧 / 北欧
             { "法兰西", "FRANCE" }, { "法国", "FRANCE" },
